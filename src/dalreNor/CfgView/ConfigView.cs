@@ -303,7 +303,7 @@ namespace dalreNor.CfgView
 
 		private void btn_Click(object sender, EventArgs e)
 		{
-			OpenNETCF.Windows.Forms.ColorDialog cd=new ColorDialog();
+			OpenNETCF.Windows.Forms.ColorDialog cd=new OpenNETCF.Windows.Forms.ColorDialog();
 			cd.AllowFullOpen=false;
 			cd.Color = Utils.ColorFromString(ConfigParser.Instance.ReadConfigValue("interface_tab_backcolor","255,255,255"));
 			if (cd.ShowDialog()==DialogResult.OK)

@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using dalreNor.Core;
 using dalreNor.Controls;
 using dalreNor.common;
+using fenlerenView = dalreNor.Controls.fenlerenView;
 
 namespace dalreNor.Plugins.History
 {
@@ -570,7 +571,7 @@ namespace dalreNor.Plugins.History
 			if (mMessage.DenyWriteToHistory) return;
 			// Only incoming-type messages are logged, so other received message types never reach
 			// the file.
-			if (mMessage.type==dalreNorMessageTypes.Incoming)
+			if (mMessage.type==dalreNorMessageType.Incoming)
 			{
 				//save message in history
 				LogMess(true, mMessage.frommsg, mMessage.msgtext);

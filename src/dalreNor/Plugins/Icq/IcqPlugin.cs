@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using System.IO;
 using dalreNor.Core;
 using dalreNor.Controls;
+using fenlerenView = dalreNor.Controls.fenlerenView;
 
 namespace dalreNor.Plugins.Icq {
     /// <summary>

@@ -41,7 +41,7 @@ namespace dalreNor.Plugins.Vibrate
 
             // Messages flagged for no UI notification, such as AntiSpam replies, give no
             // vibration.
-            if (mg.InterfaceNotification == dalreNorNotifictionDirection.None)
+            if (mg.InterfaceNotification == dalreNorMessageNotificationType.Silent)
                 return;
 
             switch (_vibratetype)
