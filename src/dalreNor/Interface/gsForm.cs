@@ -1339,8 +1339,22 @@ namespace dalreNor.Interface
             }
         }
 
+        /// <summary>
+        /// Loads the splash pictures: the portrait logo and the landscape picture, or the skin's
+        /// pictures when the manual layout is set.
+        /// </summary>
         private void PrepareImages()
         {
+            if (settings.splash_manual_layout)
+            {
+                PrepareImages_ManualLayout();
+                return;
+            }
+            Assembly asm = Assembly.GetExecutingAssembly();
+            if (i_logo == null)
+                i_logo = new Bitmap(asm.GetManifestResourceStream("callaNix.logo.png"));
+            if (i_dalrenor == null)
+                i_dalrenor = new Bitmap(asm.GetManifestResourceStream("callaNix.dalrenor.png"));
         }
 
         /// <summary>
@@ -1369,7 +1383,21 @@ namespace dalreNor.Interface
             }
         }
 
-        private void DisposeImages(){}
+        private void DisposeImages()
+        {
+            if (i_logo != null)
+                i_logo.Dispose();
+            if (i_dalrenor != null)
+                i_dalrenor.Dispose();
+            i_logo = null;
+            i_dalrenor = null;
+            if (splash != null)
+            {
+                foreach (Bitmap bmp in splash.Values)
+                    bmp.Dispose();
+                splash.Clear();
+            }
+        }
         #endregion
 
         #region Paint Event
@@ -1396,6 +1424,9 @@ namespace dalreNor.Interface
                 gsForm_Resize(sender, e);
                 _lastX = cur_resolution;
             }
+            // The splash is drawn while it shows; drawing it also sets the tap area text_rect.
+            if (this.FormStatus == fenlerenInterfaceStatus.SplashScreen && !this.show_contactlist && this.toolBar != null)
+                DrawImages(e.Graphics, this.ClientRectangle);
         }
         #endregion
 
@@ -2738,6 +2769,7 @@ namespace dalreNor.Interface
             if (ci_iface != null)
             {
                 ci_iface.group = newgroup;
+                ci_iface.group_node = group;
             }
 
             treeView.Nodes.Remove(node);

@@ -219,7 +219,7 @@ namespace dalreNor.Controls.fenlerenView
                         if (ncur.Visible) break;
                     }
                     //если следующая не есть группа
-                    if (ncur!=null && !ncur.IsGroup && ncur.Level>=cur.Level)
+                    if (ncur!=null && ncur.Visible && !ncur.IsGroup && ncur.Level>=cur.Level)
                     {
                         if (cur.Level == 0)
                         {

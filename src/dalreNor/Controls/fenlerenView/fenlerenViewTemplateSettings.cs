@@ -341,11 +341,13 @@ namespace dalreNor.Controls.fenlerenView
     }
     public enum fenlerenViewControlTypes
     {
-        Textbox,
-        PasswordText,
-        Checkbox,
-        Combobox,
-        Color
+        None = 0,
+        Caption = None,
+        Checkbox = 1,
+        Textbox = 2,
+        Combobox = 3,
+        PasswordText = 4,
+        Color = 5
     }
     public class fenlerenViewTreeSettingsData
     {

@@ -193,7 +193,7 @@ namespace dalreNor.Controls.fenlerenView
                     //обработка вытолкнутого куска текста
                     sz = g.MeasureString(currbuf, _basefont);
 
-                        int txt_id = 0;
+                        int txt_id = -1;
                         if (tmpbuf != string.Empty)
                         {
                             if (sz.Height > maxh) maxh = (int)sz.Height;
@@ -218,7 +218,7 @@ namespace dalreNor.Controls.fenlerenView
 
                         blockcount = res.Count;
                     }
-                    else if (res.Count > 0)
+                    else if (txt_id != -1)
                     {
                         res[txt_id].HOffset = 0;
                     }

@@ -141,9 +141,8 @@ namespace dalreNor.Plugins.AntiSpam
 
             foreach (ContactItem ci in Global.Contacts.Items)
             {
-                // Reads nsave, not the options written above; whichever contacts carry the flag
-                // there are removed on exit.
-                if (ci.nsave.AsBool("AntiSpamBlock"))
+                // Contacts still carrying the block flag set above are removed on exit.
+                if (ci.options.AsBool("AntiSpamBlock"))
                     remlist.Add(ci, ci);
             }
 

@@ -1,0 +1,136 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using dalreNor.Controls;
+using Microsoft.WindowsCE.Forms;
+using Xunit;
+
+public class TabToolbarTests
+{
+    /// <summary>A finger down and up at (x, y) on the control.</summary>
+    static void Tap(Control c, int x, int y)
+    {
+        MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
+        BindingFlags f = BindingFlags.NonPublic | BindingFlags.Instance;
+        typeof(Control).GetMethod("OnMouseDown", f).Invoke(c, new object[] { e });
+        typeof(Control).GetMethod("OnMouseUp", f).Invoke(c, new object[] { e });
+    }
+
+    [Fact]
+    public void TabsSwitchByTapAndCode_RemovingTheSelectedTabMovesTheSelection()
+    {
+        fenlerenTab tab = new fenlerenTab();
+        tab.Size = new Size(240, 200);
+        fenlerenTabItem contacts = tab.AddItem("Contacts", Color.Gray);
+        fenlerenTabItem bob = tab.AddItem("Bob", Color.Silver);
+        fenlerenTabItem carol = tab.AddItem("Carol", Color.Silver);
+        ArrayList log = new ArrayList();
+        tab.BeforeSelectedIndexChanged += delegate { log.Add("leave " + tab.Selected.Text); };
+        tab.SelectedIndexChanged += delegate { log.Add("enter " + tab.Selected.Text); };
+        Assert.Same(contacts, tab.Selected);
+
+        Control strip = null;
+        foreach (Control c in tab.Controls)
+            if (c is fenlerenTabPanelEx)
+                strip = c;
+        Tap(strip, carol.LCoord.X + 3, 3);
+        Assert.Same(carol, tab.Selected);
+        Assert.True(carol.tabsheet.Visible);
+        Assert.False(contacts.tabsheet.Visible);
+
+        tab.SelectedIndex = 1;
+        tab.RemoveItem(bob);
+        Assert.Same(contacts, tab.Selected);
+        Assert.Equal(2, tab.ItemsCount());
+        Assert.Equal(new string[] { "leave Contacts", "enter Carol", "leave Carol", "enter Bob", "leave Bob", "enter Contacts" },
+            (string[])log.ToArray(typeof(string)));
+    }
+
+    [Fact]
+    public void ToolbarLeavesThePagesWhole_AlsoWhenTheFormMakesRoomForTheKeyboard()
+    {
+        Form form = new Form();
+        form.ClientSize = new Size(240, 300);
+        fenlerenToolbar bar = new fenlerenToolbar(fenlerenToolbarType.Standart, form, new ImageList(), null);
+        bar.Add(new fenlerenToolbarButton(), 0);
+        fenlerenTab tab = new fenlerenTab();
+        tab.Size = form.ClientSize;
+        Panel page = tab.AddItem("Contacts", Color.Gray).tabsheet;
+        form.Controls.Add(tab);
+        Assert.Equal(bar.Top, tab.Top + page.Bottom);
+
+        tab.Size = new Size(240, 300 - InputPanel.KeyboardHeight);
+        Assert.Equal(300 - InputPanel.KeyboardHeight, tab.Height);
+        form.Dispose();
+    }
+
+    [Fact]
+    public void ToolbarTapRaisesButtonClickAndOpensTheStatusMenu()
+    {
+        Form form = new Form();
+        fenlerenToolbar bar = new fenlerenToolbar(fenlerenToolbarType.Standart, form, new ImageList(), null);
+        ContextMenu menu = new ContextMenu();
+        GSMenuItem online = new GSMenuItem();
+        online.Text = "Online";
+        menu.MenuItems.Add(online);
+        fenlerenToolbarButton icq = new fenlerenToolbarButton();
+        icq.ButtonType = dalreNorToolBarButtonType.ProtocolState;
+        icq.DropDownMenu = menu;
+        bar.Insert(0, icq);
+
+        fenlerenToolbarButton clicked = null;
+        object picked = null;
+        bar.ButtonClick += delegate(object s, fenlerenToolbarButton b) { clicked = b; };
+        online.Click += delegate(object s, EventArgs e) { picked = s; };
+        // The user picks "Online" from the open menu, which closes it.
+        menu.Popup += delegate
+        {
+            form.BeginInvoke((MethodInvoker)delegate
+            {
+                online.PerformClick();
+                typeof(ContextMenu).GetMethod("Hide", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(menu, null);
+            });
+        };
+        form.Show();
+        Tap(bar, 3, 3);
+        Assert.Same(icq, clicked);
+        Assert.Same(online, picked);
+        form.Dispose();
+    }
+
+    struct TrayIcon
+    {
+        public int cbSize;
+        public IntPtr hWnd;
+        public int uID;
+        public int uFlags;
+        public int uCallbackMessage;
+        public IntPtr hIcon;
+    }
+
+    [DllImport("coredll.dll")]
+    static extern int StandIn_GetTrayIcon(int i, out TrayIcon icon);
+
+    [Fact]
+    public void ShellTapOnTheTrayIconRaisesClick()
+    {
+        MyNotifyIcon icon = new MyNotifyIcon();
+        int clicks = 0;
+        icon.Click += delegate { clicks++; };
+        icon.Add(new IntPtr(777));
+
+        TrayIcon rec = new TrayIcon();
+        for (int i = 0; i < 8; i++)
+            if (StandIn_GetTrayIcon(i, out rec) == 1 && rec.hIcon == new IntPtr(777))
+                break;
+        // The shell sends the icon's callback message to its window, naming the tap in lParam.
+        Microsoft.WindowsCE.Forms.Message m = Microsoft.WindowsCE.Forms.Message.Create(rec.hWnd, rec.uCallbackMessage,
+            new IntPtr(rec.uID), new IntPtr(0x0201));
+        MessageWindow.SendMessage(ref m);
+        Assert.Equal(1, clicks);
+        icon.Remove();
+    }
+}
