@@ -55,7 +55,6 @@ public class TabToolbarTests
         Form form = new Form();
         form.ClientSize = new Size(240, 300);
         fenlerenToolbar bar = new fenlerenToolbar(fenlerenToolbarType.Standart, form, new ImageList(), null);
-        bar.Add(new fenlerenToolbarButton(), 0);
         fenlerenTab tab = new fenlerenTab();
         tab.Size = form.ClientSize;
         Panel page = tab.AddItem("Contacts", Color.Gray).tabsheet;
