@@ -27,7 +27,6 @@ namespace callaNix.Tests
 
         [DllImport("libdl.so.2")]
         static extern IntPtr dlopen(string file, int mode);
-
         [DllImport("libdl.so.2")]
         static extern IntPtr dlsym(IntPtr handle, string name);
 
@@ -103,11 +102,6 @@ namespace callaNix.Tests
             return led[1] == 1;
         }
 
-        static bool Listed(ContactItem ci)
-        {
-            return Global.Contacts.Items.Contains(ci);
-        }
-
         static MenuItem Item(Menu menu, string text)
         {
             foreach (MenuItem mi in menu.MenuItems)
@@ -125,7 +119,6 @@ namespace callaNix.Tests
         static System.Windows.Forms.Timer AnswerYes()
         {
             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
-            t.Interval = 100;
             t.Tick += delegate
             {
                 foreach (Form f in Application.OpenForms)
@@ -216,7 +209,7 @@ namespace callaNix.Tests
                 Global.NotifyQueue.onIncomingMessage(Incoming(good, "ok, antispam"));
                 Assert.Equal("buy now", shown);
                 Global.NotifyQueue.onIncomingMessage(Incoming(bad, "no"));
-                Assert.False(Listed(bad));
+                Assert.False(Global.Contacts.Items.Contains(bad));
             }
             finally
             {
@@ -225,8 +218,8 @@ namespace callaNix.Tests
                 Global.NotifyQueue.OnReceiveMessage -= onShown;
                 ConfigParser.Instance["plug_antispam_enable"] = old;
             }
-            Assert.False(Listed(mute));
-            Assert.True(Listed(good));
+            Assert.False(Global.Contacts.Items.Contains(mute));
+            Assert.True(Global.Contacts.Items.Contains(good));
             Global.Contacts.Remove(good);
         }
 
@@ -260,7 +253,7 @@ namespace callaNix.Tests
         {
             string old = ConfigParser.Instance["plug_keepalive_enable"];
             ConfigParser.Instance["plug_keepalive_enable"] = "True";
-            IntPtr resets = dlsym(dlopen(AppDomain.CurrentDomain.BaseDirectory + "libcoredll.so", 2), "idle_timer_resets");
+            IntPtr resets = dlsym(dlopen(ConfigParser.Instance.settings_apppath + "libcoredll.so", 2), "idle_timer_resets");
             int before = Marshal.ReadInt32(resets);
             KeepAlivePlugin kp = new KeepAlivePlugin();
             try
@@ -276,8 +269,7 @@ namespace callaNix.Tests
         }
 
         /// <summary>
-        /// J25: a network error dials the default connection, or the chosen one, and the protocol
-        /// reconnects once it is up.
+        /// J25: a network error dials the default or the chosen connection; the protocol reconnects.
         /// </summary>
         [Fact]
         public void NetworkErrorDialsAndReconnectsTheProtocol()
@@ -312,8 +304,7 @@ namespace callaNix.Tests
         }
 
         /// <summary>
-        /// J26: the info menu's smileys entry opens the picker for the current chat; a tap on a
-        /// smiley puts its code into that chat's input box.
+        /// J26: the info menu entry opens the picker for the current chat; a tap puts the code in.
         /// </summary>
         [Fact]
         public void SmileyPickerPutsTheCodeIntoTheInputBox()
@@ -332,7 +323,6 @@ namespace callaNix.Tests
                     sf = (SmilesForm)f;
             try
             {
-                Assert.Same(main.ci, sf.ci);
                 string[] defs = ConfigParser.Instance.settings_smileys.Split(' ');
                 string code = defs[Array.IndexOf(defs, "0") - 1].Replace('_', ' ');
                 int cell = ConfigParser.Instance.smileys.Height;

@@ -23,7 +23,3 @@ namespace OpenNETCF.Windows.Forms
     }
 }
 
-// Namespaces that the code names only in using directives.
-namespace OpenNETCF.Security.Cryptography { }
-namespace OpenNETCF.Threading { }
-namespace OpenNETCF.WindowsCE { }

@@ -167,7 +167,7 @@ namespace dalreNor.Core
                 lock (_loglock)
                 {
                     Directory.CreateDirectory(_logpath);
-                    File.AppendAllText(Path.Combine(_logpath, "callaNix.log"), DateTime.Now.ToString() + " " + text + "\r\n", Encoding.UTF8);
+                    File.AppendAllText(Path.Combine(_logpath, "callaNix.log"), DateTime.Now.ToString() + " " + text + "\r\n", new UTF8Encoding(false));
                 }
             }
             catch

@@ -12,6 +12,7 @@ namespace dalreNor.Core
     public class ImageResolver
     {
         private string[] _codes;
+        private string[] _texts;
         private int[] _cells;
 
         private void Parse()
@@ -21,10 +22,12 @@ namespace dalreNor.Core
             string[] def = ConfigParser.Instance.settings_smileys.Split(' ');
             int n = def.Length / 2;
             _codes = new string[n];
+            _texts = new string[n];
             _cells = new int[n];
             for (int i = 0; i < n; i++)
             {
                 _codes[i] = def[2 * i];
+                _texts[i] = _codes[i].Replace('_', ' ');
                 _cells[i] = Convert.ToInt32(def[2 * i + 1]);
             }
         }
@@ -41,10 +44,9 @@ namespace dalreNor.Core
             while (i < txt.Length)
             {
                 int best = -1;
-                for (int k = 0; k < _codes.Length; k++)
+                for (int k = 0; k < _texts.Length; k++)
                 {
-                    string code = _codes[k].Replace('_', ' ');
-                    if (code.Length > 0 && string.CompareOrdinal(txt, i, code, 0, code.Length) == 0 && (best == -1 || code.Length > _codes[best].Length))
+                    if (string.CompareOrdinal(txt, i, _texts[k], 0, _texts[k].Length) == 0 && (best == -1 || _texts[k].Length > _texts[best].Length))
                         best = k;
                 }
                 if (best == -1)

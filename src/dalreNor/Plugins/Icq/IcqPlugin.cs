@@ -40,6 +40,7 @@ namespace dalreNor.Plugins.Icq {
         public void Start() {
             ReadSettings();
             if (_first_init) {
+                CreateControl();
                 if (dalreNor.Core.Global.ConnectMenu != null)
                     CreateIcqMenu();
                 
@@ -160,7 +161,7 @@ namespace dalreNor.Plugins.Icq {
 					item.Checked = (item.SCode == this.event_status);
 				}
 			}else {
-				foreach (dalreNor.Controls.GSMenuItem item in this.cm.MenuItems) {
+				foreach (dalreNor.Controls.GSMenuItem item in (this.menuDopStatus == null ? this.menuStatus.MenuItems : this.cm.MenuItems)) {
 					if (item.MenuItems.Count > 0) continue;
 					item.Checked = (item.SCode == this.event_status);
 				}
@@ -600,6 +601,7 @@ namespace dalreNor.Plugins.Icq {
                 cm.MenuItems.Add(pItem);
             }
             pItem.Click += new EventHandler(privacyLists_click);
+            pItem.SCode = (dalreNor.Core.dalreNorProtocolStatus)(-1);
             ++count;
         #endregion Privacy lists management
             return count;
@@ -735,6 +737,7 @@ namespace dalreNor.Plugins.Icq {
                 cm.MenuItems.Add(pItem);
             }
             pItem.Click += new EventHandler(select_xstatus_Click);
+            pItem.SCode = (dalreNor.Core.dalreNorProtocolStatus)(-1);
             ++count;
 
             return count;
@@ -812,7 +815,7 @@ namespace dalreNor.Plugins.Icq {
                 ComboBox cb = Global.MainForm.GetSelectComboBox();
                 // The combo index is stored directly as icqXStatus, so entry n of txtstatus must
                 // stay equal to enum value n.
-                this.ic.xstatus = (icqXStatus)cb.SelectedIndex;
+                this.ic.xstatus = (icqXStatus)Math.Max(0, cb.SelectedIndex);
                 TextBox tb = Global.MainForm.GetSelectTextBox();
                 ConfigParser.Instance["icq_xstatus_message"] = tb.Text;
                 // Offline, only the setting is stored. It is read back into ic.xstatus by

@@ -109,14 +109,11 @@ namespace dalreNor.Plugins.Icq
         {
             SSI_Item it = new SSI_Item(Name, item_type);
 
-            // IDs go on from the highest seen item ID, for groups too: with items up to 7, the
-            // next new item or group gets 8. The group maximum is not used.
-            max_item_id++;
-
+            // Group ids go on from the highest group id, item ids from the highest item id.
             if (item_type == icqSSIType.Group)
-                it.GroupID = (ushort)max_item_id;
+                it.GroupID = (ushort)++max_group_id;
             else
-                it.ID = (ushort)max_item_id;
+                it.ID = (ushort)++max_item_id;
 
             return it;
         }

@@ -432,7 +432,7 @@ namespace dalreNor.Plugins.Icq
                     {
                         sock.Shutdown(SocketShutdown.Both);
                     }
-                    catch (SocketException)
+                    catch (Exception)
                     {
                     }
                     sock.Close();
@@ -510,6 +510,7 @@ namespace dalreNor.Plugins.Icq
                     SendSnac(9, 0x02, new byte[0]);
                     if (!UseSsi)
                     {
+                        ssi_items = new SSIItemsCollection(null, Encoding.UTF8);
                         Finish(gen);
                         break;
                     }
@@ -776,16 +777,17 @@ namespace dalreNor.Plugins.Icq
         {
             ContactItem ci = Contact(uin);
             string text = ConfigParser.Instance.GetLangValue(type == 6 ? "[plug.icq]authrequest" : type == 8 ? "[plug.icq]authgranted" : "[plug.icq]authdenied");
+            if (type == 8)
+            {
+                ci.options["AuthRequired"] = null;
+                SSI_Item it;
+                lock (ssi_lock)
+                    it = ssi_items.FindItem(uin, icqSSIType.Buddy);
+                if (it != null && Tlv(it, 0x66) != null)
+                    Edit(Act(icqSSI_Actions.UpdateBuddy, Copy(it, 0x66), ci, true));
+                OnContactChangeStatus?.Invoke(ci);
+            }
             Deliver(ci, reason == "" ? text : text + ": " + reason, time, dalreNorMessageType.Incoming, null);
-            if (type != 8)
-                return;
-            ci.options["AuthRequired"] = null;
-            SSI_Item it;
-            lock (ssi_lock)
-                it = ssi_items.FindItem(uin, icqSSIType.Buddy);
-            if (it != null && Tlv(it, 0x66) != null)
-                Edit(Act(icqSSI_Actions.UpdateBuddy, Copy(it, 0x66), ci, true));
-            OnContactChangeStatus?.Invoke(ci);
         }
 
         public void SendAuthRequest(ContactItem ci, string reason)

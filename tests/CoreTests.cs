@@ -1,0 +1,211 @@
+using System;
+using System.Drawing;
+using System.IO;
+using dalreNor.Controls.fenlerenView;
+using dalreNor.Core;
+using dalreNor.common;
+using Xunit;
+
+namespace callaNix.Tests
+{
+    /// <summary>
+    /// The core model: settings, language, contacts database, contact tree, notify queue rules.
+    /// </summary>
+    public class CoreTests
+    {
+        static ConfigParser cfg = ConfigParser.Instance;
+
+        static ContactItem Contact(string id, string group, dalreNorProtocolStatus status)
+        {
+            ContactItem ci = new ContactItem();
+            ci.ID = id;
+            ci.DisplayName = "name " + id;
+            ci.options["Proto"] = "ICQ";
+            ci.options["GroupName"] = group;
+            ci.status = status;
+            return ci;
+        }
+
+        [Fact]
+        public void J13_SettingsAndLanguageRoundTripThroughTheirFiles()
+        {
+            cfg["core_test_text"] = "a=b\\c\r\nline2";
+            Assert.Equal(7, cfg.ReadIntValue("core_test_int", 7));
+            Assert.True(cfg.ReadBoolValue("core_test_bool", true));
+            cfg.Save();
+            try
+            {
+                // A fresh parser reads what Save wrote.
+                ConfigParser again = (ConfigParser)Activator.CreateInstance(typeof(ConfigParser), true);
+                Assert.Equal("a=b\\c\r\nline2", again["core_test_text"]);
+                Assert.Equal("7", again["core_test_int"]);
+                Assert.Equal("True", again["core_test_bool"]);
+                Assert.Null(again["core_test_absent"]);
+                Assert.False(again.isFirstRun);
+                Assert.Equal("127.0.0.1", again["icq_server"]);
+            }
+            finally
+            {
+                cfg["core_test_text"] = null;
+                cfg["core_test_int"] = null;
+                cfg["core_test_bool"] = null;
+                cfg.Save();
+            }
+
+            Assert.Equal("Contacts", cfg.GetLangValue("[tab]Contacts"));
+            Assert.Equal("[core]absent", cfg.GetLangValue("[core]absent"));
+            string lang = Path.GetTempFileName();
+            File.WriteAllText(lang, "[core]merged=Merged\\nline\n");
+            cfg.LoadLangDataFile(lang);
+            cfg.LoadLangDataFile(lang + ".absent");
+            File.Delete(lang);
+            Assert.Equal("Merged\nline", cfg.GetLangValue("[core]merged"));
+        }
+
+        [Fact]
+        public void J17_ContactsDatabaseDropsAutoAddedUnlessAsked()
+        {
+            ContactList2 list = new ContactList2();
+            ContactItem bob = Contact("111", "Friends", dalreNorProtocolStatus.Online);
+            bob.DisplayName = "Bob\tthe\r\nbuilder";
+            ContactItem stranger = Contact("222", "", dalreNorProtocolStatus.Offline);
+            stranger.options["AutoAdded"] = bool.TrueString;
+            list.Add(bob);
+            list.Add(stranger);
+            Assert.Throws<ArgumentException>(() => list.Add(Contact("111", "", dalreNorProtocolStatus.Offline)));
+            list.Groups["Empty"] = new ContactList().AddNewGroup("Empty", 5);
+            string path = Path.GetTempFileName();
+            try
+            {
+                list.Save(path, false);
+                ContactList2 loaded = new ContactList2();
+                loaded.Load(path);
+                Assert.Single(loaded.Items);
+                ContactItem ci = loaded.Find("ICQ\\111");
+                Assert.Equal("Bob\tthe\r\nbuilder", ci.DisplayName);
+                Assert.Equal("Friends", ci.options["GroupName"]);
+                Assert.Equal(dalreNorProtocolStatus.Offline, ci.status);
+                Assert.Equal(5UL, ((GroupNode)loaded.Groups["Empty"]).gtag);
+
+                list.Save(path, true);
+                loaded.Load(path);
+                Assert.Equal(2, loaded.Items.Count);
+                loaded.Load(path + ".absent");
+                Assert.Empty(loaded.Items);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void J1_J10_TreeLoadGroupsContactsHidesOfflineKeepsOpenChats()
+        {
+            ContactList2 list = new ContactList2();
+            ContactItem a = Contact("1", "Friends", dalreNorProtocolStatus.Online);
+            ContactItem b = Contact("2", "Friends", dalreNorProtocolStatus.Offline);
+            ContactItem c = Contact("3", "", dalreNorProtocolStatus.Away);
+            list.Add(a);
+            list.Add(b);
+            list.Add(c);
+            ContactIFace chat = new ContactIFace();
+            chat.dialog = new dalreNorDialog();
+            a["interface"] = chat;
+
+            fenlerenViewTree tree = new fenlerenViewTree(new Rectangle(0, 0, 200, 200), 16);
+            list.Load(tree, true, false);
+
+            // Groups sorted by name, each followed by its contacts; no group goes to "General".
+            Assert.Equal(5, tree.Nodes.Count);
+            GroupNode friends = (GroupNode)tree.Nodes[0].Tag;
+            Assert.True(tree.Nodes[0].IsGroup);
+            Assert.StartsWith("<b>Friends</b>", tree.Nodes[0].Text);
+            Assert.Equal(2, tree.Nodes[0].ChildCount);
+            Assert.Equal(1, friends.Online);
+            Assert.Equal(2, friends.Total);
+            Assert.Same(a, tree.Nodes[1].Tag);
+            Assert.Same(b, tree.Nodes[2].Tag);
+            Assert.Equal("General", ((GroupNode)tree.Nodes[3].Tag).Key);
+            Assert.Same(c, tree.Nodes[4].Tag);
+            Assert.Equal(c.ImageIndex + (int)dalreNorProtocolStatus.Away, tree.Nodes[4].ImageIndex);
+
+            Assert.False(tree.Nodes[2].Visible);
+            Assert.True(tree.Nodes[1].Visible);
+            Assert.Same(chat, a["interface"]);
+            Assert.NotNull(chat.dialog);
+            Assert.Same(tree.Nodes[1], chat.node);
+            Assert.Same(tree.Nodes[0], chat.group);
+            Assert.Same(friends, chat.group_node);
+
+            list.Load(tree, false, false);
+            Assert.True(((ContactIFace)b["interface"]).node.Visible);
+        }
+
+        [Fact]
+        public void J5_J6_HeldAndEmptyMessagesAreNotDelivered()
+        {
+            dalreNorNotifyQueue queue = new dalreNorNotifyQueue();
+            int incoming = 0, received = 0, sent = 0;
+            queue.OnIncomingMessage += delegate(object m) { incoming++; ((dalreNorMessage)m).DropMessage = ((dalreNorMessage)m).msgtext == "hold"; };
+            queue.OnReceiveMessage += delegate(object m) { received++; };
+            queue.OnOutgoingMessage += delegate(object m) { sent++; };
+
+            dalreNorMessage msg = new dalreNorMessage();
+            queue.onIncomingMessage(msg);
+            queue.onSendingMessage(msg);
+            Assert.Equal(0, incoming + received + sent);
+
+            msg.msgtext = "hold";
+            queue.onIncomingMessage(msg);
+            Assert.Equal(1, incoming);
+            Assert.Equal(0, received);
+
+            msg = new dalreNorMessage();
+            msg.msgtext = "hi";
+            queue.onIncomingMessage(msg);
+            queue.onSendingMessage(msg);
+            Assert.Equal(1, received);
+            Assert.Equal(1, sent);
+        }
+
+        [Fact]
+        public void J6_SmileysStayOneWordAndSoundIgnoresFolders()
+        {
+            ImageResolver resolver = new ImageResolver();
+            string[] words = resolver.ReplaceSmileys("hi:):'(").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(new string[] { "hi", ":)", ":'(" }, words);
+            Assert.Equal(0, resolver.CheckWord(":)"));
+            Assert.Equal(-1, resolver.CheckWord("hi"));
+            Assert.Equal(16, cfg.smileys.Height);
+            Sound.Play(cfg.settings_apppath);
+            Sound.Play("");
+        }
+
+        [Fact]
+        public void J15_ClipboardRoundTrip()
+        {
+            fenlerenClipboard.Text = "copied";
+            Assert.Equal("copied", fenlerenClipboard.Text);
+            fenlerenClipboard.Text = "";
+            Assert.Equal("", fenlerenClipboard.Text);
+        }
+
+        [Fact]
+        public void J3_TlvListReadsSetsAndWritesWireOrder()
+        {
+            MemoryStream ms = new MemoryStream(new byte[] { 0, 1, 0, 2, 0xAB, 0xCD, 0x01, 0x31, 0, 1, 0x41, 0xFF });
+            TLVList list = new TLVList(ms, 11, 0);
+            Assert.Equal(11, ms.Position);
+            Assert.Equal(new byte[] { 0xAB, 0xCD }, list[1].value);
+            TLVData nick = new TLVData();
+            nick.SetString(0x0131, "Bo", System.Text.Encoding.UTF8);
+            list[0x0131] = nick;
+            Assert.Equal(12, list.TotalLength);
+            MemoryStream outs = new MemoryStream();
+            list.ToStream(outs);
+            Assert.Equal(new byte[] { 0, 1, 0, 2, 0xAB, 0xCD, 0x01, 0x31, 0, 2, 0x42, 0x6F }, outs.ToArray());
+            Assert.Equal(0x0131, bindata.ReadWord(new MemoryStream(outs.ToArray(), 6, 2)));
+        }
+    }
+}
