@@ -121,6 +121,13 @@ public class ViewTests
             dave.Visible = false;
             tree.RefreshItems();
             Assert.True(Last(carol).HOffset > 0);
+
+            // A node added without a refresh is laid out by the next paint.
+            fenlerenViewTreeNode eve = Node(tree, work, "Eve");
+            using (Bitmap b = new Bitmap(240, 300))
+            using (Graphics g = Graphics.FromImage(b))
+                tree.GetType().GetMethod("OnPaint", Hidden).Invoke(tree, new object[] { new PaintEventArgs(g, tree.ClientRectangle) });
+            Assert.True(eve.blocks.Count > 0);
         }
     }
 

@@ -228,11 +228,13 @@ namespace dalreNor.Controls.fenlerenView
         {
             _elems.Insert(index, node);
             node.owner = this;
+            tree.nodes_changed = true;
         }
 
         public void Remove(fenlerenViewTreeNode node)
         {
             _elems.Remove(node);
+            tree.nodes_changed = true;
             if (node.parent != null)
             {
                 node.parent.child_count--;
@@ -248,6 +250,7 @@ namespace dalreNor.Controls.fenlerenView
         public void Clear()
         {
             _elems.Clear();
+            tree.nodes_changed = true;
         }
     }
 
@@ -325,6 +328,10 @@ namespace dalreNor.Controls.fenlerenView
         protected fenlerenViewTreeNodesCollection nodes;
         protected fenlerenViewItemNodesCollection nodeitems = new fenlerenViewItemNodesCollection();
         internal string filter = string.Empty;
+        /// <summary>
+        /// Set when nodes are added or removed; the next paint lays them out if no refresh did.
+        /// </summary>
+        internal bool nodes_changed = false;
         private fenlerenViewTreeNode selected;
         private bool animation_enabled = false;
 
@@ -418,7 +425,18 @@ namespace dalreNor.Controls.fenlerenView
 
         protected override void LayoutItems()
         {
+            nodes_changed = false;
             nodeitems.RecalcItems(ref blocks, ref templates, ref fonts);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            if (nodes_changed)
+            {
+                nodes_changed = false;
+                Relayout();
+            }
+            base.OnPaint(e);
         }
 
         /// <summary>

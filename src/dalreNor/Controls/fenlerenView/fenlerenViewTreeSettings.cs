@@ -59,6 +59,7 @@ namespace dalreNor.Controls.fenlerenView
             nodes = nc.Values;
             SelectedNode = null;
             ScrollTo(0);
+            UpdatePositions();
         }
 
         /// <summary>
