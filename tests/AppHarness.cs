@@ -38,7 +38,10 @@ namespace callaNix.Tests
             s["icq_password"] = "secret";
             s["icq_autoconnect"] = "False";
             s["interface_disablewelcomescreen"] = "True";
+            s["interface_hideoffline"] = "False";
+            s["interface_columnscount"] = "2";
             File.Delete(s.settings_apppath + "contacts.cdb");
+            Prepare(s);
 
             Exception failed = null;
             ManualResetEvent loaded = new ManualResetEvent(false);
@@ -53,6 +56,11 @@ namespace callaNix.Tests
             ui.Start();
             if (!loaded.WaitOne(30000) || failed != null)
                 throw new Exception("gsForm did not load", failed);
+        }
+
+        /// <summary>Settings and files a fixture wants before the program starts.</summary>
+        protected virtual void Prepare(ConfigParser s)
+        {
         }
 
         /// <summary>Fresh process-wide state, as at the start of the program.</summary>
@@ -70,7 +78,8 @@ namespace callaNix.Tests
         public void Dispose()
         {
             Global.Plugins.StopPlugins();
-            Ui(delegate { Form.Dispose(); Application.ExitThread(); });
+            if (!Form.IsDisposed)
+                Ui(delegate { Form.Dispose(); Application.ExitThread(); });
             ui.Join(10000);
             Server.Stop();
             Reset();

@@ -1572,6 +1572,7 @@ namespace dalreNor.Interface
                 } 
                 clMenu.MenuItems.Add(SendMessageMI);
                 clMenu.MenuItems.Add(RequestInfoMI);
+                clMenu.MenuItems.Add(ViewInInvisMI);
                 clMenu.MenuItems.Add(RenameMI);
                 clMenu.MenuItems.Add(DeleteMI);
                 clMenu.MenuItems.Add(menuItem1);
@@ -3503,16 +3504,13 @@ namespace dalreNor.Interface
         }
 
         /// <summary>
-        /// The rename screen opens only for non-group nodes. The group branch below is reached only
-        /// for a non-group node whose Tag is not a ContactItem.
+        /// Opens the rename screen for a contact, or for a group (a node whose Tag is not a
+        /// ContactItem).
         /// </summary>
         private void RenameMI_Click(object sender, EventArgs args)
         {
             fenlerenViewTreeNode node = treeView.SelectedNode;
             if (node == null)
-                return;
-
-            if (node.IsGroup)
                 return;
 
             SetAddContactMainStatus();
