@@ -149,7 +149,6 @@ namespace dalreNor.Controls
             {
                 if (!btn.Visible)
                     continue;
-                g.DrawRectangle(SystemPens.ControlLight, x - 2, 2, side - 5, side - 5);
                 int i = btn.ImageIndex;
                 if (toolbarType == fenlerenToolbarType.Standart && i >= 0 && i < images.Images.Count)
                     images.Draw(g, x, 4, i);

@@ -155,41 +155,45 @@ namespace dalreNor.Core
         /// </summary>
         public void Load(fenlerenViewTree tree, bool hideoffline, bool update)
         {
-            bool groups = !ConfigParser.Instance.ReadBoolValue("interface_disablegroups", false);
-            tree.Nodes.Clear();
-            if (groups)
+            // The ICQ client adds contacts and groups from its network thread under this lock.
+            lock (this)
             {
-                foreach (ContactItem ci in _items)
+                bool groups = !ConfigParser.Instance.ReadBoolValue("interface_disablegroups", false);
+                tree.Nodes.Clear();
+                if (groups)
                 {
-                    string name = GroupName(ci);
-                    if (Groups[name] == null)
-                        Groups[name] = _cl.AddNewGroup(name, ci.options["ServerGrpID"] == string.Empty ? 0x7FFFFFFF : Convert.ToUInt64(ci.options["ServerGrpID"]));
-                }
-                ArrayList names = new ArrayList(Groups.Keys);
-                names.Sort();
-                foreach (string name in names)
-                {
-                    GroupNode gn = (GroupNode)Groups[name];
-                    fenlerenViewTreeNode old = gn.tn;
-                    gn.tn = ContactList.GroupTreeNode(gn);
-                    gn.tn.Collapsed = old.Collapsed;
-                    gn.Total = 0;
-                    gn.Online = 0;
-                    tree.Nodes.Add(gn.tn);
                     foreach (ContactItem ci in _items)
                     {
-                        if (GroupName(ci) == name)
-                            AddContactNode(tree, gn, ci, hideoffline);
+                        string name = GroupName(ci);
+                        if (Groups[name] == null)
+                            Groups[name] = _cl.AddNewGroup(name, ci.options["ServerGrpID"] == string.Empty ? 0x7FFFFFFF : Convert.ToUInt64(ci.options["ServerGrpID"]));
                     }
-                    if (ConfigParser.Instance.ReadBoolValue("interface_showcounters", true))
-                        gn.tn.Text += String.Format(" ({0}/{1})", gn.Online, gn.Total);
+                    ArrayList names = new ArrayList(Groups.Keys);
+                    names.Sort();
+                    foreach (string name in names)
+                    {
+                        GroupNode gn = (GroupNode)Groups[name];
+                        fenlerenViewTreeNode old = gn.tn;
+                        gn.tn = ContactList.GroupTreeNode(gn);
+                        gn.tn.Collapsed = old.Collapsed;
+                        gn.Total = 0;
+                        gn.Online = 0;
+                        tree.Nodes.Add(gn.tn);
+                        foreach (ContactItem ci in _items)
+                        {
+                            if (GroupName(ci) == name)
+                                AddContactNode(tree, gn, ci, hideoffline);
+                        }
+                        if (ConfigParser.Instance.ReadBoolValue("interface_showcounters", true))
+                            gn.tn.Text += String.Format(" ({0}/{1})", gn.Online, gn.Total);
+                    }
                 }
-            }
-            else
-            {
-                foreach (ContactItem ci in _items)
+                else
                 {
-                    AddContactNode(tree, null, ci, hideoffline);
+                    foreach (ContactItem ci in _items)
+                    {
+                        AddContactNode(tree, null, ci, hideoffline);
+                    }
                 }
             }
             if (update)
@@ -235,10 +239,13 @@ namespace dalreNor.Core
         /// </summary>
         public ContactItem Find(string fullId)
         {
-            foreach (ContactItem ci in _items)
+            lock (this)
             {
-                if (ci.FullID == fullId)
-                    return ci;
+                foreach (ContactItem ci in _items)
+                {
+                    if (ci.FullID == fullId)
+                        return ci;
+                }
             }
             return null;
         }
@@ -253,14 +260,18 @@ namespace dalreNor.Core
         /// </summary>
         public void Add(ContactItem ci)
         {
-            if (Find(ci.FullID) != null)
-                throw new ArgumentException("contact exists: " + ci.FullID);
-            _items.Add(ci);
+            lock (this)
+            {
+                if (Find(ci.FullID) != null)
+                    throw new ArgumentException("contact exists: " + ci.FullID);
+                _items.Add(ci);
+            }
         }
 
         public void Remove(ContactItem ci)
         {
-            _items.Remove(ci);
+            lock (this)
+                _items.Remove(ci);
         }
 
         public void SetStatus(string protocol, dalreNorProtocolStatus status)
@@ -287,20 +298,15 @@ namespace dalreNor.Core
             if (xstatus > 0 && flags[3])
                 node.ImageIndex = 63 + xstatus;
             else if (xstatus > 0 && flags[2])
-                icons = ImageToken(63 + xstatus);
+                icons = fenlerenViewTreeNode.ImageToken(63 + xstatus);
             if (ci.nsave["ClientIcon"] != string.Empty && flags[1] && (flags[0] || icons == string.Empty))
-                icons = (icons + " " + ImageToken(Convert.ToInt32(ci.nsave["ClientIcon"]))).Trim();
+                icons = (icons + " " + fenlerenViewTreeNode.ImageToken(Convert.ToInt32(ci.nsave["ClientIcon"]))).Trim();
 
             string rest = node.BeforeText;
             if (iface.icons != string.Empty)
                 rest = rest.Replace(iface.icons, string.Empty);
             node.BeforeText = (icons + " " + rest.Trim()).Trim();
             iface.icons = icons;
-        }
-
-        private static string ImageToken(int index)
-        {
-            return "*IMG" + (index % 16) + "," + (index / 16);
         }
     }
 }

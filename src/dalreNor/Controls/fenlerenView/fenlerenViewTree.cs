@@ -97,6 +97,14 @@ namespace dalreNor.Controls.fenlerenView
         }
 
         /// <summary>
+        /// The strip tile of an image index: "*IMGcol,row", 16 tiles a row.
+        /// </summary>
+        internal static string ImageToken(int index)
+        {
+            return "*IMG" + (index % 16) + "," + (index / 16);
+        }
+
+        /// <summary>
         /// What the templates draw: "*OPEN*"/"*CLOSE*" and the caption for groups, else the
         /// status token "*IMGcol,row", BeforeText and Text.
         /// </summary>
@@ -108,7 +116,7 @@ namespace dalreNor.Controls.fenlerenView
                     return (Collapsed ? "*CLOSE* " : "*OPEN* ") + Text;
                 string res = string.Empty;
                 if (ImageIndex >= 0)
-                    res = "*IMG" + (ImageIndex % 16).ToString() + "," + (ImageIndex / 16).ToString() + " ";
+                    res = ImageToken(ImageIndex) + " ";
                 if (BeforeText != string.Empty)
                     res += BeforeText + " ";
                 return res + Text;

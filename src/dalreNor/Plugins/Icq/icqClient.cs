@@ -1067,35 +1067,38 @@ namespace dalreNor.Plugins.Icq
         void Merge()
         {
             SSI_Item mode = null;
-            foreach (SSI_Item it in ssi_items.Items)
+            lock (Global.Contacts)
             {
-                if (it.Type == icqSSIType.Group && it.GroupID != 0)
-                    GroupTag(it.Name, it.GroupID);
-                if (it.Type == icqSSIType.PermitDenySettings)
-                    mode = it;
-            }
-            foreach (SSI_Item it in ssi_items.Items)
-            {
-                if (it.Type != icqSSIType.Buddy)
-                    continue;
-                ContactItem ci = Find(it.Name);
-                if (ci == null)
+                foreach (SSI_Item it in ssi_items.Items)
                 {
-                    ci = new ContactItem();
-                    ci.ID = ci.DisplayName = it.Name;
-                    ci.options["Proto"] = "ICQ";
-                    Global.Contacts.Add(ci);
+                    if (it.Type == icqSSIType.Group && it.GroupID != 0)
+                        GroupTag(it.Name, it.GroupID);
+                    if (it.Type == icqSSIType.PermitDenySettings)
+                        mode = it;
                 }
-                SSI_Item g = ssi_items.FindByGroupCode(it.GroupID);
-                ci.owner = parent;
-                ci.options["Proto"] = "ICQ";
-                ci.options["ServerGrpID"] = it.GroupID.ToString();
-                ci.options["GroupName"] = g == null ? null : g.Name;
-                ci.options["AuthRequired"] = Tlv(it, 0x66) != null ? bool.TrueString : null;
-                ci.options["AutoAdded"] = null;
-                byte[] nick = Tlv(it, 0x131);
-                if (nick != null && (ci.DisplayName == "" || ci.DisplayName == ci.ID))
-                    ci.DisplayName = Encoding.UTF8.GetString(nick);
+                foreach (SSI_Item it in ssi_items.Items)
+                {
+                    if (it.Type != icqSSIType.Buddy)
+                        continue;
+                    ContactItem ci = Find(it.Name);
+                    if (ci == null)
+                    {
+                        ci = new ContactItem();
+                        ci.ID = ci.DisplayName = it.Name;
+                        ci.options["Proto"] = "ICQ";
+                        Global.Contacts.Add(ci);
+                    }
+                    SSI_Item g = ssi_items.FindByGroupCode(it.GroupID);
+                    ci.owner = parent;
+                    ci.options["Proto"] = "ICQ";
+                    ci.options["ServerGrpID"] = it.GroupID.ToString();
+                    ci.options["GroupName"] = g == null ? null : g.Name;
+                    ci.options["AuthRequired"] = Tlv(it, 0x66) != null ? bool.TrueString : null;
+                    ci.options["AutoAdded"] = null;
+                    byte[] nick = Tlv(it, 0x131);
+                    if (nick != null && (ci.DisplayName == "" || ci.DisplayName == ci.ID))
+                        ci.DisplayName = Encoding.UTF8.GetString(nick);
+                }
             }
             byte[] ca = mode == null ? null : Tlv(mode, 0xCA);
             if ((ca == null || ca.Length == 0 ? 1 : ca[0]) != (int)privacy_status)
@@ -1104,11 +1107,14 @@ namespace dalreNor.Plugins.Icq
 
         static void GroupTag(string name, ushort gid)
         {
-            GroupNode gn = (GroupNode)Global.Contacts.Groups[name];
-            if (gn == null)
-                Global.Contacts.Groups.Add(name, new ContactList().AddNewGroup(name, gid));
-            else
-                gn.gtag = gid;
+            lock (Global.Contacts)
+            {
+                GroupNode gn = (GroupNode)Global.Contacts.Groups[name];
+                if (gn == null)
+                    Global.Contacts.Groups.Add(name, new ContactList().AddNewGroup(name, gid));
+                else
+                    gn.gtag = gid;
+            }
         }
 
         public void SendPrivacyStatus()
@@ -1349,19 +1355,14 @@ namespace dalreNor.Plugins.Icq
 
         static byte[] Tlv(SSI_Item it, int tag)
         {
-            ArrayList l = Tlvs(it);
-            int i = l.IndexOf(tag);
-            return i < 0 ? null : (byte[])l[i + 1];
+            TLVData d = it.TLV[tag];
+            return d == null ? null : d.value;
         }
 
-        /// <summary>
-        /// Raw bytes through TLVData.SetString: Latin-1 maps each byte to one char and back.
-        /// </summary>
         static void SetTlv(SSI_Item it, int tag, byte[] v)
         {
-            Encoding latin1 = Encoding.GetEncoding(28591);
             TLVData d = new TLVData();
-            d.SetString(tag, latin1.GetString(v), latin1);
+            d.value = v;
             it.TLV[tag] = d;
         }
 

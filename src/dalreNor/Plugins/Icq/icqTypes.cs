@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Text;
+using dalreNor.common;
 
 namespace dalreNor.Plugins.Icq
 {
@@ -74,12 +75,14 @@ namespace dalreNor.Plugins.Icq
 
         public OscarPacket W(int v)
         {
-            return B(v >> 8).B(v);
+            bindata.WriteWord(ms, (ushort)v);
+            return this;
         }
 
         public OscarPacket D(long v)
         {
-            return W((int)(v >> 16)).W((int)v);
+            bindata.WriteDWord(ms, v);
+            return this;
         }
 
         public OscarPacket WL(int v)
