@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using dalreNor.Controls;
+using dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
 using dalreNor.Interface;
+using dalreNor.Plugins.Icq;
 using IcqServer;
+using Xunit;
 
 namespace callaNix.Tests
 {
@@ -16,6 +21,7 @@ namespace callaNix.Tests
     /// </summary>
     public class App : IDisposable
     {
+        const BindingFlags Hidden = BindingFlags.Instance | BindingFlags.NonPublic;
         public gsForm Form;
         public OscarServer Server;
         public int Port;
@@ -111,6 +117,22 @@ namespace callaNix.Tests
             return result;
         }
 
+        /// <summary>The toolbar button of the function.</summary>
+        public fenlerenToolbarButton Button(string function)
+        {
+            foreach (fenlerenToolbarButton b in Form.toolBar.Items)
+                if (b.FunctionName == function)
+                    return b;
+            return null;
+        }
+
+        /// <summary>A tap on the shown toolbar button raises this click.</summary>
+        public void Press(string function)
+        {
+            Assert.True(Button(function).Visible, function);
+            Call("toolBar_ButtonClick", Form.toolBar, Button(function));
+        }
+
         /// <summary>A field of gsForm.</summary>
         public object Field(string name)
         {
@@ -120,17 +142,73 @@ namespace callaNix.Tests
         /// <summary>Waits until cond, checked on the UI thread, holds.</summary>
         public bool WaitFor(Func<bool> cond, int ms = 10000)
         {
-            for (int waited = 0; ; waited += 100)
+            return Until(delegate
             {
                 bool ok = false;
                 Ui(delegate { ok = cond(); });
-                if (ok)
-                    return true;
-                if (waited >= ms)
-                    return false;
-                Thread.Sleep(100);
-            }
+                return ok;
+            }, ms);
         }
+
+        /// <summary>A contact as the ICQ plugin puts it into the list.</summary>
+        public static ContactItem Contact(string id, string name, string group, dalreNorProtocolStatus status)
+        {
+            ContactItem ci = new ContactItem();
+            ci.ID = id;
+            ci.DisplayName = name;
+            ci.options["Proto"] = "ICQ";
+            ci.options["GroupName"] = group;
+            ci.status = status;
+            return ci;
+        }
+
+        /// <summary>Waits until cond, checked on the calling thread, holds.</summary>
+        public static bool Until(Func<bool> cond, int ms = 10000)
+        {
+            for (DateTime end = DateTime.Now.AddMilliseconds(ms); !cond(); Thread.Sleep(10))
+                if (DateTime.Now > end)
+                    return false;
+            return true;
+        }
+
+        /// <summary>A finger down and up at (x, y) on the control; clicks 2 is a double tap.</summary>
+        public static void Tap(Control c, int x, int y, int clicks = 1)
+        {
+            MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, clicks, x, y, 0);
+            typeof(Control).GetMethod("OnMouseDown", Hidden).Invoke(c, new object[] { e });
+            typeof(Control).GetMethod("OnMouseUp", Hidden).Invoke(c, new object[] { e });
+        }
+
+        /// <summary>A tap where the view shows its last block that is, belongs to or reads what.</summary>
+        public static void Tap(fenlerenView v, object what, int clicks = 1)
+        {
+            v.Refresh();
+            ImgsViewBlockCollection blocks = (ImgsViewBlockCollection)typeof(fenlerenView).GetField("blocks", Hidden).GetValue(v);
+            int[] tops = (int[])typeof(fenlerenView).GetField("tops", Hidden).GetValue(v);
+            int scroll = (int)typeof(fenlerenView).GetField("scroll_pos", Hidden).GetValue(v);
+            for (int i = tops.Length - 1; i >= 0; i--)
+                if (blocks[i] == what || blocks[i].owner == what || Equals(blocks[i].Text, what))
+                {
+                    Tap(v, blocks[i].ClientRectangle.X + blocks[i].OffsetLeft + 2, tops[i] - scroll + 2, clicks);
+                    return;
+                }
+            throw new InvalidOperationException("not shown: " + what);
+        }
+
+        /// <summary>The item of the menu, or of its submenus, with the text.</summary>
+        public static MenuItem Item(Menu menu, string text)
+        {
+            foreach (MenuItem mi in menu.MenuItems)
+            {
+                MenuItem found = mi.Text == text ? mi : Item(mi, text);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
+        /// <summary>The text of the last message box Answer answered.</summary>
+        public static string Shown;
 
         /// <summary>
         /// While the returned timer runs (create it on the UI thread, dispose it after), each
@@ -138,6 +216,7 @@ namespace callaNix.Tests
         /// </summary>
         public static System.Windows.Forms.Timer Answer(string button)
         {
+            Shown = null;
             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
             t.Interval = 200;
             t.Tick += delegate
@@ -146,12 +225,99 @@ namespace callaNix.Tests
                     foreach (Control c in f.Controls)
                         if (c is Button && c.Text.Replace("&", "") == button)
                         {
+                            Shown = f.GetType().GetField("msgbox_text", Hidden)?.GetValue(f) as string;
                             ((Button)c).PerformClick();
                             return;
                         }
             };
             t.Start();
             return t;
+        }
+    }
+
+    /// <summary>Another user on an icqClient of its own, and every event it raises.</summary>
+    public class Peer : IDisposable
+    {
+        public IcqPlugin plugin = new IcqPlugin();
+        public icqClient ic;
+        /// <summary>The program's user (100001) on this peer's list, when it is a peer of an App.</summary>
+        public ContactItem alice;
+        App app;
+        BlockingCollection<object> ev = new BlockingCollection<object>();
+
+        public Peer(int port, string uin, string pass, bool md5 = true)
+        {
+            ic = plugin.ic;
+            ic.parent = plugin;
+            ic.loginServer = "127.0.0.1";
+            ic.loginPort = port.ToString();
+            ic.loginUIN = uin;
+            ic.loginPass = pass;
+            ic.use_md5_login = md5;
+            ic.settings_autoreconnect = false;
+            ic.OnProtocolNotify += ev.Add;
+            ic.OnNetworkError += ev.Add;
+            ic.OnContactChangeStatus += ev.Add;
+            ic.OnIncomingMessage += ev.Add;
+        }
+
+        /// <summary>A peer of the running program, listing alice, logged in.</summary>
+        public Peer(App app, string uin, string pass) : this(app.Port, uin, pass)
+        {
+            this.app = app;
+            alice = Add("100001");
+            Login();
+        }
+
+        public T Wait<T>(Func<T, bool> match) where T : class
+        {
+            object o;
+            while (ev.TryTake(out o, 10000))
+                if (o is T && match((T)o))
+                    return (T)o;
+            throw new TimeoutException("no " + typeof(T).Name);
+        }
+
+        public void Login()
+        {
+            ic.Connect();
+            Wait<dalreNorProtocolStatusMessage>(m => m.status == dalreNorProtocolState.ChangeProtocolState && m.data == dalreNorProtocolStatus.Online);
+        }
+
+        public void ListsChanged()
+        {
+            Wait<dalreNorProtocolStatusMessage>(m => m.status == dalreNorProtocolState.ContactsChanged);
+        }
+
+        public ContactItem Status(string uin, dalreNorProtocolStatus s)
+        {
+            return Wait<ContactItem>(c => c.ID == uin && c.status == s);
+        }
+
+        public dalreNorMessage Message(string text)
+        {
+            return Wait<dalreNorMessage>(m => m.msgtext.Contains(text));
+        }
+
+        /// <summary>A local contact of this client (kept off the server list).</summary>
+        public ContactItem Add(string uin)
+        {
+            ContactItem ci = new ContactItem();
+            ci.ID = ci.DisplayName = uin;
+            ci.owner = plugin;
+            ci.options["Proto"] = "ICQ";
+            if (app != null)
+                app.Ui(delegate { Global.Contacts.Add(ci); });
+            else
+                Global.Contacts.Add(ci);
+            return ci;
+        }
+
+        public void Dispose()
+        {
+            ic.SrvDisconnect(true);
+            if (app != null)
+                app.Ui(delegate { Global.Contacts.Remove(alice); });
         }
     }
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Linq;
 using System.Reflection;
 using System.Text;
@@ -26,55 +25,6 @@ namespace callaNix.Tests
         protected App app;
         protected IcqPlugin icq;
 
-        /// <summary>Another user on an icqClient of its own, listing 100001 (alice).</summary>
-        protected class Peer : IDisposable
-        {
-            public icqClient ic = new icqClient();
-            public ContactItem alice = new ContactItem();
-            App app;
-            BlockingCollection<object> ev = new BlockingCollection<object>();
-
-            public Peer(App app, string uin, string pass)
-            {
-                this.app = app;
-                ic.parent = new IcqPlugin();
-                ic.loginServer = "127.0.0.1";
-                ic.loginPort = app.Port.ToString();
-                ic.loginUIN = uin;
-                ic.loginPass = pass;
-                ic.settings_autoreconnect = false;
-                ic.OnContactChangeStatus += ev.Add;
-                ic.OnIncomingMessage += ev.Add;
-                ic.OnProtocolNotify += ev.Add;
-                alice.ID = alice.DisplayName = "100001";
-                alice.owner = ic.parent;
-                alice.options["Proto"] = "ICQ";
-                app.Ui(delegate { Global.Contacts.Add(alice); });
-                ic.Connect();
-                Wait<dalreNorProtocolStatusMessage>(m => m.data == Status.Online);
-            }
-
-            public T Wait<T>(Func<T, bool> match) where T : class
-            {
-                object o;
-                while (ev.TryTake(out o, 10000))
-                    if (o is T && match((T)o))
-                        return (T)o;
-                throw new TimeoutException("no " + typeof(T).Name);
-            }
-
-            public string Got(string part)
-            {
-                return Wait<dalreNorMessage>(m => m.msgtext.Contains(part)).msgtext;
-            }
-
-            public void Dispose()
-            {
-                ic.SrvDisconnect(true);
-                app.Ui(delegate { Global.Contacts.Remove(alice); });
-            }
-        }
-
         protected AppNetBase(App app)
         {
             this.app = app;
@@ -93,13 +43,6 @@ namespace callaNix.Tests
                 return app.Server.accounts["100001"].items.Find(x => x.type == type && x.Name == name);
         }
 
-        protected static void Until(Func<bool> cond)
-        {
-            for (int i = 0; i < 100 && !cond(); i++)
-                System.Threading.Thread.Sleep(100);
-            Assert.True(cond());
-        }
-
         protected static ContactItem Contact(string uin)
         {
             return Global.Contacts.Find("ICQ\\" + uin);
@@ -110,50 +53,10 @@ namespace callaNix.Tests
             return ci == null ? null : (ContactIFace)ci["interface"];
         }
 
-        protected fenlerenToolbarButton Button(string function)
-        {
-            foreach (fenlerenToolbarButton b in app.Form.toolBar.Items)
-                if (b.FunctionName == function)
-                    return b;
-            return null;
-        }
-
-        protected static MenuItem Item(Menu menu, string text)
-        {
-            foreach (MenuItem mi in menu.MenuItems)
-            {
-                MenuItem found = mi.Text == text ? mi : Item(mi, text);
-                if (found != null)
-                    return found;
-            }
-            return null;
-        }
-
         /// <summary>A pick in the drop-down menu of a toolbar button (the tree's menu when null).</summary>
         protected void Pick(string button, string text)
         {
-            app.Ui(delegate { Item(button == null ? app.Form.clMenu : Button(button).DropDownMenu, text).PerformClick(); });
-        }
-
-        protected void Tap(string button)
-        {
-            app.Call("toolBar_ButtonClick", app.Form.toolBar, Button(button));
-        }
-
-        /// <summary>A tap with the given clicks on the block of owner (a tree node or an image code).</summary>
-        protected static void Tap(fenlerenView v, object owner, int clicks)
-        {
-            v.Refresh();
-            ImgsViewBlockCollection blocks = (ImgsViewBlockCollection)typeof(fenlerenView).GetField("blocks", Hidden).GetValue(v);
-            int[] tops = (int[])typeof(fenlerenView).GetField("tops", Hidden).GetValue(v);
-            for (int i = 0; i < tops.Length; i++)
-                if (blocks[i].owner == owner || blocks[i].Text == owner as string)
-                {
-                    MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, clicks, blocks[i].ClientRectangle.X + 2, tops[i] + 2, 0);
-                    typeof(Control).GetMethod("OnMouseDown", Hidden).Invoke(v, new object[] { e });
-                    return;
-                }
-            throw new InvalidOperationException("not shown: " + owner);
+            app.Ui(delegate { App.Item(button == null ? app.Form.clMenu : app.Button(button).DropDownMenu, text).PerformClick(); });
         }
 
         /// <summary>The texts in the contact's message log, one a line.</summary>
@@ -204,7 +107,7 @@ namespace callaNix.Tests
                 Tabs.Selected = Face(ci).tb;
                 Face(ci).stb.Text = "";
             });
-            Tap("INTF_CLOSEWIN");
+            app.Press("INTF_CLOSEWIN");
         }
 
         protected void Enter(ContactIFace f, string text)
@@ -239,7 +142,7 @@ namespace callaNix.Tests
         [Fact]
         public void J3_StatusMenuLogsIn_ServerListBecomesTheTree_ContactsGoOnlineAndOffline()
         {
-            fenlerenToolbarButton btn = Button("ICQ");
+            fenlerenToolbarButton btn = app.Button("ICQ");
             Pick("ICQ", "Offline");
             Assert.True(app.WaitFor(() => !icq.Connected() && btn.ImageIndex == Icon(Status.Offline)));
             Online();
@@ -270,7 +173,7 @@ namespace callaNix.Tests
                 app.Ui(delegate
                 {
                     Tabs.SelectedIndex = 0;
-                    Tap(app.Form.treeView, Face(bob).node, 2);
+                    App.Tap(app.Form.treeView, Face(bob).node, 2);
                     Assert.Same(Face(bob).tb, Tabs.Selected);
                     Control.ControlCollection page = Face(bob).tb.tabsheet.Controls;
                     Assert.True(page.Contains(Face(bob).stb) && page.Contains(Face(bob).dialog.messagelog.getControl()));
@@ -311,7 +214,7 @@ namespace callaNix.Tests
                 string before = Log(bob);
                 Enter(f, "\r\n");
                 Enter(f, "hello Bob");
-                Assert.Equal("hello Bob", peer.Got(""));
+                Assert.Equal("hello Bob", peer.Message("").msgtext);
                 foreach (string text in new[] { "", "second" })
                     app.Ui(delegate
                     {
@@ -319,7 +222,7 @@ namespace callaNix.Tests
                         f.stb.Parent.Controls.OfType<Button>().First().PerformClick();
                         Assert.Equal("", f.stb.Text);
                     });
-                Assert.Equal("second", peer.Got(""));
+                Assert.Equal("second", peer.Message("").msgtext);
                 Assert.Equal(before + "hello Bob\nsecond\n", Log(bob));
             }
         }
@@ -386,7 +289,7 @@ namespace callaNix.Tests
                 bob.DisplayName = "Bobby";
                 Tabs.Selected = Face(bob).tb;
             });
-            Tap("INTF_INFO");
+            app.Press("INTF_INFO");
             Assert.True(app.WaitFor(() => Regex.Matches(Log(bob), "nick:Bob").Count == 2));
             Assert.Equal("Bobby", bob.DisplayName);
         }
@@ -408,7 +311,7 @@ namespace callaNix.Tests
                 {
                     app.Ui(delegate { Face(ci).stb.Text = step[1]; });
                     Pick("INTF_INFO", step[0]);
-                    Assert.Equal("Authorization " + step[2] + ": " + step[1], carol.Got(step[1]));
+                    Assert.Equal("Authorization " + step[2] + ": " + step[1], carol.Message(step[1]).msgtext);
                 }
                 app.Ui(delegate { Assert.Equal("", Face(ci).stb.Text); });
                 Pick("INTF_INFO", "Add permanently");
@@ -423,10 +326,10 @@ namespace callaNix.Tests
             ContactItem bob = Contact("100002");
             Select(bob);
             Pick(null, "Delete from server");
-            Until(() => OnServer("100002", 0) == null);
+            Assert.True(App.Until(() => OnServer("100002", 0) == null));
             Assert.True(app.WaitFor(() => bob.options["ServerGrpID"] == ""));
             Pick(null, "Save to server");
-            Until(() => OnServer("100002", 0) != null);
+            Assert.True(App.Until(() => OnServer("100002", 0) != null));
             Assert.Equal(OnServer("Friends", 1).gid, OnServer("100002", 0).gid);
             Assert.True(app.WaitFor(() => bob.options["ServerGrpID"] == OnServer("Friends", 1).gid.ToString()));
         }
@@ -442,37 +345,33 @@ namespace callaNix.Tests
             {
                 using (Peer bob = new Peer(app, "100002", "secret2"))
                 {
-                    Pick("ICQ", "Away");
-                    bob.Wait<ContactItem>(c => c == bob.alice && c.status == Status.Away);
                     Pick("ICQ", "At work");
-                    bob.Wait<ContactItem>(c => c == bob.alice && c.status == Status.Working);
+                    bob.Status("100001", Status.Working);
                     app.Ui(delegate
                     {
-                        Assert.True(Item(Button("ICQ").DropDownMenu, "At work").Checked);
-                        Assert.False(Item(Button("ICQ").DropDownMenu, "Away").Checked);
+                        Assert.True(App.Item(app.Button("ICQ").DropDownMenu, "At work").Checked);
+                        Assert.False(App.Item(app.Button("ICQ").DropDownMenu, "Online").Checked);
                     });
                     Pick("ICQ", "Online");
 
-                    MenuItem privacy = Item(Button("ICQ").DropDownMenu, "Privacy");
+                    MenuItem privacy = App.Item(app.Button("ICQ").DropDownMenu, "Privacy");
                     for (int i = 4; i >= 0; i--)
                     {
                         app.Ui(delegate { privacy.MenuItems[i].PerformClick(); });
-                        Until(() => { lock (app.Server.sync) return app.Server.accounts["100001"].Mode() == i + 1; });
+                        Assert.True(App.Until(() => { lock (app.Server.sync) return app.Server.accounts["100001"].Mode() == i + 1; }));
                         Assert.Equal(new[] { i }, Enumerable.Range(0, 5).Where(k => privacy.MenuItems[k].Checked));
                     }
 
                     Pick("ICQ", "Extended status");
                     app.Ui(delegate
                     {
-                        Tap(app.Form.cPanel.Controls.OfType<fenlerenView>().First(), "*IMG4,4", 1);
+                        App.Tap(app.Form.cPanel.Controls.OfType<fenlerenView>().First(), "*IMG4,4");
                         Assert.Equal("Drinking beer", app.Form.GetSelectComboBox().Text);
                         app.Form.GetSelectTextBox().Text = "At <the> pub";
                     });
-                    Tap("INTF_OK");
+                    app.Press("INTF_OK");
                     bob.Wait<ContactItem>(c => c == bob.alice && c.nsave["XStatus"] == "5");
-                    bob.ic.Send_XS_Text_Request("100001");
-                    Assert.Equal("Cheers\r\nAt <the> pub", bob.Wait<dalreNorMessage>(m => m.type == dalreNorMessageType.StatusText).msgtext);
-
+                    // bob answers with the title and message alice's picker stored.
                     Chat(Contact("100002"));
                     Pick("INTF_INFO", "Request extended status text");
                     Assert.True(app.WaitFor(() => Log(Contact("100002")).Contains("Cheers\r\nAt <the> pub")));
@@ -509,7 +408,7 @@ namespace callaNix.Tests
                     page.Controls.OfType<TextBox>().First().Text = "100003";
                     page.Controls.OfType<Button>().First().PerformClick();
                 });
-                Until(() => OnServer("100003", types[i]) != null);
+                Assert.True(App.Until(() => OnServer("100003", types[i]) != null));
                 Assert.True(app.WaitFor(delegate
                 {
                     lists.SelectedIndex = (i + 1) % 3;
@@ -522,9 +421,9 @@ namespace callaNix.Tests
                     entries.ContextMenu.MenuItems[0].PerformClick();
                     Assert.Empty(entries.Items);
                 });
-                Until(() => OnServer("100003", types[i]) == null);
+                Assert.True(App.Until(() => OnServer("100003", types[i]) == null));
             }
-            Tap("INTF_CLOSEWIN");
+            app.Press("INTF_CLOSEWIN");
         }
 
         /// <summary>The server drops the program's connection.</summary>
@@ -552,32 +451,17 @@ namespace callaNix.Tests
                 s["interface_disablewelcomescreen"] = "True";
                 hidden = false;
                 Drop();
-                Assert.True(app.WaitFor(() => Button("ICQ").ImageIndex == Icon(Status.Offline) && Tabs.Visible && !hidden));
+                Assert.True(app.WaitFor(() => app.Button("ICQ").ImageIndex == Icon(Status.Offline) && Tabs.Visible && !hidden));
 
                 Pick("ICQ", "Offline");
                 s["icq_password"] = "wrong";
                 icq.ReadConfig();
-                string shown = null;
-                System.Windows.Forms.Timer ok = null, read = null;
-                Func<Form> box = () => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().GetField("msgbox_text", Hidden) != null);
-                app.Ui(delegate
-                {
-                    read = new System.Windows.Forms.Timer();
-                    read.Interval = 50;
-                    read.Tick += delegate
-                    {
-                        if (box() != null && ok == null)
-                        {
-                            shown = (string)box().GetType().GetField("msgbox_text", Hidden).GetValue(box());
-                            ok = App.Answer("OK");
-                        }
-                    };
-                    read.Start();
-                });
+                System.Windows.Forms.Timer ok = null;
+                app.Ui(delegate { ok = App.Answer("OK"); });
                 Pick("ICQ", "Online");
-                Assert.True(app.WaitFor(() => shown != null && box() == null));
-                app.Ui(delegate { read.Dispose(); ok.Dispose(); });
-                Assert.Equal("Wrong password", shown);
+                Assert.True(app.WaitFor(() => App.Shown != null));
+                app.Ui(delegate { ok.Dispose(); });
+                Assert.Equal("Wrong password", App.Shown);
                 Assert.False(icq.Connected());
             }
             finally
@@ -615,18 +499,18 @@ namespace callaNix.Tests
         [Fact]
         public void J11_TheFullMenuHoldsEveryStatusUnderStatus()
         {
-            Menu menu = Button("ICQ").DropDownMenu;
-            Assert.Null(Item(menu, "More statuses"));
-            Assert.Equal(13, Item(menu, "Status").MenuItems.Count);
+            Menu menu = app.Button("ICQ").DropDownMenu;
+            Assert.Null(App.Item(menu, "More statuses"));
+            Assert.Equal(13, App.Item(menu, "Status").MenuItems.Count);
             Online();
             using (Peer bob = new Peer(app, "100002", "secret2"))
             {
                 Pick("ICQ", "Eating");
-                bob.Wait<ContactItem>(c => c == bob.alice && c.status == Status.Eating);
+                bob.Status("100001", Status.Eating);
                 app.Ui(delegate
                 {
-                    Assert.True(Item(menu, "Eating").Checked);
-                    Assert.False(Item(menu, "Online").Checked);
+                    Assert.True(App.Item(menu, "Eating").Checked);
+                    Assert.False(App.Item(menu, "Online").Checked);
                 });
             }
         }

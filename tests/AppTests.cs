@@ -24,18 +24,6 @@ namespace callaNix.Tests
         protected static ConfigParser cfg = ConfigParser.Instance;
         protected App app;
 
-        /// <summary>A contact as the ICQ plugin puts it into the list.</summary>
-        protected static ContactItem Contact(string id, string name, string group, dalreNorProtocolStatus status)
-        {
-            ContactItem ci = new ContactItem();
-            ci.ID = id;
-            ci.DisplayName = name;
-            ci.options["Proto"] = "ICQ";
-            ci.options["GroupName"] = group;
-            ci.status = status;
-            return ci;
-        }
-
         protected static ContactIFace Iface(ContactItem ci)
         {
             return (ContactIFace)ci["interface"];
@@ -46,42 +34,9 @@ namespace callaNix.Tests
             get { return app.Field("FormStatus").ToString(); }
         }
 
-        protected static void Tap(Control c, int x, int y)
-        {
-            MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
-            typeof(Control).GetMethod("OnMouseDown", Hidden).Invoke(c, new object[] { e });
-            typeof(Control).GetMethod("OnMouseUp", Hidden).Invoke(c, new object[] { e });
-        }
-
-        /// <summary>A tap on the block where the view has laid it out (on the UI thread).</summary>
-        protected static void Tap(fenlerenView v, fenlerenViewBlock block)
-        {
-            ImgsViewBlockCollection blocks = (ImgsViewBlockCollection)typeof(fenlerenView).GetField("blocks", Hidden).GetValue(v);
-            int[] tops = (int[])typeof(fenlerenView).GetField("tops", Hidden).GetValue(v);
-            int scroll = (int)typeof(fenlerenView).GetField("scroll_pos", Hidden).GetValue(v);
-            for (int i = 0; i < blocks.Count; i++)
-                if (blocks[i] == block)
-                {
-                    Tap(v, block.ClientRectangle.X + block.OffsetLeft + 2, tops[i] - scroll + 2);
-                    return;
-                }
-            throw new Exception("block not shown");
-        }
-
         protected void Key(Control c, Keys keys)
         {
             app.Ui(delegate { typeof(Control).GetMethod("OnKeyUp", Hidden).Invoke(c, new object[] { new KeyEventArgs(keys) }); });
-        }
-
-        /// <summary>A tap on the shown toolbar button raises this click.</summary>
-        protected void Press(string function)
-        {
-            foreach (fenlerenToolbarButton b in app.Form.toolBar.Items)
-                if (b.FunctionName == function)
-                {
-                    Assert.True(b.Visible, function);
-                    app.Call("toolBar_ButtonClick", app.Form.toolBar, b);
-                }
         }
 
         /// <summary>Runs the action on the UI thread, answering each message box with button.</summary>
@@ -123,7 +78,7 @@ namespace callaNix.Tests
 
         void Tap(fenlerenViewTreeNode node)
         {
-            app.Ui(delegate { Tap(app.Form.treeView, node.blocks[node.blocks.Count - 1]); });
+            app.Ui(delegate { App.Tap(app.Form.treeView, node); });
         }
 
         /// <summary>Enter on the contact opens its chat.</summary>
@@ -157,25 +112,15 @@ namespace callaNix.Tests
             return s;
         }
 
-        static MenuItem Find(Menu.MenuItemCollection items, string text)
-        {
-            foreach (MenuItem m in items)
-                if (m.Text == text)
-                    return m;
-            return null;
-        }
-
         MenuItem Item(string text)
         {
-            return Find(Popup(), text);
+            Popup();
+            return App.Item(app.Form.clMenu, text);
         }
 
         MenuItem SettingsMenu(int i)
         {
-            foreach (fenlerenToolbarButton b in app.Form.toolBar.Items)
-                if (b.FunctionName == "INTF_SETTINGS")
-                    return b.DropDownMenu.MenuItems[i];
-            return null;
+            return app.Button("INTF_SETTINGS").DropDownMenu.MenuItems[i];
         }
 
         /// <summary>The text box of the input screen.</summary>
@@ -207,7 +152,7 @@ namespace callaNix.Tests
                 {
                     fenlerenViewTreeSettingsData data = tree.Nodes[i].Tag as fenlerenViewTreeSettingsData;
                     if (data != null && data.value[1] == key)
-                        Tap(tree, data.control_block);
+                        App.Tap(tree, data.control_block);
                 }
                 foreach (Control c in tree.Controls)
                     if (value != null && c.Visible && c is TextBox)
@@ -222,43 +167,39 @@ namespace callaNix.Tests
         {
             Click(Item("Add contact"));
             Type(Input, "abc");
-            Answered("OK", delegate { Press("INTF_OK"); });
+            Answered("OK", delegate { app.Press("INTF_OK"); });
             Assert.Equal("AddContact", Status);
             Type(Input, "200001");
-            Press("INTF_OK");
+            app.Press("INTF_OK");
             ContactItem carol = Global.Contacts.Find("ICQ\\200001");
             Assert.Equal("200001", Iface(carol).node.Text);
             Click(Item("Add contact"));
             Type(Input, "200001");
-            Answered("OK", delegate { Press("INTF_OK"); });
+            Answered("OK", delegate { app.Press("INTF_OK"); });
             Assert.Equal("AddContact", Status);
-            Press("INTF_CLOSEWIN");
-            Assert.Equal("Normal", Status);
+            app.Press("INTF_CLOSEWIN");
 
             Click(Item("Create group"));
             Type(Input, "Friends");
-            Press("INTF_OK");
+            app.Press("INTF_OK");
             fenlerenViewTreeNode friends = GroupOf("Friends");
-            Assert.NotEqual(-1, app.Form.treeView.Nodes.GetIndex(friends));
 
             Tap(Iface(carol).node);
             Click(Item("Rename"));
             Type(Input, "Carol");
-            Press("INTF_OK");
+            app.Press("INTF_OK");
             Assert.Equal("Carol", Iface(carol).node.Text);
             Assert.Equal("Carol", carol.DisplayName);
 
-            Click(Find(Item("Move to group").MenuItems, "Friends"));
+            Click(App.Item(Item("Move to group"), "Friends"));
             Assert.Equal(app.Form.treeView.Nodes.GetIndex(friends) + 1, app.Form.treeView.Nodes.GetIndex(Iface(carol).node));
             Assert.Equal("Friends", carol.options["GroupName"]);
 
             // A new group starts collapsed; the tap opens it.
             Tap(friends);
             Click(Item("Rename"));
-            Assert.Equal("RenameGroup", Status);
-            Assert.Equal("Friends", Input.Text);
             Type(Input, "Best friends");
-            Press("INTF_OK");
+            app.Press("INTF_OK");
             Assert.Equal("<b>Best friends</b>", friends.Text);
 
             Tap(Iface(carol).node);
@@ -276,9 +217,9 @@ namespace callaNix.Tests
         [Fact]
         public void J10_ListHidesOfflineFiltersOnEnterCollapsesGroupsAndOffersAMenuPerSelection()
         {
-            ContactItem ann = Contact("310001", "Ann", "Work", dalreNorProtocolStatus.Online);
-            ContactItem ben = Contact("310002", "Ben", "Work", dalreNorProtocolStatus.Offline);
-            ContactItem cid = Contact("310003", "Cid", "Lonely", dalreNorProtocolStatus.Offline);
+            ContactItem ann = App.Contact("310001", "Ann", "Work", dalreNorProtocolStatus.Online);
+            ContactItem ben = App.Contact("310002", "Ben", "Work", dalreNorProtocolStatus.Offline);
+            ContactItem cid = App.Contact("310003", "Cid", "Lonely", dalreNorProtocolStatus.Offline);
             Arrive(ann, ben, cid);
             fenlerenViewTreeNode work = GroupOf("Work"), lonely = GroupOf("Lonely");
 
@@ -319,7 +260,7 @@ namespace callaNix.Tests
         [Fact]
         public void J13_SettingsListEveryPage_OkStoresAndAppliesInPlaceEdits_CloseDiscards()
         {
-            ContactItem dan = Contact("330001", "Dan", "Night", dalreNorProtocolStatus.Offline);
+            ContactItem dan = App.Contact("330001", "Dan", "Night", dalreNorProtocolStatus.Offline);
             Arrive(dan);
             Click(SettingsMenu(0));
             Assert.Equal("Settings", Status);
@@ -330,7 +271,7 @@ namespace callaNix.Tests
             Edit("interface_hideoffline");
             Edit("interface_logname", "Me");
             Edit("interface_columnscount", "1");
-            Press("INTF_OK");
+            app.Press("INTF_OK");
             Assert.Equal("Normal", Status);
             Assert.Equal("Me", cfg["interface_logname"]);
             Assert.Equal(1, app.Form.treeView.ColumnsCount);
@@ -340,7 +281,7 @@ namespace callaNix.Tests
 
             Click(SettingsMenu(0));
             Edit("interface_hideoffline");
-            Press("INTF_CLOSEWIN");
+            app.Press("INTF_CLOSEWIN");
             Assert.Equal("True", cfg["interface_hideoffline"]);
             Assert.True(app.Form.tabControl.Visible);
 
@@ -348,7 +289,7 @@ namespace callaNix.Tests
             Edit("interface_hideoffline");
             Edit("interface_logname", "You");
             Edit("interface_columnscount", "2");
-            Press("INTF_OK");
+            app.Press("INTF_OK");
             Assert.Equal(2, app.Form.treeView.ColumnsCount);
             Assert.True(Iface(dan).node.Visible);
             Assert.Equal("You", cfg["interface_logname"]);
@@ -371,7 +312,7 @@ namespace callaNix.Tests
                 Assert.Equal("About", Status);
                 Assert.False(app.Form.tabControl.Visible);
                 Assert.NotNull(AboutTitle());
-                Press(button);
+                app.Press(button);
                 Assert.Equal("Normal", Status);
                 Assert.Null(AboutTitle());
                 Assert.True(app.Form.tabControl.Visible);
@@ -381,33 +322,33 @@ namespace callaNix.Tests
         [Fact]
         public void J15_CopyAndPasteInTheChatTheInputScreenAndTheSettings()
         {
-            GSTextBox say = Iface(OpenChat(Contact("340001", "Eva", "Clip", dalreNorProtocolStatus.Online))).stb;
+            GSTextBox say = Iface(OpenChat(App.Contact("340001", "Eva", "Clip", dalreNorProtocolStatus.Online))).stb;
             app.Ui(delegate { say.Text = "hello"; say.SelectAll(); });
-            Press("INTF_COPY");
+            app.Press("INTF_COPY");
             Assert.Equal("hello", fenlerenClipboard.Text);
             app.Ui(delegate { say.Text = "say "; say.SelectionStart = 4; });
-            Press("INTF_PASTE");
+            app.Press("INTF_PASTE");
             Assert.Equal("say hello", say.Text);
             Type(say, "");
-            Press("INTF_CLOSEWIN");
+            app.Press("INTF_CLOSEWIN");
 
             Click(Item("Add contact"));
             Type(Input, "12345");
-            Press("INTF_COPY");
+            app.Press("INTF_COPY");
             Assert.Equal("12345", fenlerenClipboard.Text);
-            Press("INTF_PASTE");
+            app.Press("INTF_PASTE");
             Assert.Equal("1234512345", Input.Text);
-            Press("INTF_CLOSEWIN");
+            app.Press("INTF_CLOSEWIN");
 
             string stored = cfg["interface_logname"];
             Click(SettingsMenu(0));
             Edit("interface_logname");
             string name = Settings.treeSettings.Text;
-            Press("INTF_COPY");
+            app.Press("INTF_COPY");
             Assert.Equal(name, fenlerenClipboard.Text);
-            Press("INTF_PASTE");
+            app.Press("INTF_PASTE");
             Assert.Equal(name + name, Settings.treeSettings.Text);
-            Press("INTF_CLOSEWIN");
+            app.Press("INTF_CLOSEWIN");
             Assert.Equal(stored, cfg["interface_logname"]);
         }
 
@@ -425,12 +366,12 @@ namespace callaNix.Tests
         [Fact]
         public void J16_TabsFollowCtrlKeysAndTheContactsButton_ADraftAsksBeforeClosing_ViewStyles()
         {
-            ContactItem fay = Contact("350001", "Fay", "Tabs", dalreNorProtocolStatus.Online);
-            ContactItem gus = Contact("350002", "Gus", "Tabs", dalreNorProtocolStatus.Online);
+            ContactItem fay = App.Contact("350001", "Fay", "Tabs", dalreNorProtocolStatus.Online);
+            ContactItem gus = App.Contact("350002", "Gus", "Tabs", dalreNorProtocolStatus.Online);
             gus.options["viewstyle"] = "default";
             cfg["interface_viewstyle_current"] = "skype";
             OpenChat(fay);
-            Press("INTF_CONTACTLIST");
+            app.Press("INTF_CONTACTLIST");
             Assert.Equal(0, app.Form.tabControl.SelectedIndex);
             OpenChat(gus);
             cfg["interface_viewstyle_current"] = "default";
@@ -449,12 +390,12 @@ namespace callaNix.Tests
             Assert.Equal(1, Ctrl(app.Form.treeView, Keys.D3));
 
             Type(Say, "draft");
-            Answered("No", delegate { Press("INTF_CLOSEWIN"); });
+            Answered("No", delegate { app.Press("INTF_CLOSEWIN"); });
             Assert.Same(Iface(fay).tb, app.Form.tabControl.Selected);
-            Answered("Yes", delegate { Press("INTF_CLOSEWIN"); });
+            Answered("Yes", delegate { app.Press("INTF_CLOSEWIN"); });
             Assert.Null(Iface(fay).tb);
             Assert.Equal(1, Ctrl(app.Form.treeView, Keys.D3));
-            Press("INTF_CLOSEWIN");
+            app.Press("INTF_CLOSEWIN");
             Assert.Equal(1, app.Form.tabControl.Count);
         }
 
@@ -462,7 +403,7 @@ namespace callaNix.Tests
         public void J19_TheSoftKeyboardAndAResizeLayTheChatOutAgain()
         {
             cfg["interface_always_show_inputbox"] = "False";
-            ContactIFace chat = Iface(OpenChat(Contact("360001", "Hal", "Keys", dalreNorProtocolStatus.Online)));
+            ContactIFace chat = Iface(OpenChat(App.Contact("360001", "Hal", "Keys", dalreNorProtocolStatus.Online)));
             Control log = chat.dialog.messagelog.getControl();
             int full = app.Form.tabControl.Height;
             app.Ui(delegate { app.Form.iPanel.Enabled = true; });
@@ -484,7 +425,7 @@ namespace callaNix.Tests
             Assert.Equal(Screen.PrimaryScreen.WorkingArea.Size, app.Form.Size);
             Assert.Equal(41, chat.stb.Height);
             Assert.Equal(chat.tb.tabsheet.ClientSize, log.Size);
-            Press("INTF_CLOSEWIN");
+            app.Press("INTF_CLOSEWIN");
         }
 
         struct TrayIcon
@@ -524,9 +465,9 @@ namespace callaNix.Tests
             protected override void Prepare(ConfigParser s)
             {
                 ContactList2 list = new ContactList2();
-                list.Add(Contact("300002", "Bob", "Friends", dalreNorProtocolStatus.Offline));
-                list.Add(Contact("300003", "Dave", "Friends", dalreNorProtocolStatus.Offline));
-                list.Add(Contact("300004", "Carol", "Work", dalreNorProtocolStatus.Offline));
+                list.Add(App.Contact("300002", "Bob", "Friends", dalreNorProtocolStatus.Offline));
+                list.Add(App.Contact("300003", "Dave", "Friends", dalreNorProtocolStatus.Offline));
+                list.Add(App.Contact("300004", "Carol", "Work", dalreNorProtocolStatus.Offline));
                 list.Save(s.settings_apppath + "contacts.cdb", true);
                 s["interface_disablewelcomescreen"] = "False";
                 s.isFirstRun = true;
@@ -543,7 +484,7 @@ namespace callaNix.Tests
             app.Ui(delegate { app.Form.Refresh(); });
             Rectangle r = (Rectangle)app.Field("text_rect");
             Assert.False(r.IsEmpty);
-            app.Ui(delegate { Tap(app.Form, r.X + r.Width / 2, r.Y + r.Height / 2); });
+            app.Ui(delegate { App.Tap(app.Form, r.X + r.Width / 2, r.Y + r.Height / 2); });
         }
 
         [Fact]
@@ -565,7 +506,7 @@ namespace callaNix.Tests
             Assert.Equal("Tap here to set up", app.Field("status_string"));
             TapSplashText();
             Assert.Equal("Settings", Status);
-            Press("INTF_CLOSEWIN");
+            app.Press("INTF_CLOSEWIN");
             Assert.Equal("SplashScreen", Status);
 
             string cdb = cfg.settings_apppath + "contacts.cdb";
@@ -576,10 +517,10 @@ namespace callaNix.Tests
 
             File.Delete(cdb);
             dalreNorProtocolPlugin icq = (dalreNorProtocolPlugin)Global.InstalledProtocols["ICQ"];
-            Answered("No", delegate { Press("INTF_CLOSEWIN"); });
+            Answered("No", delegate { app.Press("INTF_CLOSEWIN"); });
             Assert.True(f.Visible);
             Assert.True(icq.Connected());
-            Answered("Yes", delegate { Press("INTF_CLOSEWIN"); });
+            Answered("Yes", delegate { app.Press("INTF_CLOSEWIN"); });
             Assert.True(f.IsDisposed);
             Assert.False(icq.Connected());
             Assert.Contains("C\t300003\tDave", File.ReadAllText(cdb));

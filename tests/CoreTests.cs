@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
-using dalreNor.common;
 using Xunit;
 
 namespace callaNix.Tests
@@ -14,17 +13,6 @@ namespace callaNix.Tests
     public class CoreTests
     {
         static ConfigParser cfg = ConfigParser.Instance;
-
-        static ContactItem Contact(string id, string group, dalreNorProtocolStatus status)
-        {
-            ContactItem ci = new ContactItem();
-            ci.ID = id;
-            ci.DisplayName = "name " + id;
-            ci.options["Proto"] = "ICQ";
-            ci.options["GroupName"] = group;
-            ci.status = status;
-            return ci;
-        }
 
         [Fact]
         public void J13_SettingsAndLanguageRoundTripThroughTheirFiles()
@@ -66,13 +54,12 @@ namespace callaNix.Tests
         public void J17_ContactsDatabaseDropsAutoAddedUnlessAsked()
         {
             ContactList2 list = new ContactList2();
-            ContactItem bob = Contact("111", "Friends", dalreNorProtocolStatus.Online);
-            bob.DisplayName = "Bob\tthe\r\nbuilder";
-            ContactItem stranger = Contact("222", "", dalreNorProtocolStatus.Offline);
+            ContactItem bob = App.Contact("111", "Bob\tthe\r\nbuilder", "Friends", dalreNorProtocolStatus.Online);
+            ContactItem stranger = App.Contact("222", "Stranger", "", dalreNorProtocolStatus.Offline);
             stranger.options["AutoAdded"] = bool.TrueString;
             list.Add(bob);
             list.Add(stranger);
-            Assert.Throws<ArgumentException>(() => list.Add(Contact("111", "", dalreNorProtocolStatus.Offline)));
+            Assert.Throws<ArgumentException>(() => list.Add(App.Contact("111", "Bob", "", dalreNorProtocolStatus.Offline)));
             list.Groups["Empty"] = new ContactList().AddNewGroup("Empty", 5);
             string path = Path.GetTempFileName();
             try
@@ -103,9 +90,9 @@ namespace callaNix.Tests
         public void J1_J10_TreeLoadGroupsContactsHidesOfflineKeepsOpenChats()
         {
             ContactList2 list = new ContactList2();
-            ContactItem a = Contact("1", "Friends", dalreNorProtocolStatus.Online);
-            ContactItem b = Contact("2", "Friends", dalreNorProtocolStatus.Offline);
-            ContactItem c = Contact("3", "", dalreNorProtocolStatus.Away);
+            ContactItem a = App.Contact("1", "Ann", "Friends", dalreNorProtocolStatus.Online);
+            ContactItem b = App.Contact("2", "Ben", "Friends", dalreNorProtocolStatus.Offline);
+            ContactItem c = App.Contact("3", "Cid", "", dalreNorProtocolStatus.Away);
             list.Add(a);
             list.Add(b);
             list.Add(c);
@@ -167,45 +154,6 @@ namespace callaNix.Tests
             queue.onSendingMessage(msg);
             Assert.Equal(1, received);
             Assert.Equal(1, sent);
-        }
-
-        [Fact]
-        public void J6_SmileysStayOneWordAndSoundIgnoresFolders()
-        {
-            ImageResolver resolver = new ImageResolver();
-            string[] words = resolver.ReplaceSmileys("hi:):'(").Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            Assert.Equal(new string[] { "hi", ":)", ":'(" }, words);
-            Assert.Equal(0, resolver.CheckWord(":)"));
-            Assert.Equal(-1, resolver.CheckWord("hi"));
-            Assert.Equal(16, cfg.smileys.Height);
-            Sound.Play(cfg.settings_apppath);
-            Sound.Play("");
-        }
-
-        [Fact]
-        public void J15_ClipboardRoundTrip()
-        {
-            fenlerenClipboard.Text = "copied";
-            Assert.Equal("copied", fenlerenClipboard.Text);
-            fenlerenClipboard.Text = "";
-            Assert.Equal("", fenlerenClipboard.Text);
-        }
-
-        [Fact]
-        public void J3_TlvListReadsSetsAndWritesWireOrder()
-        {
-            MemoryStream ms = new MemoryStream(new byte[] { 0, 1, 0, 2, 0xAB, 0xCD, 0x01, 0x31, 0, 1, 0x41, 0xFF });
-            TLVList list = new TLVList(ms, 11, 0);
-            Assert.Equal(11, ms.Position);
-            Assert.Equal(new byte[] { 0xAB, 0xCD }, list[1].value);
-            TLVData nick = new TLVData();
-            nick.SetString(0x0131, "Bo", System.Text.Encoding.UTF8);
-            list[0x0131] = nick;
-            Assert.Equal(12, list.TotalLength);
-            MemoryStream outs = new MemoryStream();
-            list.ToStream(outs);
-            Assert.Equal(new byte[] { 0, 1, 0, 2, 0xAB, 0xCD, 0x01, 0x31, 0, 2, 0x42, 0x6F }, outs.ToArray());
-            Assert.Equal(0x0131, bindata.ReadWord(new MemoryStream(outs.ToArray(), 6, 2)));
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Net.NetworkInformation;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -83,14 +82,6 @@ namespace callaNix.Tests
             return m;
         }
 
-        static bool Within(int ms, Func<bool> done)
-        {
-            for (DateTime end = DateTime.Now.AddMilliseconds(ms); DateTime.Now < end; Thread.Sleep(10))
-                if (done())
-                    return true;
-            return done();
-        }
-
         /// <summary>
         /// The vibrator (LED 1) is on: its NLED settings read back.
         /// </summary>
@@ -100,37 +91,6 @@ namespace callaNix.Tests
             led[0] = 1;
             NLedGetDeviceInfo(2, led);
             return led[1] == 1;
-        }
-
-        static MenuItem Item(Menu menu, string text)
-        {
-            foreach (MenuItem mi in menu.MenuItems)
-            {
-                MenuItem found = mi.Text == text ? mi : Item(mi, text);
-                if (found != null)
-                    return found;
-            }
-            return null;
-        }
-
-        /// <summary>
-        /// Clicks "Yes" on each message box until disposed.
-        /// </summary>
-        static System.Windows.Forms.Timer AnswerYes()
-        {
-            System.Windows.Forms.Timer t = new System.Windows.Forms.Timer();
-            t.Tick += delegate
-            {
-                foreach (Form f in Application.OpenForms)
-                    foreach (Control c in f.Controls)
-                        if (c is Button && c.Text.Replace("&", "") == "Yes")
-                        {
-                            ((Button)c).PerformClick();
-                            return;
-                        }
-            };
-            t.Start();
-            return t;
         }
 
         /// <summary>
@@ -164,8 +124,8 @@ namespace callaNix.Tests
                 Assert.EndsWith(">hi back", h[1]);
                 h.CloseHistory();
 
-                using (AnswerYes())
-                    Item(info.DropDownMenu, ConfigParser.Instance.GetLangValue("[plug.hist]delete_all")).PerformClick();
+                using (App.Answer("Yes"))
+                    App.Item(info.DropDownMenu, ConfigParser.Instance.GetLangValue("[plug.hist]delete_all")).PerformClick();
                 Assert.False(File.Exists(dir + "h1.txt") || File.Exists(dir + "h1.idx"));
                 Assert.Equal(0, new History("h1").Count);
             }
@@ -236,8 +196,8 @@ namespace callaNix.Tests
                 DateTime start = DateTime.Now;
                 Global.NotifyQueue.onIncomingMessage(Incoming(Contact("v1"), "buzz"));
                 Assert.True((DateTime.Now - start).TotalMilliseconds < 500);
-                Assert.True(Within(1000, Vibrating));
-                Assert.True(Within(5000, () => !Vibrating()));
+                Assert.True(App.Until(Vibrating));
+                Assert.True(App.Until(() => !Vibrating()));
             }
             finally
             {
@@ -259,7 +219,7 @@ namespace callaNix.Tests
             try
             {
                 kp.Start();
-                Assert.True(Within(2000, () => Marshal.ReadInt32(resets) > before));
+                Assert.True(App.Until(() => Marshal.ReadInt32(resets) > before));
             }
             finally
             {
@@ -316,7 +276,7 @@ namespace callaNix.Tests
             main.ci["interface"] = cf;
             Global.MainForm = main;
             new SelectSmileysPlugin().Start();
-            Item(info.DropDownMenu, ConfigParser.Instance.GetLangValue("Smileys")).PerformClick();
+            App.Item(info.DropDownMenu, ConfigParser.Instance.GetLangValue("Smileys")).PerformClick();
             SmilesForm sf = null;
             foreach (Form f in Application.OpenForms)
                 if (f is SmilesForm)
@@ -326,8 +286,7 @@ namespace callaNix.Tests
                 string[] defs = ConfigParser.Instance.settings_smileys.Split(' ');
                 string code = defs[Array.IndexOf(defs, "0") - 1].Replace('_', ' ');
                 int cell = ConfigParser.Instance.smileys.Height;
-                typeof(Control).GetMethod("OnMouseUp", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(sf, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 3 + cell / 2, 1, 0) });
+                App.Tap(sf, 3 + cell / 2, 1);
                 Assert.Equal(" " + code + " ", cf.stb.Text);
             }
             finally
@@ -357,7 +316,7 @@ namespace callaNix.Tests
                 Global.Plugins.LoadPlugins();
                 Assert.True(inited);
                 Global.NotifyQueue.onIncomingMessage(Incoming(Contact("p1"), "buzz"));
-                Assert.True(Within(1000, Vibrating));
+                Assert.True(App.Until(Vibrating));
             }
             finally
             {

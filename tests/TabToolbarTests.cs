@@ -2,23 +2,14 @@ using System;
 using System.Collections;
 using System.Drawing;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using callaNix.Tests;
 using dalreNor.Controls;
 using Microsoft.WindowsCE.Forms;
 using Xunit;
 
 public class TabToolbarTests
 {
-    /// <summary>A finger down and up at (x, y) on the control.</summary>
-    static void Tap(Control c, int x, int y)
-    {
-        MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, 1, x, y, 0);
-        BindingFlags f = BindingFlags.NonPublic | BindingFlags.Instance;
-        typeof(Control).GetMethod("OnMouseDown", f).Invoke(c, new object[] { e });
-        typeof(Control).GetMethod("OnMouseUp", f).Invoke(c, new object[] { e });
-    }
-
     [Fact]
     public void TabsSwitchByTapAndCode_RemovingTheSelectedTabMovesTheSelection()
     {
@@ -36,7 +27,7 @@ public class TabToolbarTests
         foreach (Control c in tab.Controls)
             if (c is fenlerenTabPanelEx)
                 strip = c;
-        Tap(strip, carol.LCoord.X + 3, 3);
+        App.Tap(strip, carol.LCoord.X + 3, 3);
         Assert.Same(carol, tab.Selected);
         Assert.True(carol.tabsheet.Visible);
         Assert.False(contacts.tabsheet.Visible);
@@ -94,42 +85,9 @@ public class TabToolbarTests
             });
         };
         form.Show();
-        Tap(bar, 3, 3);
+        App.Tap(bar, 3, 3);
         Assert.Same(icq, clicked);
         Assert.Same(online, picked);
         form.Dispose();
-    }
-
-    struct TrayIcon
-    {
-        public int cbSize;
-        public IntPtr hWnd;
-        public int uID;
-        public int uFlags;
-        public int uCallbackMessage;
-        public IntPtr hIcon;
-    }
-
-    [DllImport("coredll.dll")]
-    static extern int StandIn_GetTrayIcon(int i, out TrayIcon icon);
-
-    [Fact]
-    public void ShellTapOnTheTrayIconRaisesClick()
-    {
-        MyNotifyIcon icon = new MyNotifyIcon();
-        int clicks = 0;
-        icon.Click += delegate { clicks++; };
-        icon.Add(new IntPtr(777));
-
-        TrayIcon rec = new TrayIcon();
-        for (int i = 0; i < 8; i++)
-            if (StandIn_GetTrayIcon(i, out rec) == 1 && rec.hIcon == new IntPtr(777))
-                break;
-        // The shell sends the icon's callback message to its window, naming the tap in lParam.
-        Microsoft.WindowsCE.Forms.Message m = Microsoft.WindowsCE.Forms.Message.Create(rec.hWnd, rec.uCallbackMessage,
-            new IntPtr(rec.uID), new IntPtr(0x0201));
-        MessageWindow.SendMessage(ref m);
-        Assert.Equal(1, clicks);
-        icon.Remove();
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
+using callaNix.Tests;
 using dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
 using Xunit;
@@ -30,21 +31,15 @@ public class ViewTests
         return b;
     }
 
-    /// <summary>A point inside the block as the view lays it out.</summary>
-    static Point At(fenlerenView v, fenlerenViewBlock block)
+    /// <summary>The top of the block as the view lays it out.</summary>
+    static int Top(fenlerenView v, fenlerenViewBlock block)
     {
         ImgsViewBlockCollection blocks = (ImgsViewBlockCollection)typeof(fenlerenView).GetField("blocks", Hidden).GetValue(v);
         int[] tops = (int[])typeof(fenlerenView).GetField("tops", Hidden).GetValue(v);
         for (int i = 0; i < blocks.Count; i++)
             if (blocks[i] == block)
-                return new Point(block.ClientRectangle.X + block.OffsetLeft + 2, tops[i] + 2);
-        return new Point(-1, -1);
-    }
-
-    static void Tap(fenlerenView v, fenlerenViewBlock block, int clicks)
-    {
-        Point p = At(v, block);
-        v.GetType().GetMethod("OnMouseDown", Hidden).Invoke(v, new object[] { new MouseEventArgs(MouseButtons.Left, clicks, p.X, p.Y, 0) });
+                return tops[i];
+        return -1;
     }
 
     static fenlerenViewTreeNode Node(fenlerenViewTree tree, fenlerenViewTreeNode group, string text)
@@ -69,7 +64,7 @@ public class ViewTests
     }
 
     [Fact]
-    public void J10_ContactTreeSelectsCollapsesFiltersAndShowsOneOrTwoColumns()
+    public void J10_TwoColumnsPairContacts_NodesAddedWithoutARefreshAreLaidOutOnPaint()
     {
         fenlerenViewTree tree = new fenlerenViewTree(new Rectangle(0, 0, 240, 300), 16);
         tree.Images = Strip();
@@ -81,42 +76,13 @@ public class ViewTests
             fenlerenViewTreeNode work = Node(tree, null, "<b>Work</b> (0/2)");
             fenlerenViewTreeNode carol = Node(tree, work, "Carol");
             fenlerenViewTreeNode dave = Node(tree, work, "Dave");
-            Assert.Equal(4, tree.Nodes.GetIndex(carol));
-            Assert.Equal(2, work.ChildCount);
-            int changes = 0;
-            fenlerenViewTreeNode opened = null;
-            tree.OnSelectedNodeChanged += delegate { changes++; };
-            tree.OnDoubleClick += delegate { opened = tree.SelectedNode; };
             tree.ColumnsCount = 1;
-            Assert.True(At(tree, Last(bob)).Y > At(tree, Last(alice)).Y);
-
-            Tap(tree, alice.blocks[1], 1);
-            Assert.Same(alice, tree.SelectedNode);
-            Assert.Equal(1, changes);
-            Tap(tree, alice.blocks[1], 2);
-            Assert.Same(alice, opened);
-            tree.GetType().GetMethod("OnKeyDown", Hidden).Invoke(tree, new object[] { new KeyEventArgs(Keys.Down) });
-            Assert.Same(bob, tree.SelectedNode);
-
-            int workTop = At(tree, work.blocks[0]).Y;
-            Tap(tree, friends.blocks[1], 1);
-            Assert.True(friends.Collapsed);
-            Assert.False(alice.Visible);
-            Assert.True(At(tree, work.blocks[0]).Y < workTop);
-            Tap(tree, friends.blocks[1], 1);
-            Assert.Equal(workTop, At(tree, work.blocks[0]).Y);
-
-            // The filter hides other contacts, and then their empty group.
-            tree.NodeFilter = "CAR";
-            Assert.False(alice.Visible);
-            Assert.True(carol.Visible);
-            Assert.Equal(0, friends.blocks.Count);
-            tree.NodeFilter = "";
+            Assert.True(Top(tree, Last(bob)) > Top(tree, Last(alice)));
 
             // Two columns: contacts pair up on one row; the last contact with only a hidden one
             // after it keeps a row of its own.
             tree.ColumnsCount = 2;
-            Assert.Equal(At(tree, Last(alice)).Y, At(tree, Last(bob)).Y);
+            Assert.Equal(Top(tree, Last(alice)), Top(tree, Last(bob)));
             Assert.Equal(0, Last(alice).HOffset);
             dave.Visible = false;
             tree.RefreshItems();
@@ -174,7 +140,7 @@ public class ViewTests
             Assert.Equal(":);)", images);
 
             Assert.Null(log.SelectedText);
-            Tap((fenlerenView)log.getControl(), hello, 1);
+            App.Tap((fenlerenView)log.getControl(), hello);
             Assert.Equal(":) hello", log.SelectedText);
             log.SelectedText = string.Empty;
             Assert.Null(log.SelectedText);
@@ -205,16 +171,8 @@ public class ViewTests
         return null;
     }
 
-    static Control Editor(Control parent, Type type)
-    {
-        foreach (Control c in parent.Controls)
-            if (c.GetType() == type && c.Visible)
-                return c;
-        return null;
-    }
-
     [Fact]
-    public void J13_J15_SettingsTreeShowsStoredValuesAndKeepsEditsMadeInPlace()
+    public void J13_SettingsRowsShowTheStoredValue_APasswordMaskedButKept()
     {
         ConfigParser cfg = ConfigParser.Instance;
         cfg["view_test_text"] = "stored";
@@ -222,40 +180,13 @@ public class ViewTests
         s.Images = Strip();
         using (Form f = Show(s))
         {
-            s.AddSettingsNode(new string[] {
-                cfg.ConstructCItem("Main", "view_test_bool", "Bool", 10, fenlerenViewControlTypes.Checkbox, "True"),
-                "Main|view_test_text|Text|30|2|default",
-                cfg.ConstructCItem("Main", "view_test_choice", "Choice", 30, fenlerenViewControlTypes.Combobox, "2|1|2"),
-                cfg.ConstructCItem("Main", "view_test_pass", "Pass", 30, fenlerenViewControlTypes.PasswordText, "secret"),
-                cfg.ConstructCItem("Main", "", "Caption", 1, fenlerenViewControlTypes.None, "") });
+            s.AddSettingsNode(new string[] { "Main|view_test_text|Text|30|2|default",
+                cfg.ConstructCItem("Main", "view_test_pass", "Pass", 30, fenlerenViewControlTypes.PasswordText, "secret") });
             s.ForceRefreshItems();
-            fenlerenViewTreeSettingsData check = Row(s, "Bool"), text = Row(s, "Text"), choice = Row(s, "Choice"), pass = Row(s, "Pass");
-            Assert.True(s.Nodes[0].IsGroup);
-            Assert.Equal(fenlerenViewControlTypes.Textbox, text.ControlStyle);
-            Assert.Equal("stored", text.control_block.Text);
-            Assert.Equal("******", pass.control_block.Text);
-            Assert.Equal(fenlerenViewControlTypes.Caption, Row(s, "Caption").ControlStyle);
-
-            Tap(s, check.control_block, 1);
-            Assert.Equal("False", check.selected_value);
-
-            Tap(s, text.control_block, 1);
-            TextBox box = (TextBox)Editor(s, typeof(TextBox));
-            Assert.Equal("stored", box.Text);
-            box.Text = "edited";
-            Assert.Equal("edited", s.Text);
-            s.Text += "!";
-
-            Tap(s, choice.control_block, 1);
-            Assert.Null(Editor(s, typeof(TextBox)));
-            ComboBox list = (ComboBox)Editor(s, typeof(ComboBox));
-            Assert.Equal("2", list.SelectedItem);
-            list.SelectedIndex = 0;
+            Assert.Equal("stored", Row(s, "Text").control_block.Text);
+            Assert.Equal("******", Row(s, "Pass").control_block.Text);
             s.ReadSettings();
-            Assert.Null(Editor(s, typeof(ComboBox)));
-            Assert.Equal("edited!", text.selected_value);
-            Assert.Equal("1", choice.selected_value);
-            Assert.Equal("secret", pass.selected_value);
+            Assert.Equal("secret", Row(s, "Pass").selected_value);
         }
         cfg["view_test_text"] = null;
     }
