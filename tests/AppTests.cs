@@ -325,7 +325,7 @@ namespace callaNix.Tests
             GSTextBox say = Iface(OpenChat(App.Contact("340001", "Eva", "Clip", dalreNorProtocolStatus.Online))).stb;
             app.Ui(delegate { say.Text = "hello"; say.SelectAll(); });
             app.Press("INTF_COPY");
-            Assert.Equal("hello", fenlerenClipboard.Text);
+            Assert.Equal("hello", Clip());
             app.Ui(delegate { say.Text = "say "; say.SelectionStart = 4; });
             app.Press("INTF_PASTE");
             Assert.Equal("say hello", say.Text);
@@ -335,7 +335,7 @@ namespace callaNix.Tests
             Click(Item("Add contact"));
             Type(Input, "12345");
             app.Press("INTF_COPY");
-            Assert.Equal("12345", fenlerenClipboard.Text);
+            Assert.Equal("12345", Clip());
             app.Press("INTF_PASTE");
             Assert.Equal("1234512345", Input.Text);
             app.Press("INTF_CLOSEWIN");
@@ -345,11 +345,19 @@ namespace callaNix.Tests
             Edit("interface_logname");
             string name = Settings.treeSettings.Text;
             app.Press("INTF_COPY");
-            Assert.Equal(name, fenlerenClipboard.Text);
+            Assert.Equal(name, Clip());
             app.Press("INTF_PASTE");
             Assert.Equal(name + name, Settings.treeSettings.Text);
             app.Press("INTF_CLOSEWIN");
             Assert.Equal(stored, cfg["interface_logname"]);
+        }
+
+        /// <summary>The clipboard as the program reads it, on its UI thread.</summary>
+        string Clip()
+        {
+            string text = null;
+            app.Ui(delegate { text = fenlerenClipboard.Text; });
+            return text;
         }
 
         int Ctrl(Control c, Keys key)

@@ -68,8 +68,7 @@ namespace dalreNor.Core
     }
 
     /// <summary>
-    /// The system clipboard as text: "" when empty; never throws. The calls run on an STA thread
-    /// when the caller's is not one.
+    /// The system clipboard as text: "" when empty; never throws.
     /// </summary>
     public class fenlerenClipboard
     {
@@ -93,6 +92,10 @@ namespace dalreNor.Core
             }
         }
 
+        /// <summary>
+        /// Windows Forms wants an STA thread for the clipboard and Main is MTA: where the runtime
+        /// refuses, the work moves to an STA thread.
+        /// </summary>
         private static void Run(ThreadStart work)
         {
             ThreadStart safe = delegate()
@@ -105,15 +108,20 @@ namespace dalreNor.Core
                 {
                 }
             };
-            if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
+            try
             {
-                safe();
-                return;
+                work();
             }
-            Thread t = new Thread(safe);
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            t.Join();
+            catch (ThreadStateException)
+            {
+                Thread t = new Thread(safe);
+                t.SetApartmentState(ApartmentState.STA);
+                t.Start();
+                t.Join();
+            }
+            catch
+            {
+            }
         }
     }
 }
