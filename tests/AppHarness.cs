@@ -278,6 +278,15 @@ namespace callaNix.Tests
             throw new TimeoutException("no " + typeof(T).Name);
         }
 
+        /// <summary>Forgets the events raised so far.</summary>
+        public void Drain()
+        {
+            object o;
+            while (ev.TryTake(out o))
+            {
+            }
+        }
+
         public void Login()
         {
             ic.Connect();
