@@ -46,6 +46,7 @@ namespace callaNix.Tests
             s["interface_disablewelcomescreen"] = "True";
             s["interface_hideoffline"] = "False";
             s["interface_columnscount"] = "2";
+            s.isFirstRun = false;
             File.Delete(s.settings_apppath + "contacts.cdb");
             Prepare(s);
 

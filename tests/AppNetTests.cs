@@ -122,6 +122,15 @@ namespace callaNix.Tests
             app.Ui(delegate { typeof(Form).GetMethod(on, Hidden).Invoke(app.Form, new object[] { EventArgs.Empty }); });
         }
 
+        /// <summary>The texts of the row the tree draws for the node.</summary>
+        protected static string Drawn(fenlerenViewTreeNode node)
+        {
+            string s = string.Empty;
+            for (int i = 0; i < node.blocks.Count; i++)
+                s += node.blocks[i].Text;
+            return s;
+        }
+
         protected fenlerenTab Tabs
         {
             get { return app.Form.tabControl; }
@@ -154,9 +163,11 @@ namespace callaNix.Tests
                 Assert.Equal("<b>Friends</b> (0/1)", Face(bob).group.Text);
                 Assert.Equal(bob.ImageIndex, Face(bob).node.ImageIndex);
             });
+            app.Ui(delegate { Tabs.SelectedIndex = 0; });
+            string online = "*IMG" + (bob.ImageIndex + 1) % 16 + "," + (bob.ImageIndex + 1) / 16, offline = "*IMG" + bob.ImageIndex % 16 + "," + bob.ImageIndex / 16;
             using (new Peer(app, "100002", "secret2"))
-                Assert.True(app.WaitFor(() => Face(bob).node.ImageIndex == bob.ImageIndex + 1 && Face(bob).group.Text == "<b>Friends</b> (1/1)"));
-            Assert.True(app.WaitFor(() => Face(bob).node.ImageIndex == bob.ImageIndex && Face(bob).group.Text == "<b>Friends</b> (0/1)"));
+                Assert.True(app.WaitFor(() => Drawn(Face(bob).node).Contains(online) && Drawn(Face(bob).group).Contains("(1/1)")));
+            Assert.True(app.WaitFor(() => Drawn(Face(bob).node).Contains(offline) && Drawn(Face(bob).group).Contains("(0/1)")));
         }
 
         [Fact]

@@ -21,7 +21,10 @@ namespace callaNix.Tests
     public abstract class AppDriver
     {
         protected const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
-        protected static ConfigParser cfg = ConfigParser.Instance;
+        protected static ConfigParser cfg
+        {
+            get { return ConfigParser.Instance; }
+        }
         protected App app;
 
         protected static ContactIFace Iface(ContactItem ci)
@@ -46,6 +49,34 @@ namespace callaNix.Tests
             {
                 using (Timer t = App.Answer(button))
                     action();
+            });
+        }
+
+        protected ConfigView Settings
+        {
+            get { return (ConfigView)app.Field("cfview"); }
+        }
+
+        /// <summary>
+        /// A tap on the settings row of the key, on the shown page, and the value typed or picked
+        /// in the editor that opens.
+        /// </summary>
+        protected void Edit(string key, string value = null)
+        {
+            app.Ui(delegate
+            {
+                fenlerenViewTreeSettings tree = Settings.treeSettings;
+                for (int i = 0; i < tree.Nodes.Count; i++)
+                {
+                    fenlerenViewTreeSettingsData data = tree.Nodes[i].Tag as fenlerenViewTreeSettingsData;
+                    if (data != null && data.value[1] == key)
+                        App.Tap(tree, data.control_block);
+                }
+                foreach (Control c in tree.Controls)
+                    if (value != null && c.Visible && c is TextBox)
+                        c.Text = value;
+                    else if (value != null && c.Visible && c is ComboBox)
+                        ((ComboBox)c).SelectedItem = value;
             });
         }
     }
@@ -132,34 +163,6 @@ namespace callaNix.Tests
         void Type(TextBox box, string text)
         {
             app.Ui(delegate { box.Text = text; });
-        }
-
-        ConfigView Settings
-        {
-            get { return (ConfigView)app.Field("cfview"); }
-        }
-
-        /// <summary>
-        /// A tap on the settings row of the key, on the shown page, and the value typed or picked
-        /// in the editor that opens.
-        /// </summary>
-        void Edit(string key, string value = null)
-        {
-            app.Ui(delegate
-            {
-                fenlerenViewTreeSettings tree = Settings.treeSettings;
-                for (int i = 0; i < tree.Nodes.Count; i++)
-                {
-                    fenlerenViewTreeSettingsData data = tree.Nodes[i].Tag as fenlerenViewTreeSettingsData;
-                    if (data != null && data.value[1] == key)
-                        App.Tap(tree, data.control_block);
-                }
-                foreach (Control c in tree.Controls)
-                    if (value != null && c.Visible && c is TextBox)
-                        c.Text = value;
-                    else if (value != null && c.Visible && c is ComboBox)
-                        ((ComboBox)c).SelectedItem = value;
-            });
         }
 
         [Fact]
@@ -467,7 +470,7 @@ namespace callaNix.Tests
 
     public class AppLifeTests : AppDriver, IClassFixture<AppLifeTests.FirstRun>
     {
-        /// <summary>The first start, with a contacts.cdb and the welcome screen on.</summary>
+        /// <summary>The first start from the shipped callaNix.cfg, with a contacts.cdb.</summary>
         public class FirstRun : App
         {
             protected override void Prepare(ConfigParser s)
@@ -477,9 +480,19 @@ namespace callaNix.Tests
                 list.Add(App.Contact("300003", "Dave", "Friends", dalreNorProtocolStatus.Offline));
                 list.Add(App.Contact("300004", "Carol", "Work", dalreNorProtocolStatus.Offline));
                 list.Save(s.settings_apppath + "contacts.cdb", true);
-                s["interface_disablewelcomescreen"] = "False";
-                s.isFirstRun = true;
+                File.Copy(Path.Combine(s.settings_apppath, "..", "..", "..", "src", "callaNix", "app", "callaNix.cfg"), s.settings_apppath + "callaNix.cfg", true);
+                s = Started();
+                s["icq_server"] = "127.0.0.1";
+                s["icq_serverport"] = Port.ToString();
             }
+        }
+
+        /// <summary>The settings as a new start of the program reads them.</summary>
+        static ConfigParser Started()
+        {
+            FieldInfo instance = typeof(ConfigParser).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic);
+            instance.SetValue(null, Activator.CreateInstance(typeof(ConfigParser), true));
+            return ConfigParser.Instance;
         }
 
         public AppLifeTests(FirstRun app)
@@ -496,7 +509,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J1_J2_J17_StartsOnTheSplashWithTheSavedList_TapSetsUpThenConnects_CloseAsksThenSaves()
+        public void J1_J2_J10_J17_StartsOnTheSplashWithTheSavedList_TapSetsUpThenConnectsToTheListWithItsFilter_CloseAsksThenSaves()
         {
             gsForm f = app.Form;
             string shown = string.Empty;
@@ -514,14 +527,29 @@ namespace callaNix.Tests
             Assert.Equal("Tap here to set up", app.Field("status_string"));
             TapSplashText();
             Assert.Equal("Settings", Status);
-            app.Press("INTF_CLOSEWIN");
+            app.Ui(delegate { Settings.cbSettings.Text = "ICQ"; });
+            Edit("icq_uin", "100001");
+            Edit("icq_password", "secret");
+            app.Press("INTF_OK");
             Assert.Equal("SplashScreen", Status);
+            ConfigParser next = (ConfigParser)Activator.CreateInstance(typeof(ConfigParser), true);
+            Assert.False(next.isFirstRun);
+            Assert.Equal("100001", next["icq_uin"]);
 
             string cdb = cfg.settings_apppath + "contacts.cdb";
             File.Delete(cdb);
             TapSplashText();
             Assert.True(app.WaitFor(() => f.tabControl.Visible && File.Exists(cdb), 20000));
             Assert.Equal("Normal", Status);
+            TextBox filter = (TextBox)app.Field("FilterTextBox");
+            app.Ui(delegate
+            {
+                Assert.Equal(f.tabControl[0].ClientSize, f.treeView.Size);
+                Assert.True(filter.Visible && filter.Bottom < f.treeView.Height && filter.Left > f.treeView.Width / 3);
+                filter.Text = "bo";
+            });
+            Key(filter, Keys.Return);
+            Assert.False(Iface(Global.Contacts.Find("ICQ\\300003")).node.Visible);
 
             File.Delete(cdb);
             dalreNorProtocolPlugin icq = (dalreNorProtocolPlugin)Global.InstalledProtocols["ICQ"];

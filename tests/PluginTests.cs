@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using dalreNor.Controls;
+using dalreNor.Controls.fenlerenView;
 using dalreNor.Core;
 using dalreNor.Plugins.AntiSpam;
 using dalreNor.Plugins.Dialer;
@@ -248,6 +249,7 @@ namespace callaNix.Tests
                 try
                 {
                     dp.Start();
+                    Assert.Contains("|" + (int)fenlerenViewControlTypes.Combobox + "|" + connection + "|", dp.StartConfig(null).value[0]);
                     dalreNorNetworkErrorMessage err = new dalreNorNetworkErrorMessage();
                     err.status = dalreNorNetworkStatus.NetworkError;
                     err.protocol = "TESTP";

@@ -44,7 +44,6 @@ namespace IcqServer
             IPEndPoint ep = (IPEndPoint)sock.RemoteEndPoint;
             peer = ep.ToString();
             ip = ep.Address.GetAddressBytes();
-            sock.ReceiveTimeout = 360000;
         }
 
         public bool Invisible
@@ -58,7 +57,7 @@ namespace IcqServer
         }
 
         /// <summary>
-        /// Reads FLAPs until ch4, a close, 360 s of silence or a malformed packet.
+        /// Reads FLAPs until ch4, a close or a malformed packet.
         /// </summary>
         public void Run()
         {

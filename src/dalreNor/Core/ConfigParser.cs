@@ -49,8 +49,9 @@ namespace dalreNor.Core
         {
             settings_apppath = Path.GetDirectoryName(typeof(ConfigParser).Assembly.Location) + Path.DirectorySeparatorChar;
             settings_LogPath = settings_apppath + "debug\\";
-            isFirstRun = !File.Exists(ConfigFile);
             ReadPairs(ConfigFile, _values);
+            // The shipped callaNix.cfg marks the first run; the first save after it drops the mark.
+            isFirstRun = !File.Exists(ConfigFile) || this["firstrun"] == "True";
             ReadPairs(settings_apppath + ReadConfigValue("interface_langfile", "english.lang"), _lang);
             settings_codepage = ReadIntValue("interface_codepage", 1251);
             // VGA devices report 192 dpi against 96 on QVGA ones.
@@ -122,6 +123,8 @@ namespace dalreNor.Core
         public void Save()
         {
             ArrayList keys;
+            if (!isFirstRun)
+                this["firstrun"] = null;
             lock (_values) keys = new ArrayList(_values.Keys);
             keys.Sort();
             StringBuilder sb = new StringBuilder();

@@ -616,6 +616,8 @@ namespace dalreNor.Interface
                     this.tabControl.Visible = true;
                     this.treeView.Visible = true;
                     this.show_contactlist = true;
+                    // The pages got their size only now that the tab control is laid out.
+                    ResizeContactsPage();
                     this.tabControl.Invalidate();
                     // The splash images are not drawn again once the contact list is showing.
                     DisposeImages();

@@ -12,15 +12,9 @@ namespace dalreNor.Controls.fenlerenView
     public class fenlerenViewTreeNode
     {
         public object Tag;
-        public string Text = string.Empty;
-        /// <summary>
-        /// Icon tokens drawn between the status icon and the text.
-        /// </summary>
-        public string BeforeText = string.Empty;
-        /// <summary>
-        /// Status tile in the tree's strip, 16 tiles a row; -1 draws none.
-        /// </summary>
-        public int ImageIndex = -1;
+        private string text = string.Empty;
+        private string before_text = string.Empty;
+        private int image_index = -1;
         public bool IsGroup = false;
         public int Level = 0;
         public bool Collapsed = false;
@@ -36,6 +30,41 @@ namespace dalreNor.Controls.fenlerenView
         private int anim_cycles;
         private int anim_frame;
         private int anim_time;
+
+        public string Text
+        {
+            get { return text; }
+            set { text = value; Changed(); }
+        }
+
+        /// <summary>
+        /// Icon tokens drawn between the status icon and the text.
+        /// </summary>
+        public string BeforeText
+        {
+            get { return before_text; }
+            set { before_text = value; Changed(); }
+        }
+
+        /// <summary>
+        /// Status tile in the tree's strip, 16 tiles a row; -1 draws none.
+        /// </summary>
+        public int ImageIndex
+        {
+            get { return image_index; }
+            set { image_index = value; Changed(); }
+        }
+
+        /// <summary>
+        /// A changed row is laid out again and drawn at once.
+        /// </summary>
+        private void Changed()
+        {
+            if (owner == null)
+                return;
+            owner.tree.nodes_changed = true;
+            owner.tree.Invalidate();
+        }
 
         /// <summary>
         /// The flat list the node is in; its children follow it there.

@@ -125,7 +125,7 @@ namespace dalreNor.Plugins.Dialer
             secs.name = ConfigParser.Instance.GetLangValue("[plug.dialer]sectname");
 
             secs.value = new string[] {
-                ConfigParser.Instance.ConstructCItem(secs.name, "dialer_connection", "[plug.dialer]connection", 30, fenlerenView.fenlerenViewControlTypes.Combobox, strconn),
+                ConfigParser.Instance.ConstructCItem(secs.name, "dialer_connection", "[plug.dialer]connection", 30, fenlerenView.fenlerenViewControlTypes.Combobox, _connection + "|" + strconn),
             };
 
             return secs;
