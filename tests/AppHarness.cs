@@ -173,15 +173,15 @@ namespace callaNix.Tests
         }
 
         /// <summary>A finger down and up at (x, y) on the control; clicks 2 is a double tap.</summary>
-        public static void Tap(Control c, int x, int y, int clicks = 1)
+        public static void Tap(Control c, int x, int y, int clicks = 1, MouseButtons button = MouseButtons.Left)
         {
-            MouseEventArgs e = new MouseEventArgs(MouseButtons.Left, clicks, x, y, 0);
+            MouseEventArgs e = new MouseEventArgs(button, clicks, x, y, 0);
             typeof(Control).GetMethod("OnMouseDown", Hidden).Invoke(c, new object[] { e });
             typeof(Control).GetMethod("OnMouseUp", Hidden).Invoke(c, new object[] { e });
         }
 
         /// <summary>A tap where the view shows its last block that is, belongs to or reads what.</summary>
-        public static void Tap(fenlerenView v, object what, int clicks = 1)
+        public static void Tap(fenlerenView v, object what, int clicks = 1, MouseButtons button = MouseButtons.Left)
         {
             v.Refresh();
             ImgsViewBlockCollection blocks = (ImgsViewBlockCollection)typeof(fenlerenView).GetField("blocks", Hidden).GetValue(v);
@@ -190,7 +190,7 @@ namespace callaNix.Tests
             for (int i = tops.Length - 1; i >= 0; i--)
                 if (blocks[i] == what || blocks[i].owner == what || Equals(blocks[i].Text, what))
                 {
-                    Tap(v, blocks[i].ClientRectangle.X + blocks[i].OffsetLeft + 2, tops[i] - scroll + 2, clicks);
+                    Tap(v, blocks[i].ClientRectangle.X + blocks[i].OffsetLeft + 2, tops[i] - scroll + 2, clicks, button);
                     return;
                 }
             throw new InvalidOperationException("not shown: " + what);

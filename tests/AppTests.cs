@@ -107,9 +107,9 @@ namespace callaNix.Tests
             return ((GroupNode)Global.Contacts.Groups[name]).tn;
         }
 
-        void Tap(fenlerenViewTreeNode node)
+        void Tap(fenlerenViewTreeNode node, MouseButtons button = MouseButtons.Left)
         {
-            app.Ui(delegate { App.Tap(app.Form.treeView, node); });
+            app.Ui(delegate { App.Tap(app.Form.treeView, node, 1, button); });
         }
 
         /// <summary>Enter on the contact opens its chat.</summary>
@@ -198,12 +198,19 @@ namespace callaNix.Tests
             Assert.Equal(app.Form.treeView.Nodes.GetIndex(friends) + 1, app.Form.treeView.Nodes.GetIndex(Iface(carol).node));
             Assert.Equal("Friends", carol.options["GroupName"]);
 
-            // A new group starts collapsed; the tap opens it.
-            Tap(friends);
+            // A new group starts collapsed; the tap opens it. The rename outlives a reload.
+            Arrive();
+            Tap(GroupOf("Friends"));
             Click(Item("Rename"));
+            Assert.Equal("Friends", Input.Text);
             Type(Input, "Best friends");
             app.Press("INTF_OK");
-            Assert.Equal("<b>Best friends</b>", friends.Text);
+            Arrive();
+            Assert.Equal("<b>Best friends</b> (0/1)", GroupOf("Best friends").Text);
+            string cdb = File.ReadAllText(cfg.settings_apppath + "contacts.cdb");
+            Assert.Contains("G\tBest friends\t", cdb);
+            Assert.DoesNotContain("G\tFriends\t", cdb);
+            Assert.Contains("GroupName=Best friends", cdb);
 
             Tap(Iface(carol).node);
             Click(Item("Sees me when invisible"));
@@ -250,6 +257,8 @@ namespace callaNix.Tests
             Tap(work);
             Assert.False(Iface(ann).node.Visible);
             Assert.Equal("Rename|-|Add contact|Create group|", Texts(Popup()));
+            Tap(work, MouseButtons.Right);
+            Assert.False(Iface(ann).node.Visible);
             Tap(work);
             Assert.True(Iface(ann).node.Visible);
 
@@ -272,6 +281,7 @@ namespace callaNix.Tests
             Assert.Equal("AntiSpam Dialer History ICQ KeepAlive Main settings Vibrate", string.Join(" ", (string[])pages.ToArray(typeof(string))));
 
             Edit("interface_hideoffline");
+            Edit("interface_hide_empty_groups");
             Edit("interface_logname", "Me");
             Edit("interface_columnscount", "1");
             app.Press("INTF_OK");
@@ -280,6 +290,7 @@ namespace callaNix.Tests
             Assert.Equal(1, app.Form.treeView.ColumnsCount);
             Assert.Equal("True", cfg["interface_hideoffline"]);
             Assert.False(Iface(dan).node.Visible);
+            Assert.NotEqual(0, GroupOf("Night").blocks.Count);
             Assert.True(SettingsMenu(1).Checked);
 
             Click(SettingsMenu(0));
@@ -290,6 +301,7 @@ namespace callaNix.Tests
 
             Click(SettingsMenu(0));
             Edit("interface_hideoffline");
+            Edit("interface_hide_empty_groups");
             Edit("interface_logname", "You");
             Edit("interface_columnscount", "2");
             app.Press("INTF_OK");
@@ -509,7 +521,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J1_J2_J10_J17_StartsOnTheSplashWithTheSavedList_TapSetsUpThenConnectsToTheListWithItsFilter_CloseAsksThenSaves()
+        public void J1_J2_J10_J11_J17_StartsOnTheSplashWithTheSavedList_TapSetsUpThenConnectsToTheListWithItsFilter_CloseAsksThenSavesListAndSettings()
         {
             gsForm f = app.Form;
             string shown = string.Empty;
@@ -556,10 +568,12 @@ namespace callaNix.Tests
             Answered("No", delegate { app.Press("INTF_CLOSEWIN"); });
             Assert.True(f.Visible);
             Assert.True(icq.Connected());
+            app.Ui(delegate { App.Item(app.Button("ICQ").DropDownMenu, "Invisible to all").PerformClick(); });
             Answered("Yes", delegate { app.Press("INTF_CLOSEWIN"); });
             Assert.True(f.IsDisposed);
             Assert.False(icq.Connected());
             Assert.Contains("C\t300003\tDave", File.ReadAllText(cdb));
+            Assert.Equal("2", ((ConfigParser)Activator.CreateInstance(typeof(ConfigParser), true))["icq_privacy_status"]);
         }
     }
 }

@@ -221,6 +221,9 @@ namespace callaNix.Tests
             {
                 kp.Start();
                 Assert.True(App.Until(() => Marshal.ReadInt32(resets) > before));
+                // One timer, whose first tick comes at once and the next after 10 s.
+                Thread.Sleep(500);
+                Assert.Equal(before + 1, Marshal.ReadInt32(resets));
             }
             finally
             {

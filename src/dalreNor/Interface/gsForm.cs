@@ -2309,8 +2309,8 @@ namespace dalreNor.Interface
 
         /// <summary>
         /// The settings view is read back first, so the comparisons below see the new values. The
-        /// updated flag keeps a second tree reload or a second empty-group change from running
-        /// after a reload has already happened.
+        /// updated flag keeps a second tree reload from running after a reload has already
+        /// happened; a reload does not apply the empty-group setting, so that change always runs.
         /// </summary>
         private void HideSettings()
         {
@@ -2355,7 +2355,7 @@ namespace dalreNor.Interface
             }
 
             bool hide_empty_groups = settings.ReadBoolValue("interface_hide_empty_groups", true);
-            if (hide_empty_groups != _last_hideemptygroups & !updated)
+            if (hide_empty_groups != _last_hideemptygroups)
             {
                 treeView.HideEmptyGroup = hide_empty_groups;
                 updated = true;
@@ -2407,7 +2407,7 @@ namespace dalreNor.Interface
         
         /// <summary>
         /// Applies the rename typed on the input screen. Group captions are wrapped in &lt;b&gt;
-        /// again, because RenameMI_Click stripped the tags for editing.
+        /// again, because RenameMI_Click offers the group's name alone for editing.
         /// </summary>
         private void RenameContact()
         {
@@ -2420,6 +2420,14 @@ namespace dalreNor.Interface
 
             if(FormStatus == fenlerenInterfaceStatus.RenameGroup)
             {
+                // The list is built again from the group's key and its members' GroupName.
+                GroupNode gn = (GroupNode)cNode.Tag;
+                int start = treeView.Nodes.GetIndex(cNode) + 1;
+                for (int i = start; i < start + cNode.ChildCount; i++)
+                    ((ContactItem)treeView.Nodes[i].Tag).options["GroupName"] = this.cTextBox.Text;
+                Global.Contacts.Groups.Remove(gn.Key);
+                gn.Key = gn.Text = this.cTextBox.Text;
+                Global.Contacts.Groups[gn.Key] = gn;
                 cNode.Text = "<b>"+this.cTextBox.Text+"</b>";
             }
 
@@ -3520,7 +3528,7 @@ namespace dalreNor.Interface
             if (node.Tag.GetType() != typeof(ContactItem))
             {
                 this.FormStatus = fenlerenInterfaceStatus.RenameGroup;
-                this.cTextBox.Text = node.Text.Replace("<b>", "").Replace("</b>", "");
+                this.cTextBox.Text = ((GroupNode)node.Tag).Text;
                 this.cNode = node;
                 return;
             }
@@ -3672,11 +3680,12 @@ namespace dalreNor.Interface
                 return;
             }
 
-            // The contact file is saved only on a real close, not on a cancelled one.
+            // The contact file and the settings are saved only on a real close, not on a cancelled one.
             if (settings.settings_contactsdb == string.Empty)
                 Global.Contacts.Save(settings.settings_apppath + "contacts.cdb", this.interface_save_autoadded);
             else
                 Global.Contacts.Save(settings.settings_contactsdb, this.interface_save_autoadded);
+            settings.Save();
         }
 
         /// <summary>

@@ -7,12 +7,8 @@ namespace dalreNor.Plugins.KeepAlive
     {
         public void Start()
         {
+            // Creates KeepAlive when enabled.
             ReadConfig();
-
-            // Only creates KeepAlive when enabled. ReadConfig above may already have created it,
-            // and this then replaces that instance.
-            if (_enable_ka)
-                ka = new KeepAlive();
         }
 
         public string Name()
