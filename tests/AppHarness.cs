@@ -37,7 +37,7 @@ namespace callaNix.Tests
             Port = Server.Start(0);
 
             Reset();
-            ConfigParser s = ConfigParser.Instance;
+            ConfigParser s = Started();
             s["icq_server"] = "127.0.0.1";
             s["icq_serverport"] = Port.ToString();
             s["icq_uin"] = "100001";
@@ -68,6 +68,15 @@ namespace callaNix.Tests
         /// <summary>Settings and files a fixture wants before the program starts.</summary>
         protected virtual void Prepare(ConfigParser s)
         {
+        }
+
+        /// <summary>The settings as a new start of the program reads them from the shipped callaNix.cfg.</summary>
+        public static ConfigParser Started()
+        {
+            string dir = ConfigParser.Instance.settings_apppath;
+            File.Copy(Path.Combine(dir, "..", "..", "..", "src", "callaNix", "app", "callaNix.cfg"), dir + "callaNix.cfg", true);
+            typeof(ConfigParser).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, Activator.CreateInstance(typeof(ConfigParser), true));
+            return ConfigParser.Instance;
         }
 
         /// <summary>Fresh process-wide state, as at the start of the program.</summary>

@@ -492,19 +492,10 @@ namespace callaNix.Tests
                 list.Add(App.Contact("300003", "Dave", "Friends", dalreNorProtocolStatus.Offline));
                 list.Add(App.Contact("300004", "Carol", "Work", dalreNorProtocolStatus.Offline));
                 list.Save(s.settings_apppath + "contacts.cdb", true);
-                File.Copy(Path.Combine(s.settings_apppath, "..", "..", "..", "src", "callaNix", "app", "callaNix.cfg"), s.settings_apppath + "callaNix.cfg", true);
                 s = Started();
                 s["icq_server"] = "127.0.0.1";
                 s["icq_serverport"] = Port.ToString();
             }
-        }
-
-        /// <summary>The settings as a new start of the program reads them.</summary>
-        static ConfigParser Started()
-        {
-            FieldInfo instance = typeof(ConfigParser).GetField("_instance", BindingFlags.Static | BindingFlags.NonPublic);
-            instance.SetValue(null, Activator.CreateInstance(typeof(ConfigParser), true));
-            return ConfigParser.Instance;
         }
 
         public AppLifeTests(FirstRun app)

@@ -113,6 +113,16 @@ public class ViewTests
         return (ImgsViewBlockCollection)typeof(fenlerenView).GetField("blocks", Hidden).GetValue(log.getControl());
     }
 
+    /// <summary>The top of the log's last block that holds the text.</summary>
+    static int Top(ImgsChatDialogControl log, string text)
+    {
+        ImgsViewBlockCollection blocks = Blocks(log);
+        for (int i = blocks.Count - 1; i >= 0; i--)
+            if (blocks[i].Text.Contains(text))
+                return Top((fenlerenView)log.getControl(), blocks[i]);
+        return -1;
+    }
+
     [Fact]
     public void J4_J15_ChatLogShowsMessagesWithSmileysAndGivesTheTappedMessage()
     {
@@ -161,6 +171,19 @@ public class ViewTests
         Assert.True(sk[1].HOffset > 0);
         Assert.Equal("hello ", sk[sk.Count - 1].Text);
         skype.getControl().Dispose();
+
+        // A message of two lines gives each line a row of its own, and the next message's first
+        // row (its time, the last "12:00") comes below them, in both styles.
+        foreach (string style in new string[] { "default", "skype" })
+        {
+            ImgsChatDialogControl two = Global.RegisteredDialogs.CreateDialog(style, bob);
+            two.InitControl(new Rectangle(0, 0, 240, 200));
+            two.AddMessage(Message(bob, me, "line one\nline two", dalreNorMessageDirection.Incoming));
+            two.AddMessage(Message(me, bob, "next", dalreNorMessageDirection.Outgoing));
+            Assert.True(Top(two, "line one") < Top(two, "line two"), style);
+            Assert.True(Top(two, "line two") < Top(two, "12:00"), style);
+            two.getControl().Dispose();
+        }
     }
 
     static fenlerenViewTreeSettingsData Row(fenlerenViewTreeSettings s, string caption)

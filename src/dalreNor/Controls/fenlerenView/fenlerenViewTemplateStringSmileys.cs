@@ -112,6 +112,8 @@ namespace dalreNor.Controls.fenlerenView
             }
             //текст для обработки
             srctext = ProcessSpaceSmileys(srctext);
+            // A lone "\n" breaks the line too, as the "\r\n" searched for below.
+            srctext = srctext.Replace("\r\n", "\n").Replace("\n", "\r\n");
 
             // Blocks from blockcount onward belong to the current line and are resized together
             // when a taller item joins it.
