@@ -99,6 +99,7 @@ namespace callaNix.Tests
             ui.Join(10000);
             Server.Stop();
             Reset();
+            Started();
             Directory.Delete(Dir, true);
         }
 

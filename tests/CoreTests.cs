@@ -12,7 +12,10 @@ namespace callaNix.Tests
     /// </summary>
     public class CoreTests
     {
-        static ConfigParser cfg = ConfigParser.Instance;
+        static ConfigParser cfg
+        {
+            get { return ConfigParser.Instance; }
+        }
 
         [Fact]
         public void J13_SettingsAndLanguageRoundTripThroughTheirFiles()
@@ -20,6 +23,8 @@ namespace callaNix.Tests
             cfg["core_test_text"] = "a=b\\c\r\nline2";
             Assert.Equal(7, cfg.ReadIntValue("core_test_int", 7));
             Assert.True(cfg.ReadBoolValue("core_test_bool", true));
+            // As when the settings view closes: the save drops the first-run mark.
+            cfg.isFirstRun = false;
             cfg.Save();
             try
             {
