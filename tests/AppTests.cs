@@ -262,7 +262,9 @@ namespace callaNix.Tests
             Tap(work);
             Assert.True(Iface(ann).node.Visible);
 
-            Tap(Iface(ann).node);
+            Tap(Iface(ann).node, MouseButtons.Right);
+            Assert.Same(Iface(ann).node, app.Form.treeView.SelectedNode);
+            Assert.True(Iface(ann).node.Visible);
             Menu.MenuItemCollection items = Popup();
             Assert.False(items[0].Enabled);
             Assert.Equal("310001|Send message|Request info|Sees me when invisible|Rename|Delete|-|Save to server|Delete from server|-|Add contact|Create group|Move to group|",

@@ -515,6 +515,21 @@ namespace dalreNor.Controls.fenlerenView
         }
 
         /// <summary>
+        /// Another button than the left one selects the row under it, as the tap that
+        /// begins a tap-and-hold does, so the popup menu acts on that row.
+        /// </summary>
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            base.OnMouseDown(e);
+            int index = e.Button == MouseButtons.Left ? -1 : BlockAt(e.X, e.Y);
+            if (index != -1 && NodeOf(blocks[index]) != null)
+            {
+                Focus();
+                SelectedNode = NodeOf(blocks[index]);
+            }
+        }
+
+        /// <summary>
         /// Scrolls the node's row into view when it is laid out.
         /// </summary>
         private void EnsureVisible(fenlerenViewTreeNode node)
