@@ -1,6 +1,8 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Net.NetworkInformation;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -129,10 +131,19 @@ namespace callaNix.Tests
                     App.Item(info.DropDownMenu, ConfigParser.Instance.GetLangValue("[plug.hist]delete_all")).PerformClick();
                 Assert.False(File.Exists(dir + "h1.txt") || File.Exists(dir + "h1.idx"));
                 Assert.Equal(0, new History("h1").Count);
+
+                // A device that gets no history menu still applies the settings.
+                Global.RunningDevice = "MSP";
+                HistoryPlugin msp = new HistoryPlugin();
+                msp.Start();
+                using (App.Answer("OK"))
+                    msp.ReadConfig();
+                msp.Stop();
             }
             finally
             {
                 hp.Stop();
+                Global.RunningDevice = "PPC";
                 ConfigParser.Instance["history_utf8history"] = old;
             }
         }
@@ -293,6 +304,20 @@ namespace callaNix.Tests
                 int cell = ConfigParser.Instance.smileys.Height;
                 App.Tap(sf, 3 + cell / 2, 1);
                 Assert.Equal(" " + code + " ", cf.stb.Text);
+
+                // One row high for five columns of the ten smileys: a column gives way to the
+                // scroll bar, whose last position shows the last smiley in the second column.
+                sf.Close();
+                main.ClientSize = new Size(105, 30);
+                App.Item(info.DropDownMenu, ConfigParser.Instance.GetLangValue("Smileys")).PerformClick();
+                foreach (Form f in Application.OpenForms)
+                    if (f is SmilesForm)
+                        sf = (SmilesForm)f;
+                ScrollBar bar = (ScrollBar)typeof(SmilesForm).GetField("vScrollBar", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sf);
+                bar.Value = bar.Maximum;
+                cf.stb.Text = string.Empty;
+                App.Tap(sf, 35, 1);
+                Assert.Equal(" " + defs[Array.IndexOf(defs, "9") - 1].Replace('_', ' ') + " ", cf.stb.Text);
             }
             finally
             {

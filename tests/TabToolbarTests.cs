@@ -15,6 +15,17 @@ public class TabToolbarTests
     {
         fenlerenTab tab = new fenlerenTab();
         tab.Size = new Size(240, 200);
+        Control strip = null;
+        foreach (Control c in tab.Controls)
+            if (c is fenlerenTabPanelEx)
+                strip = c;
+        // With no tab yet the strip paints empty and a tap selects nothing.
+        using (Bitmap b = new Bitmap(240, 20))
+        using (Graphics g = Graphics.FromImage(b))
+            typeof(Control).GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(strip, new object[] { new PaintEventArgs(g, strip.ClientRectangle) });
+        App.Tap(strip, 3, 3);
+        Assert.Null(tab.Selected);
+
         fenlerenTabItem contacts = tab.AddItem("Contacts", Color.Gray);
         fenlerenTabItem bob = tab.AddItem("Bob", Color.Silver);
         fenlerenTabItem carol = tab.AddItem("Carol", Color.Silver);
@@ -23,10 +34,6 @@ public class TabToolbarTests
         tab.SelectedIndexChanged += delegate { log.Add("enter " + tab.Selected.Text); };
         Assert.Same(contacts, tab.Selected);
 
-        Control strip = null;
-        foreach (Control c in tab.Controls)
-            if (c is fenlerenTabPanelEx)
-                strip = c;
         App.Tap(strip, carol.LCoord.X + 3, 3);
         Assert.Same(carol, tab.Selected);
         Assert.True(carol.tabsheet.Visible);

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using callaNix.Tests;
 using dalreNor.Controls.fenlerenView;
@@ -40,6 +41,22 @@ public class ViewTests
             if (blocks[i] == block)
                 return tops[i];
         return -1;
+    }
+
+    /// <summary>Runs the layout on a thread of its own and fails if it throws or does not end.</summary>
+    static void Ends(ThreadStart layout)
+    {
+        Exception error = null;
+        Thread t = new Thread(delegate() { try { layout(); } catch (Exception e) { error = e; } });
+        t.IsBackground = true;
+        t.Start();
+        Assert.True(t.Join(20000), "the layout does not end");
+        Assert.Null(error);
+    }
+
+    static int ContentWidth(fenlerenView v)
+    {
+        return (int)typeof(fenlerenView).GetProperty("ContentWidth", Hidden).GetValue(v, null);
     }
 
     static fenlerenViewTreeNode Node(fenlerenViewTree tree, fenlerenViewTreeNode group, string text)
@@ -84,6 +101,7 @@ public class ViewTests
             tree.ColumnsCount = 2;
             Assert.Equal(Top(tree, Last(alice)), Top(tree, Last(bob)));
             Assert.Equal(0, Last(alice).HOffset);
+            Assert.True(Last(alice).ClientRectangle.Right <= bob.blocks[0].ClientRectangle.X);
             dave.Visible = false;
             tree.RefreshItems();
             Assert.True(Last(carol).HOffset > 0);
@@ -95,6 +113,16 @@ public class ViewTests
                 tree.GetType().GetMethod("OnPaint", Hidden).Invoke(tree, new object[] { new PaintEventArgs(g, tree.ClientRectangle) });
             Assert.True(eve.blocks.Count > 0);
         }
+
+        // A list so narrow that the status image leaves the name no room.
+        Ends(delegate
+        {
+            fenlerenViewTree narrow = new fenlerenViewTree(new Rectangle(0, 0, 240, 300), 16);
+            narrow.Images = Strip();
+            narrow.Width = 240 - ContentWidth(narrow) + 24;
+            Node(narrow, Node(narrow, null, "<b>G</b>"), "Alice");
+            narrow.RefreshItems();
+        });
     }
 
     static dalreNorMessage Message(ContactItem from, ContactItem to, string text, dalreNorMessageDirection dir)
@@ -172,6 +200,25 @@ public class ViewTests
         Assert.Equal("hello ", sk[sk.Count - 1].Text);
         skype.getControl().Dispose();
 
+        // A line filled up to a smiley that wraps, then a word longer than a line; a word that
+        // only starts like an image code is text.
+        Ends(delegate
+        {
+            ImgsChatDialogControl full = Global.RegisteredDialogs.CreateDialog("default", bob);
+            full.InitControl(new Rectangle(0, 0, 240, 200));
+            fenlerenView v = (fenlerenView)full.getControl();
+            Font font = ((fenlerenViewTemplate)v.templates[1]).DefaultFont;
+            string fill = "a";
+            using (Bitmap b = new Bitmap(1, 1))
+            using (Graphics g = Graphics.FromImage(b))
+                while (g.MeasureString(fill + "a ", font).Width <= ContentWidth(v))
+                    fill += "a";
+            full.AddMessage(fill + " :) " + new string('W', 60), dalreNorMessageType.InfoReply);
+            full.AddMessage("*IMGx *IMG1 hi", dalreNorMessageType.InfoReply);
+            Assert.Equal("*IMGx ", Blocks(full)[Blocks(full).Count - 1].Text.Substring(0, 6));
+            v.Dispose();
+        });
+
         // A message of two lines gives each line a row of its own, and the next message's first
         // row (its time, the last "12:00") comes below them, in both styles.
         foreach (string style in new string[] { "default", "skype" })
@@ -208,6 +255,8 @@ public class ViewTests
             s.ForceRefreshItems();
             Assert.Equal("stored", Row(s, "Text").control_block.Text);
             Assert.Equal("******", Row(s, "Pass").control_block.Text);
+            // The label starts right of the indent kept for the rows of a page.
+            Assert.Equal(s.ChildNodesOffset, Row(s, "Text").node.blocks[0].ClientRectangle.X);
             s.ReadSettings();
             Assert.Equal("secret", Row(s, "Pass").selected_value);
         }

@@ -213,11 +213,13 @@ namespace ExtControls
 						color = cd.Color;
 						invalidateValue();
 					}
+					cd.Dispose();
                 }
                 catch (Exception)
                 {
                     ColorSelector cs = new ColorSelector();
                     bool rslt = cs.Execute(ref color);
+                    cs.Dispose();
                     if (rslt)
                         invalidateValue();
                 }

@@ -213,7 +213,7 @@ namespace dalreNor.CfgView
 					contsect+"|interface_columnscount|[s]columncount|10|3|2|1|2",
 					mainsect+"|interface_langfile|[s]langfile|30|3|english.lang|{0}",
 					mainsect+"|interface_show_tray_icon|[s]show_tray_icon|10|1|False",
-					mainsect+"|interface_taskbar_icon_position|[s]show_tray_icon|10|2|16",
+					mainsect+"|interface_taskbar_icon_position|[s]taskbar_icon_position|10|2|16",
 					contsect+"|interface_cl_filter|[s]show_cl_filter|10|1|True",
 					contsect+"|interface_hideoffline|[s]hideoffline|10|1|False",
 					dlgsect+"|interface_always_show_inputbox|[s]alwaysshowinputbox|10|1|False",
@@ -379,10 +379,9 @@ namespace dalreNor.CfgView
 				{
 					(tag as dalreNorConfigControlPlugin).CloseConfig();
 				}
-				// This removes items from the same Controls collection that the foreach is
-				// walking. The enumerator's handling of that decides which controls are actually
-				// reached.
-				foreach (System.Windows.Forms.Control ctl in tabControl.GetItem(i).tabsheet.Controls)
+				// A copy is walked, so every control is reached while the sheet's own collection
+				// shrinks.
+				foreach (System.Windows.Forms.Control ctl in new ArrayList(tabControl.GetItem(i).tabsheet.Controls))
 				{
 					tabControl.GetItem(i).tabsheet.Controls.Remove(ctl);
                     ctl.Parent=null;

@@ -306,8 +306,9 @@ namespace dalreNor.Controls
 
             pen.Dispose();
 
-			int begin = getFirstVisibleItem(topX);
-			int end =  getLastVisibleItem(begin);
+			// An empty panel has no tab to search for or draw.
+			int begin = collection.Count == 0 ? 0 : getFirstVisibleItem(topX);
+			int end = collection.Count == 0 ? -1 : getLastVisibleItem(begin);
 		
 			for (int i=begin;i<end+1;i++)
 			{
@@ -336,7 +337,12 @@ namespace dalreNor.Controls
         /// <param name="e"></param>
         protected override void OnMouseDown(MouseEventArgs e)
         {
-            // This throws on an empty collection, because the search returns index 0.
+            // With no tabs there is nothing to select.
+            if (collection.Count == 0)
+            {
+                base.OnMouseDown(e);
+                return;
+            }
             int newitem = getClickedItem(e.X);
             fenlerenTabItem nextitem = (fenlerenTabItem)collection[newitem];
 
@@ -374,6 +380,11 @@ namespace dalreNor.Controls
         /// <param name="e"></param>
 		protected override void OnMouseUp(MouseEventArgs e)
 		{
+			if (collection.Count == 0)
+			{
+				base.OnMouseUp(e);
+				return;
+			}
 			int newitem = getClickedItem(e.X);
 			fenlerenTabItem nextitem = (fenlerenTabItem)collection[newitem];
 

@@ -96,8 +96,11 @@ namespace dalreNor.Core
         }
         public int AddIcon(string filename, string name)
         {
-            System.Drawing.Icon ico = new Icon(System.IO.File.Open(filename, System.IO.FileMode.Open));
-            return AddIcon(ico, name);
+            using (System.IO.Stream s = System.IO.File.Open(filename, System.IO.FileMode.Open))
+            {
+                System.Drawing.Icon ico = new Icon(s);
+                return AddIcon(ico, name);
+            }
         }
         public int AddIcon(System.Drawing.Icon ico, string name)
         {

@@ -727,8 +727,7 @@ namespace dalreNor.Interface
 
             #region contact statuses
             // tmp is only used to test whether the prefix holds anything other than the birthday
-            // marker. The marker is then appended to BeforeText as it stands, so a call that finds
-            // the marker already present adds it again.
+            // marker. The marker is appended to BeforeText only when it is not there yet.
             if (ci.nsave["STATUS_BIRTHDAY"] == bool.TrueString)
             {
                 string tmp = ci_iface.node.BeforeText;
@@ -737,7 +736,7 @@ namespace dalreNor.Interface
 
                 if (tmp == string.Empty)
                     ci_iface.node.BeforeText = "*IMG12,6";
-                else
+                else if (tmp == ci_iface.node.BeforeText)
                     ci_iface.node.BeforeText += " *IMG12,6";
             }
 
@@ -751,7 +750,7 @@ namespace dalreNor.Interface
 
                 if (tmp == string.Empty)
                     ci_iface.node.BeforeText = "*IMG14,6";
-                else
+                else if (tmp == ci_iface.node.BeforeText)
                     ci_iface.node.BeforeText += " *IMG14,6";
             }
             #endregion
@@ -1009,7 +1008,7 @@ namespace dalreNor.Interface
             }
 
             // When the message's tab is the one showing, focus goes back to its input box.
-            if (tabControl.Selected.Tag.GetType() == typeof(ContactItem))
+            if (tabControl.Selected.Tag is ContactItem)
             {
                 ContactItem activecontact = (ContactItem)tabControl.Selected.Tag;
                 if (activecontact == ci)
@@ -2568,7 +2567,7 @@ namespace dalreNor.Interface
                 treeView.Height = p.ClientRectangle.Height;
 
                 int sideValue = settings.settings_vgamode ? 32 : 16;
-                FilterTextBox.Height = FilterTextBox.Height * (sideValue / 16);
+                FilterTextBox.Height = FilterTextBox.PreferredHeight * (sideValue / 16);
                 FilterTextBox.Top = treeView.Height - 2 - (FilterTextBox.Height);
                 FilterTextBox.Width = treeView.Width / 2 - 2 - treeView.ScrollBarWidth;
                 FilterTextBox.Left = FilterTextBox.Width + 1;

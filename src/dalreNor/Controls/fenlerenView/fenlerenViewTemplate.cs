@@ -18,6 +18,7 @@ namespace dalreNor.Controls.fenlerenView
 
         protected int DefaultFontID = -1;
         protected System.Drawing.Font _basefont;
+        private System.Drawing.Font _ownfont;
 
         protected Color _forecolor = Color.Black;
 
@@ -39,7 +40,7 @@ namespace dalreNor.Controls.fenlerenView
 
         public fenlerenViewTemplate()
         {
-            _basefont = new Font("Verdana", 8, FontStyle.Regular);
+            _basefont = _ownfont = new Font("Verdana", 8, FontStyle.Regular);
             bmp = new Bitmap(1, 1);
             g = Graphics.FromImage(bmp);
         }
@@ -52,11 +53,12 @@ namespace dalreNor.Controls.fenlerenView
         }
 
         /// <summary>
-        /// Owns the font, bitmap and graphics; a font set through DefaultFont is disposed here too.
+        /// Owns the font made here, the bitmap and the graphics; a font set through DefaultFont
+        /// stays with its owner.
         /// </summary>
         public void Dispose()
         {
-            _basefont.Dispose();
+            _ownfont.Dispose();
             bmp.Dispose();
             g.Dispose();
         }

@@ -70,10 +70,10 @@ namespace dalreNor.Controls.fenlerenView
                 string[] words = text.Split(' ');
                 int a = 0;
 
-                // The first text column is shifted right by the indent; the last column takes
-                // whatever width is left.
+                // The text columns start right of the indent; the last column takes whatever
+                // width is left.
                 modleft = (col - firstcol) * (colwidth + column_space);
-                if (col == firstcol) modleft += indent;
+                modleft += indent;
                 if (col == colcount - 1)
                     modwidth = _width - modleft;
                 else
@@ -153,6 +153,8 @@ namespace dalreNor.Controls.fenlerenView
                             {
                                 if (currbuf != string.Empty)
                                     currbuf = currbuf.Substring(0, currbuf.Length - 1);
+                                else
+                                    break;
                                 sz = g.MeasureString(currbuf, _basefont);
                             }
                             a = words.Length;
@@ -203,8 +205,9 @@ namespace dalreNor.Controls.fenlerenView
             {
                 string[] xy = word.Substring(4).Split(',');
 
-                int x = Convert.ToInt32(xy[0]);
-                int y = Convert.ToInt32(xy[1]);
+                int x, y;
+                if (xy.Length < 2 || !int.TryParse(xy[0], out x) || !int.TryParse(xy[1], out y))
+                    return new Rectangle(0, 0, 0, 0);
                 return new Rectangle(images_height * x, images_height * y, images_height, images_height);
             }
             return new Rectangle(0, 0, 0, 0);

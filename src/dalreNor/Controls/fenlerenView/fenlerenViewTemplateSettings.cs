@@ -93,7 +93,7 @@ namespace dalreNor.Controls.fenlerenView
                 int j = 0;
 
 
-                offset = (i - iter) * (w + column_space);
+                offset = first_param + (i - iter) * (w + column_space);
                 s = string.Empty;
 
                 while (j < words.Length)

@@ -293,6 +293,7 @@ namespace dalreNor.Controls.fenlerenView
                                 modtop += maxh;
                                 modleft = 1;
                                 modwidth = _width;                            
+                                lastleft = 1;
                                 
                                 currbuf = string.Empty;
                                 tmpbuf = string.Empty;
@@ -430,8 +431,10 @@ namespace dalreNor.Controls.fenlerenView
                 {
                     string[] xy = word.Substring(4).Split(',');
 
-                    int x = Convert.ToInt32(xy[0]);
-                    int y = Convert.ToInt32(xy[1]);
+                    // A word that only starts like an image code is text.
+                    int x, y;
+                    if (xy.Length < 2 || !int.TryParse(xy[0], out x) || !int.TryParse(xy[1], out y))
+                        return new Rectangle(0, 0, 0, 0);
                     return new Rectangle(images_height * x, images_height * y, images_height, images_height);
                 }
                 else

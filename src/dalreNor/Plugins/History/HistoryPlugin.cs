@@ -40,8 +40,8 @@ namespace dalreNor.Plugins.History
 			// below is refreshed on every start.
 			if (_firstrun)
 			{
-				// On "MSP" no menu is built, so itemopenwith stays null and the label code after
-				// this block throws on such a device.
+				// On "MSP" no menu is built, so itemopenwith stays null; ReadConfig then leaves the
+				// label alone.
 				if (Global.RunningDevice=="MSP")
 				{
 					return;
@@ -591,12 +591,13 @@ namespace dalreNor.Plugins.History
 			if (!_write) return;
 			string dir=">";
 			if (direct) dir="<";
+			FileStream fs=null;
 			try
 			{
 				string aname = ReplaceProhibitedSymbols(ci.ID);				
 				Directory.CreateDirectory(ConfigParser.Instance.GetAbsolutePath(ConfigParser.Instance.settings_HistoryPath));
 				string fullpath=ConfigParser.Instance.GetAbsolutePath(ConfigParser.Instance.settings_HistoryPath)+aname+".txt";
-				FileStream fs= new FileStream(fullpath,FileMode.Append, FileAccess.Write);
+				fs= new FileStream(fullpath,FileMode.Append, FileAccess.Write);
 				// Taken before anything is written, so it is the offset of this message's first
 				// byte. Append mode puts the stream position at the end, so this equals the write
 				// position.
@@ -658,6 +659,10 @@ namespace dalreNor.Plugins.History
 			{
 				ConfigParser.Instance.Log("! exception ["+e.Message+"]");
 			}
+			finally
+			{
+				if (fs!=null) fs.Close();
+			}
 		}
 
 		#endregion
@@ -702,6 +707,7 @@ namespace dalreNor.Plugins.History
 			_write=ConfigParser.Instance.ReadBoolValue("history_writehistory", _write);
 			_msgcount=ConfigParser.Instance.ReadIntValue("history_loadlastmsgcount", _msgcount);
 			if (wasUTF8!=ConfigParser.Instance.ReadBoolValue("history_utf8history", false)) MessageBox.Show(ConfigParser.Instance.GetLangValue("[plug.hist]ob_mb_warning"), "History Warning");
+			if (itemopenwith==null) return;
 			string str_oc_po = ConfigParser.Instance.ReadConfigValue("history_openwith", "");
 			if (str_oc_po!="")
 			{

@@ -271,8 +271,8 @@ namespace dalreNor.Plugins.Icq {
 				dalreNor.Core.ConfigParser.Instance.ConstructCItem(usersect, "icq_password", "[plug.icq]loginpass", 30, fenlerenView.fenlerenViewControlTypes.PasswordText, this.ic.loginPass),
 				dalreNor.Core.ConfigParser.Instance.ConstructCItem(usersect, "icq_uin", "[plug.icq]loginuin", 30, fenlerenView.fenlerenViewControlTypes.Textbox, this.ic.loginUIN),
 
-                dalreNor.Core.ConfigParser.Instance.ConstructCItem(protsect,"icq_webaware","[plug.icq]webaware",10,fenlerenView.fenlerenViewControlTypes.Checkbox,"False"),
-                dalreNor.Core.ConfigParser.Instance.ConstructCItem(protsect,"icq_showip","[plug.icq]showip",10,fenlerenView.fenlerenViewControlTypes.Checkbox,"False"),
+                dalreNor.Core.ConfigParser.Instance.ConstructCItem(protsect,"icq_webaware","[plug.icq]webaware",10,fenlerenView.fenlerenViewControlTypes.Checkbox,this.ic.status_webaware.ToString()),
+                dalreNor.Core.ConfigParser.Instance.ConstructCItem(protsect,"icq_showip","[plug.icq]showip",10,fenlerenView.fenlerenViewControlTypes.Checkbox,this.ic.status_showip.ToString()),
                 dalreNor.Core.ConfigParser.Instance.ConstructCItem(protsect,"icq_md5login","[plug.icq]md5login",10,fenlerenView.fenlerenViewControlTypes.Checkbox, this.ic.use_md5_login.ToString()),
                 dalreNor.Core.ConfigParser.Instance.ConstructCItem(protsect,"icq_typingnotify","[plug.icq]typingnotify",10,fenlerenView.fenlerenViewControlTypes.Checkbox, this.ic.typing_notify_support.ToString()),
                 dalreNor.Core.ConfigParser.Instance.ConstructCItem(protsect, "icq_use_utf8_if_possible", "[plug.icq]use_utf8", 
@@ -306,7 +306,7 @@ namespace dalreNor.Plugins.Icq {
                 dalreNor.Core.ConfigParser.Instance.ConstructCItem(netsect,"icq_proxy_address","[plug.icq]settings_proxy_address",
                 30,fenlerenView.fenlerenViewControlTypes.Textbox,this.ic.settings_proxyaddress.ToString()),
                 dalreNor.Core.ConfigParser.Instance.ConstructCItem(netsect, "icq_proxytype", "[plug.icq]proxytype",
-                30, fenlerenView.fenlerenViewControlTypes.Combobox, "socks5|socks5|http"),
+                30, fenlerenView.fenlerenViewControlTypes.Combobox, this.ic.settings_proxytype + "|socks5|http"),
                 dalreNor.Core.ConfigParser.Instance.ConstructCItem(netsect, "icq_connectviaproxy", "[plug.icq]connectviaproxy",
                 10, fenlerenView.fenlerenViewControlTypes.Checkbox, this.ic.settings_connectviaproxy.ToString()),
                 

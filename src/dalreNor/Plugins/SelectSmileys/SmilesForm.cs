@@ -96,6 +96,7 @@ namespace dalreNor.Plugins.SelectSmileys
             if (_rows > _vrows)
             {
                 _cols--;
+                _rows = (smileys_count + _cols - 1) / _cols;
                 if (!_vscroll)
                 {
                     _vscroll = true;
@@ -166,6 +167,7 @@ namespace dalreNor.Plugins.SelectSmileys
             }
 
             e.Graphics.DrawImage(buf, 0, 0);
+            pnPen.Dispose();
             buf.Dispose();
             g.Dispose();
 
