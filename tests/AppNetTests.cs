@@ -149,7 +149,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J3_StatusMenuLogsIn_ServerListBecomesTheTree_ContactsGoOnlineAndOffline()
+        public void StatusMenuLogsIn_ServerListBecomesTheTree_ContactsGoOnlineAndOffline()
         {
             fenlerenToolbarButton btn = app.Button("ICQ");
             Pick("ICQ", "Offline");
@@ -171,7 +171,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J4_DoubleClickEnterOrSendMessageOpenTheChatWithTheLastMessagesOfHistory()
+        public void DoubleClickEnterOrSendMessageOpenTheChatWithTheLastMessagesOfHistory()
         {
             Online();
             ContactItem bob = Contact("100002");
@@ -214,7 +214,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J5_EnterOrTheSendButtonSendsThroughTheServer_EmptyTextIsNotSent()
+        public void EnterOrTheSendButtonSendsThroughTheServer_EmptyTextIsNotSent()
         {
             Online();
             ContactItem bob = Contact("100002");
@@ -239,7 +239,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J6_ReceivedTextOpensAFlashingTab_ABalloonWhileInactiveAndItsReplyOpensTheChat()
+        public void ReceivedTextOpensAFlashingTab_ABalloonWhileInactiveAndItsReplyOpensTheChat()
         {
             Online();
             ContactItem bob = Contact("100002");
@@ -283,7 +283,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J7_RequestInfoShowsTheDetailsInTheLog_ANumericNameTakesTheNickname()
+        public void RequestInfoShowsTheDetailsInTheLog_ANumericNameTakesTheNickname()
         {
             Online();
             ContactItem bob = Contact("100002");
@@ -306,7 +306,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J8_InfoMenuGrantsDeniesAndRequestsAuthorization_AndMarksPermanent()
+        public void InfoMenuGrantsDeniesAndRequestsAuthorization_AndMarksPermanent()
         {
             Online();
             using (Peer carol = new Peer(app, "100003", "secret3"))
@@ -331,7 +331,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J9_SaveToServerAndDeleteFromServerReachTheServerList()
+        public void SaveToServerAndDeleteFromServerReachTheServerList()
         {
             Online();
             ContactItem bob = Contact("100002");
@@ -346,7 +346,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J11_OwnStatus_FivePrivacyLevels_ExtendedStatusWithItsMessage_AndAContactsText()
+        public void OwnStatus_FivePrivacyLevels_ExtendedStatusWithItsMessage_AndAContactsText()
         {
             Online();
             string[] keys = { "icq_xstatus_title", "icq_xstatus_message", "icq_xstatus_value" };
@@ -396,7 +396,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J12_PrivacyListsTabShowsEachListAndAddsAndDeletesEntries()
+        public void PrivacyListsTabShowsEachListAndAddsAndDeletesEntries()
         {
             Online();
             int tab = 0;
@@ -445,7 +445,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J18_NetworkErrorShowsTheSplashOrKeepsTheList_TheDialerReconnects_AProtocolErrorIsShown()
+        public void NetworkErrorShowsTheSplashOrKeepsTheList_TheDialerReconnects_AProtocolErrorIsShown()
         {
             Online();
             ConfigParser s = ConfigParser.Instance;
@@ -508,7 +508,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J11_TheFullMenuHoldsEveryStatusUnderStatus()
+        public void TheFullMenuHoldsEveryStatusUnderStatus()
         {
             Menu menu = app.Button("ICQ").DropDownMenu;
             Assert.Null(App.Item(menu, "More statuses"));

@@ -166,7 +166,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J9_PopupMenuAddsRenamesMovesAndDeletesContactsAndGroups()
+        public void PopupMenuAddsRenamesMovesAndDeletesContactsAndGroups()
         {
             Click(Item("Add contact"));
             Type(Input, "abc");
@@ -225,7 +225,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J10_ListHidesOfflineFiltersOnEnterCollapsesGroupsAndOffersAMenuPerSelection()
+        public void ListHidesOfflineFiltersOnEnterCollapsesGroupsAndOffersAMenuPerSelection()
         {
             ContactItem ann = App.Contact("310001", "Ann", "Work", dalreNorProtocolStatus.Online);
             ContactItem ben = App.Contact("310002", "Ben", "Work", dalreNorProtocolStatus.Offline);
@@ -272,7 +272,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J13_SettingsListEveryPage_OkStoresAndAppliesInPlaceEdits_CloseDiscards()
+        public void SettingsListEveryPage_OkStoresAndAppliesInPlaceEdits_CloseDiscards()
         {
             ContactItem dan = App.Contact("330001", "Dan", "Night", dalreNorProtocolStatus.Offline);
             Arrive(dan);
@@ -321,7 +321,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J14_AboutOpensFromTheSettingsMenuAndClosesWithOkOrClose()
+        public void AboutOpensFromTheSettingsMenuAndClosesWithOkOrClose()
         {
             foreach (string button in new string[] { "INTF_OK", "INTF_CLOSEWIN" })
             {
@@ -337,7 +337,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J15_CopyAndPasteInTheChatTheInputScreenAndTheSettings()
+        public void CopyAndPasteInTheChatTheInputScreenAndTheSettings()
         {
             GSTextBox say = Iface(OpenChat(App.Contact("340001", "Eva", "Clip", dalreNorProtocolStatus.Online))).stb;
             app.Ui(delegate { say.Text = "hello"; say.SelectAll(); });
@@ -389,7 +389,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J16_TabsFollowCtrlKeysAndTheContactsButton_ADraftAsksBeforeClosing_ViewStyles()
+        public void TabsFollowCtrlKeysAndTheContactsButton_ADraftAsksBeforeClosing_ViewStyles()
         {
             ContactItem fay = App.Contact("350001", "Fay", "Tabs", dalreNorProtocolStatus.Online);
             ContactItem gus = App.Contact("350002", "Gus", "Tabs", dalreNorProtocolStatus.Online);
@@ -425,7 +425,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J19_TheSoftKeyboardAndAResizeLayTheChatOutAgain()
+        public void TheSoftKeyboardAndAResizeLayTheChatOutAgain()
         {
             cfg["interface_always_show_inputbox"] = "False";
             ContactIFace chat = Iface(OpenChat(App.Contact("360001", "Hal", "Keys", dalreNorProtocolStatus.Online)));
@@ -467,7 +467,7 @@ namespace callaNix.Tests
         static extern int StandIn_GetTrayIcon(int i, out TrayIcon icon);
 
         [Fact]
-        public void J20_ATapOnTheTrayIconBringsTheWindowBack()
+        public void ATapOnTheTrayIconBringsTheWindowBack()
         {
             TrayIcon icon = new TrayIcon();
             for (int i = 0; i < 8; i++)
@@ -514,7 +514,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J1_J2_J10_J11_J17_StartsOnTheSplashWithTheSavedList_TapSetsUpThenConnectsToTheListWithItsFilter_CloseAsksThenSavesListAndSettings()
+        public void StartsOnTheSplashWithTheSavedList_TapSetsUpThenConnectsToTheListWithItsFilter_CloseAsksThenSavesListAndSettings()
         {
             gsForm f = app.Form;
             string shown = string.Empty;

@@ -18,7 +18,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J13_SettingsAndLanguageRoundTripThroughTheirFiles()
+        public void SettingsAndLanguageRoundTripThroughTheirFiles()
         {
             cfg["core_test_text"] = "a=b\\c\r\nline2";
             Assert.Equal(7, cfg.ReadIntValue("core_test_int", 7));
@@ -56,7 +56,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J17_ContactsDatabaseDropsAutoAddedUnlessAsked()
+        public void ContactsDatabaseDropsAutoAddedUnlessAsked()
         {
             ContactList2 list = new ContactList2();
             ContactItem bob = App.Contact("111", "Bob\tthe\r\nbuilder", "Friends", dalreNorProtocolStatus.Online);
@@ -92,7 +92,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J1_J10_TreeLoadGroupsContactsHidesOfflineKeepsOpenChats()
+        public void TreeLoadGroupsContactsHidesOfflineKeepsOpenChats()
         {
             ContactList2 list = new ContactList2();
             ContactItem a = App.Contact("1", "Ann", "Friends", dalreNorProtocolStatus.Online);
@@ -135,7 +135,7 @@ namespace callaNix.Tests
         }
 
         [Fact]
-        public void J5_J6_HeldAndEmptyMessagesAreNotDelivered()
+        public void HeldAndEmptyMessagesAreNotDelivered()
         {
             dalreNorNotifyQueue queue = new dalreNorNotifyQueue();
             int incoming = 0, received = 0, sent = 0;

@@ -18,7 +18,7 @@ namespace callaNix.Tests
         }
 
         /// <summary>
-        /// J29: a header opens and closes its rows, a boolean toggles on a tap, an integer is
+        /// A header opens and closes its rows, a boolean toggles on a tap, an integer is
         /// edited in place, and the values read back by tag.
         /// </summary>
         [Fact]

@@ -97,7 +97,7 @@ namespace callaNix.Tests
         }
 
         /// <summary>
-        /// J21 in both encodings: messages both ways are logged and read back; delete all.
+        /// In both encodings: messages both ways are logged and read back; delete all.
         /// </summary>
         [Theory]
         [InlineData("False")]
@@ -149,7 +149,7 @@ namespace callaNix.Tests
         }
 
         /// <summary>
-        /// J22, and the exit rule: a contact that never answered is removed by Stop.
+        /// The exit rule too: a contact that never answered is removed by Stop.
         /// </summary>
         [Fact]
         public void AntiSpamHoldsTheFirstMessageUntilAnswered()
@@ -196,7 +196,7 @@ namespace callaNix.Tests
         }
 
         /// <summary>
-        /// J23: an incoming message plays the pattern on the vibrator without holding up dispatch.
+        /// An incoming message plays the pattern on the vibrator without holding up dispatch.
         /// </summary>
         [Fact]
         public void IncomingMessageVibratesInTheBackground()
@@ -218,7 +218,7 @@ namespace callaNix.Tests
         }
 
         /// <summary>
-        /// J24: while enabled the idle timer is reset.
+        /// While enabled the idle timer is reset.
         /// </summary>
         [Fact]
         public void KeepAliveResetsTheIdleTimerWhileEnabled()
@@ -244,7 +244,7 @@ namespace callaNix.Tests
         }
 
         /// <summary>
-        /// J25: a network error dials the default or the chosen connection; the protocol reconnects.
+        /// A network error dials the default or the chosen connection; the protocol reconnects.
         /// </summary>
         [Fact]
         public void NetworkErrorDialsAndReconnectsTheProtocol()
@@ -280,7 +280,7 @@ namespace callaNix.Tests
         }
 
         /// <summary>
-        /// J26: the info menu entry opens the picker for the current chat; a tap puts the code in.
+        /// The info menu entry opens the picker for the current chat; a tap puts the code in.
         /// </summary>
         [Fact]
         public void SmileyPickerPutsTheCodeIntoTheInputBox()
@@ -327,7 +327,7 @@ namespace callaNix.Tests
         }
 
         /// <summary>
-        /// J28: LoadPlugins starts a plugin from the Plugins folder and raises OnAfterInitPlugins.
+        /// LoadPlugins starts a plugin from the Plugins folder and raises OnAfterInitPlugins.
         /// </summary>
         [Fact]
         public void LoadPluginsStartsAPluginFromThePluginsFolder()

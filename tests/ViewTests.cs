@@ -81,7 +81,7 @@ public class ViewTests
     }
 
     [Fact]
-    public void J10_TwoColumnsPairContacts_NodesAddedWithoutARefreshAreLaidOutOnPaint()
+    public void TwoColumnsPairContacts_NodesAddedWithoutARefreshAreLaidOutOnPaint()
     {
         fenlerenViewTree tree = new fenlerenViewTree(new Rectangle(0, 0, 240, 300), 16);
         tree.Images = Strip();
@@ -152,7 +152,7 @@ public class ViewTests
     }
 
     [Fact]
-    public void J4_J15_ChatLogShowsMessagesWithSmileysAndGivesTheTappedMessage()
+    public void ChatLogShowsMessagesWithSmileysAndGivesTheTappedMessage()
     {
         new fenlerenDefaultDialogCreator();
         ContactItem bob = new ContactItem();
@@ -242,7 +242,7 @@ public class ViewTests
     }
 
     [Fact]
-    public void J13_SettingsRowsShowTheStoredValue_APasswordMaskedButKept()
+    public void SettingsRowsShowTheStoredValue_APasswordMaskedButKept()
     {
         ConfigParser cfg = ConfigParser.Instance;
         cfg["view_test_text"] = "stored";
