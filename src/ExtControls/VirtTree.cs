@@ -155,12 +155,12 @@ namespace ExtControls
             }
 
             string text = null;
-            bool @bold = false;
-            OnGetVTCellText(col, node.Data, ref text, ref @bold);
+            bool bold = false;
+            OnGetVTCellText(col, node.Data, ref text, ref bold);
 
             if ((text != null) && (!string.IsNullOrEmpty(text)))
             {
-                Font font = @bold ? textBoldFont : textFont;
+                Font font = bold ? textBoldFont : textFont;
                 int height = (int)(g.MeasureString(text, font).Height + 0.5);
                 Rectangle rect_tmp = new Rectangle();
                 rect_tmp.X = left;

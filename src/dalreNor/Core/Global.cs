@@ -38,9 +38,9 @@ namespace dalreNor.Core
         {
             // Row and column from a flat index: with 4 per row, index 6 gives row 1, column 2, so
             // the rectangle is (32,16,16,16).
-            int width = (index / _image_line_count);
-            int height = index - width * _image_line_count;
-            return new Rectangle(_ImageSize * height, _ImageSize * width, _ImageSize, _ImageSize);
+            int row = (index / _image_line_count);
+            int col = index - row * _image_line_count;
+            return new Rectangle(_ImageSize * col, _ImageSize * row, _ImageSize, _ImageSize);
         }
         public int Count
         {
@@ -250,7 +250,7 @@ namespace dalreNor.Core
                         {
                             newasm = Assembly.LoadFrom(plugin);
                             ConfigParser.Instance.Log("[plugin] " + plugin + " load ok");
-                            asslist.Add(plugin, newasm); ;
+                            asslist.Add(plugin, newasm);
                             // Each plugin's language file sits beside its dll, with the extension
                             // swapped for the configured lang file name.
                             ConfigParser.Instance.LoadLangDataFile(plugin.Replace(".dll", "." + ConfigParser.Instance.ReadConfigValue("interface_langfile", "english.lang")));
@@ -294,15 +294,12 @@ namespace dalreNor.Core
             {
                 ConfigParser.Instance.Log("[plugin load Exception] " + e.Message);
             }
-            if (true)
-            {
-                DateTime end = System.DateTime.Now;
-                // Load timing is logged and the after-init notice is sent even when loading
-                // failed, but not when no dll was found, because of the early return.
-                ConfigParser.Instance.ALog("begin: " + begin.ToString());
-                ConfigParser.Instance.ALog("end: " + end.ToString());
-                Global.NotifyQueue.onAfterInitPlugins(null);
-            }
+            DateTime end = System.DateTime.Now;
+            // Load timing is logged and the after-init notice is sent even when loading
+            // failed, but not when no dll was found, because of the early return.
+            ConfigParser.Instance.ALog("begin: " + begin.ToString());
+            ConfigParser.Instance.ALog("end: " + end.ToString());
+            Global.NotifyQueue.onAfterInitPlugins(null);
             
         }
         public void LoadPlugins()
@@ -343,7 +340,7 @@ namespace dalreNor.Core
                         {
                             newasm = Assembly.LoadFrom(plugin);
                             ConfigParser.Instance.Log("[plugin] " + plugin + " load ok");
-                            asslist.Add(plugin, newasm); ;
+                            asslist.Add(plugin, newasm);
                             ConfigParser.Instance.LoadLangDataFile(plugin.Replace(".dll", "." + ConfigParser.Instance.ReadConfigValue("interface_langfile", "english.lang")));
                         }
                         catch (Exception e)

@@ -63,20 +63,20 @@ namespace dalreNor.Core
 
         public void onIncomingMessage(object eventdata)
         {
-            dalreNorMessage eventdata2 = (dalreNorMessage)eventdata;
+            dalreNorMessage msg = (dalreNorMessage)eventdata;
 
             // Messages with empty text reach no listener and are not delivered.
-            if (eventdata2.msgtext == string.Empty)
+            if (msg.msgtext == string.Empty)
                 return;
 
             PostMessage(eventdata, OnIncomingMessage);
 
             // A handler can set DropMessage to stop delivery to the UI; e.g. AntiSpam holding a
             // message.
-            if (eventdata2.DropMessage)
+            if (msg.DropMessage)
                 return;
 
-            onReceiveMessage(eventdata2); // Send Message to UI
+            onReceiveMessage(msg); // Send Message to UI
         }
 
         public void onReceiveMessage(object eventdata)
@@ -86,18 +86,18 @@ namespace dalreNor.Core
 
         public void onSendingMessage(object eventdata)
         {
-            dalreNorMessage eventdata2 = (dalreNorMessage)eventdata;
+            dalreNorMessage msg = (dalreNorMessage)eventdata;
 
-            if (eventdata2.msgtext == string.Empty)
+            if (msg.msgtext == string.Empty)
                 return;
 
             PostMessage(eventdata, OnSendingMessage);
 
             // Same for sending: a dropped message never reaches the network.
-            if (eventdata2.DropMessage)
+            if (msg.DropMessage)
                 return;
 
-            onOutgoingMessage(eventdata2); // Send Message to Network
+            onOutgoingMessage(msg); // Send Message to Network
         }
 
         public void onOutgoingMessage(object eventdata)
