@@ -66,8 +66,7 @@ namespace dalreNor.Controls
 		private Color BackgroundImageColor(Image image)
 		{
 			Bitmap bmp = new Bitmap(image);
-			Color imageColor = bmp.GetPixel(0,0);
-			return imageColor;
+			return bmp.GetPixel(0,0);
 		}
 
 		/// <summary>
@@ -205,9 +204,9 @@ namespace dalreNor.Controls
 		/// <summary>
 		/// Возвращает индекс первого видимого элемента
 		/// </summary>
-		/// <param name="yCoord"></param>
+		/// <param name="xCoord"></param>
 		/// <returns></returns>
-		protected int getFirstVisibleItem(int yCoord)
+		protected int getFirstVisibleItem(int xCoord)
 		{
 			int m=0,M=collection.Count-1,h,coord;
 
@@ -215,11 +214,11 @@ namespace dalreNor.Controls
 			{
 				// (M+m)%2 is 0 or 1, so this rounds the midpoint up, which lets m=h advance when
 				// M-m is 2 or more.
-				h = (int)((M+m)%2<0.5 ? (M+m)/2 : (M+m)/2+1);
+				h = (M+m)%2<0.5 ? (M+m)/2 : (M+m)/2+1;
 				coord = ((fenlerenTabItem)collection[h]).LCoord.X;
-				if (coord < yCoord) m=h; 
-				else if (coord > yCoord) M=h;
-				else if (coord == yCoord) {m=h;M=h;}
+				if (coord < xCoord) m=h; 
+				else if (coord > xCoord) M=h;
+				else if (coord == xCoord) {m=h;M=h;}
 
 				// Once the bounds are adjacent, the search settles on the lower one.
 				if (M-m==1) M=m;
@@ -259,7 +258,7 @@ namespace dalreNor.Controls
 			while (IndFirst != IndLast)
 			{
 				int IndMain;
-				IndMain = (int)((IndFirst + IndLast)%2 < 0.5 ? (IndFirst+IndLast)/2 : (IndFirst+IndLast)/2 + 1);
+				IndMain = (IndFirst + IndLast)%2 < 0.5 ? (IndFirst+IndLast)/2 : (IndFirst+IndLast)/2 + 1;
 				Point PointMain = ((fenlerenTabItem)collection[IndMain]).LCoord;
 
 				int mCoordFirst = PointMain.X;

@@ -90,9 +90,9 @@ namespace dalreNor.Controls.fenlerenView
 			_elems.Insert(position, item);
 		}
  
-		public int Add(fenlerenViewItem block)
+		public int Add(fenlerenViewItem item)
 		{
-			return _elems.Add(block);
+			return _elems.Add(item);
 		}
 
 		public int Count

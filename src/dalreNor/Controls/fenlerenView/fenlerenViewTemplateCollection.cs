@@ -30,10 +30,10 @@ namespace dalreNor.Controls.fenlerenView
             }
         }
 
-        public int Add(ImgsViewTemplate block)
+        public int Add(ImgsViewTemplate template)
         {
             int IDX = _elems.Count;
-            _elems.Add(IDX, block);
+            _elems.Add(IDX, template);
             return IDX;
         }
 

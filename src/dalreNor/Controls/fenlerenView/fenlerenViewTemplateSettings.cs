@@ -27,7 +27,7 @@ namespace dalreNor.Controls.fenlerenView
             int w = _width / count - this.column_space;
             int iter = 0;
             int first_param = 0;
-            int mesh = 0;
+            int block_id = 0;
 
             // An int first value is a fixed width reserved at the left. It is taken off the row
             // before splitting, and the loop skips it. Example: _width 240, first value 40, three
@@ -41,10 +41,10 @@ namespace dalreNor.Controls.fenlerenView
             }
 
             int offset = 0;
-            int count_chars;
+            int free_width;
             // Remaining width in pixels, compared against measured text widths, with 2 pixels kept
             // free.
-            count_chars = w - 2;
+            free_width = w - 2;
             // Index of this row's first block; height changes apply only from here on.
             int blocks_fix = _blocks.Count;
             SizeF size = new SizeF(0, 0);
@@ -82,7 +82,7 @@ namespace dalreNor.Controls.fenlerenView
                         // must hold an fenlerenViewTreeSettingsData.
                         float part = (w / 100.0f) * settings_data.percent;
                         w -= (int)part;
-                        count_chars = w;
+                        free_width = w;
                     }
                 }
                
@@ -114,7 +114,7 @@ namespace dalreNor.Controls.fenlerenView
                             _blocks[n].owner = node;
 
                             offset += (int)size.Width;
-                            count_chars -= (int)size.Width;
+                            free_width -= (int)size.Width;
                             s = string.Empty;
                         }
                         DefaultFontID = font_id;
@@ -133,12 +133,12 @@ namespace dalreNor.Controls.fenlerenView
                         {
                             if (size.Height > max_height)
                                 max_height = (int)size.Height;
-                            mesh = AddBlock(_blocks, s, offset, 0, max_height, (int)size.Width);
-                            _blocks[mesh].HOffset = 0;
-                            _blocks[mesh].owner = node;
+                            block_id = AddBlock(_blocks, s, offset, 0, max_height, (int)size.Width);
+                            _blocks[block_id].HOffset = 0;
+                            _blocks[block_id].owner = node;
                             offset += (int)size.Width;
                             s = string.Empty;
-                            count_chars -= (int)size.Width;
+                            free_width -= (int)size.Width;
                         }
                         // An image makes the row at least one image square tall, and blocks
                         // already added for this row are stretched to match.
@@ -151,14 +151,14 @@ namespace dalreNor.Controls.fenlerenView
                             }
                         }
 
-                        mesh = AddBlock(_blocks, word, offset, 0, images_height, images_height);
-                        _blocks[mesh].ImageRectangle = r;
-                        _blocks[mesh].Type = fenlerenViewBlockType.Image;
-                        _blocks[mesh].HOffset = 0;
-                        _blocks[mesh].owner = node;
+                        block_id = AddBlock(_blocks, word, offset, 0, images_height, images_height);
+                        _blocks[block_id].ImageRectangle = r;
+                        _blocks[block_id].Type = fenlerenViewBlockType.Image;
+                        _blocks[block_id].HOffset = 0;
+                        _blocks[block_id].owner = node;
 
                         offset += images_height + after_image_space;
-                        count_chars -= r.Width + after_image_space;
+                        free_width -= r.Width + after_image_space;
                         j++;
                     }
                     else
@@ -168,9 +168,9 @@ namespace dalreNor.Controls.fenlerenView
                         // Only one line is kept. Characters are trimmed from the end until the
                         // text fits, then j jumps past the last word so the remaining words are
                         // dropped.
-                        if (size.Width > count_chars)
+                        if (size.Width > free_width)
                         {
-                            while (size.Width > count_chars)
+                            while (size.Width > free_width)
                             {
                                 if (s != string.Empty)
                                 {
@@ -196,17 +196,17 @@ namespace dalreNor.Controls.fenlerenView
                             _blocks[i2].ClientRectangle.Height = max_height;
                         }
                     }
-                    mesh = AddBlock(_blocks, s, offset, 0, max_height, (int)size.Width);
-                    _blocks[mesh].HOffset = 0;
-                    _blocks[mesh].owner = node;
-                    _blocks[mesh].ForeColor = Color.FromArgb(75,90,100);
+                    block_id = AddBlock(_blocks, s, offset, 0, max_height, (int)size.Width);
+                    _blocks[block_id].HOffset = 0;
+                    _blocks[block_id].owner = node;
+                    _blocks[block_id].ForeColor = Color.FromArgb(75,90,100);
                     offset += (int)size.Width;
-                    count_chars -= (int)size.Width;
+                    free_width -= (int)size.Width;
                     
-                    mesh = AddBlock(_blocks, "", offset, 0, max_height, count_chars);
-                    offset += count_chars;
-                    _blocks[mesh].HOffset = 0;
-                    _blocks[mesh].owner = node;
+                    block_id = AddBlock(_blocks, "", offset, 0, max_height, free_width);
+                    offset += free_width;
+                    _blocks[block_id].HOffset = 0;
+                    _blocks[block_id].owner = node;
                 }
             }
 
@@ -215,79 +215,79 @@ namespace dalreNor.Controls.fenlerenView
             if (settings_data != null)
             {
                 w = _width - offset - 2;
-                count_chars = w;
+                free_width = w;
                 s = settings_data.selected_value;
                 switch (settings_data.ControlStyle)
                 {
                     case fenlerenViewControlTypes.Checkbox:
-                        mesh = AddBlock(_blocks, "", offset, 0, max_height, count_chars);
-                        int w2 = (count_chars - ImagesHeight) / 2;
+                        block_id = AddBlock(_blocks, "", offset, 0, max_height, free_width);
+                        int w2 = (free_width - ImagesHeight) / 2;
                         // Only the exact string "True" shows the checked image. The image is
                         // centred: with 60 pixels left and ImagesHeight 16, the offset is 22.
                         string str = settings_data.selected_value == "True" ? "*IMG14,0":"*IMG15,0";
                         Rectangle r = CheckImage(str);
-                        _blocks[mesh].OffsetLeft = w2;
-                        _blocks[mesh].ImageRectangle = r;
-                        _blocks[mesh].Type = fenlerenViewBlockType.Image;
-                        _blocks[mesh].Text = "CHECKBOX";
+                        _blocks[block_id].OffsetLeft = w2;
+                        _blocks[block_id].ImageRectangle = r;
+                        _blocks[block_id].Type = fenlerenViewBlockType.Image;
+                        _blocks[block_id].Text = "CHECKBOX";
                         // The editor block is owned by the settings data and stored in
                         // control_block, so the settings data can reach its block.
-                        _blocks[mesh].owner = settings_data;
-                        settings_data.control_block = _blocks[mesh];
+                        _blocks[block_id].owner = settings_data;
+                        settings_data.control_block = _blocks[block_id];
                         break;
                     case fenlerenViewControlTypes.Combobox:
                         // One image square is kept for the drop-down arrow block, which is added
                         // last; visible_value depends on that order.
-                        count_chars -= ImagesHeight;
-                        mesh = AddBlock(_blocks, s, offset, 0, max_height, count_chars);
-                        _blocks[mesh].OffsetLeft = 2;
-                        _blocks[mesh].HOffset = 0;
-                        offset += count_chars;
-                        _blocks[mesh].owner = node;
-                        _blocks[mesh].style = fenlerenViewBlockStyle.Bordered;
-                        _blocks[mesh].BackColor = Color.White;
-                        _blocks[mesh].FillBlock = true;
+                        free_width -= ImagesHeight;
+                        block_id = AddBlock(_blocks, s, offset, 0, max_height, free_width);
+                        _blocks[block_id].OffsetLeft = 2;
+                        _blocks[block_id].HOffset = 0;
+                        offset += free_width;
+                        _blocks[block_id].owner = node;
+                        _blocks[block_id].style = fenlerenViewBlockStyle.Bordered;
+                        _blocks[block_id].BackColor = Color.White;
+                        _blocks[block_id].FillBlock = true;
 
-                        mesh = AddBlock(_blocks, "", offset, 0, max_height, ImagesHeight);
+                        block_id = AddBlock(_blocks, "", offset, 0, max_height, ImagesHeight);
                         Rectangle r2 = CheckImage("*IMG15,2");
-                        _blocks[mesh].OffsetLeft = 0;
-                        _blocks[mesh].ImageRectangle = r2;
-                        _blocks[mesh].Type = fenlerenViewBlockType.Image;
-                        _blocks[mesh].Text = "COMBOBOX";
-                        _blocks[mesh].owner = settings_data;
-                        _blocks[mesh].style = fenlerenViewBlockStyle.Bordered;
-                        settings_data.control_block = _blocks[mesh];
+                        _blocks[block_id].OffsetLeft = 0;
+                        _blocks[block_id].ImageRectangle = r2;
+                        _blocks[block_id].Type = fenlerenViewBlockType.Image;
+                        _blocks[block_id].Text = "COMBOBOX";
+                        _blocks[block_id].owner = settings_data;
+                        _blocks[block_id].style = fenlerenViewBlockStyle.Bordered;
+                        settings_data.control_block = _blocks[block_id];
                         break;
                     case fenlerenViewControlTypes.Textbox:
-                        mesh = AddBlock(_blocks, s, offset, 0, max_height, count_chars);
-                        _blocks[mesh].style = fenlerenViewBlockStyle.Bordered;
-                        _blocks[mesh].OffsetLeft = 2;
-                        _blocks[mesh].owner = settings_data;
-                        _blocks[mesh].OffsetLeft = 3;
-                        _blocks[mesh].Type = fenlerenViewBlockType.Custom;
-                        _blocks[mesh].BackColor = Color.White;
-                        _blocks[mesh].FillBlock = true;
-                        settings_data.control_block = _blocks[mesh];
+                        block_id = AddBlock(_blocks, s, offset, 0, max_height, free_width);
+                        _blocks[block_id].style = fenlerenViewBlockStyle.Bordered;
+                        _blocks[block_id].OffsetLeft = 2;
+                        _blocks[block_id].owner = settings_data;
+                        _blocks[block_id].OffsetLeft = 3;
+                        _blocks[block_id].Type = fenlerenViewBlockType.Custom;
+                        _blocks[block_id].BackColor = Color.White;
+                        _blocks[block_id].FillBlock = true;
+                        settings_data.control_block = _blocks[block_id];
                         break;
                     case fenlerenViewControlTypes.PasswordText:
                         // One asterisk per character; selected_value keeps the real text.
-                        mesh = AddBlock(_blocks, GetPassChar(s), offset, 0, max_height, count_chars);
-                        _blocks[mesh].style = fenlerenViewBlockStyle.Bordered;
-                        _blocks[mesh].OffsetLeft = 2;
-                        _blocks[mesh].owner = settings_data;
-                        _blocks[mesh].OffsetLeft = 3;
-                        _blocks[mesh].Type = fenlerenViewBlockType.Custom;
-                        _blocks[mesh].BackColor = Color.White;
-                        _blocks[mesh].FillBlock = true;
-                        settings_data.control_block = _blocks[mesh];
+                        block_id = AddBlock(_blocks, GetPassChar(s), offset, 0, max_height, free_width);
+                        _blocks[block_id].style = fenlerenViewBlockStyle.Bordered;
+                        _blocks[block_id].OffsetLeft = 2;
+                        _blocks[block_id].owner = settings_data;
+                        _blocks[block_id].OffsetLeft = 3;
+                        _blocks[block_id].Type = fenlerenViewBlockType.Custom;
+                        _blocks[block_id].BackColor = Color.White;
+                        _blocks[block_id].FillBlock = true;
+                        settings_data.control_block = _blocks[block_id];
                         break;
                     case fenlerenViewControlTypes.Color:
-                        mesh = AddBlock(_blocks, "", offset, 0, max_height, count_chars);
+                        block_id = AddBlock(_blocks, "", offset, 0, max_height, free_width);
 
-                        _blocks[mesh].BackColor = Utils.ColorFromString(s);
-                        _blocks[mesh].OffsetLeft = 2;
-                        _blocks[mesh].owner = settings_data;
-                        settings_data.control_block = _blocks[mesh];
+                        _blocks[block_id].BackColor = Utils.ColorFromString(s);
+                        _blocks[block_id].OffsetLeft = 2;
+                        _blocks[block_id].owner = settings_data;
+                        settings_data.control_block = _blocks[block_id];
                         break;
                 }
             }

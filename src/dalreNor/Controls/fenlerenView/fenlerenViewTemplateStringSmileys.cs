@@ -79,7 +79,7 @@ namespace dalreNor.Controls.fenlerenView
         /// Расчет блоков
         /// </summary>
         /// <param name="values"></param>
-        /// <param name="blocks"></param>
+        /// <param name="res"></param>
         /// <returns></returns>
         public override ImgsViewBlockCollection CalcModule(object[] values, ref ImgsViewBlockCollection res, ref fenlerenViewTemplateCollection templ, ref fenlerenViewFontCollection fonts)
         {
@@ -361,7 +361,7 @@ namespace dalreNor.Controls.fenlerenView
                         {
                             if (sz.Height > maxh)
                             {
-                                maxh = (int)sz.Height; ;
+                                maxh = (int)sz.Height;
                                 for (int i = blockcount; i < res.Count; i++)
                                 {
                                     res[i].ClientRectangle.Height = maxh;
@@ -401,7 +401,7 @@ namespace dalreNor.Controls.fenlerenView
             {
                 if (sz.Height > maxh)
                 {
-                    maxh = (int)sz.Height; ;
+                    maxh = (int)sz.Height;
                     for (int i = blockcount; i < res.Count; i++)
                     {
                         res[i].ClientRectangle.Height = maxh;
