@@ -107,7 +107,7 @@ namespace dalreNor.CfgView
 							treeSettings.CreateNewNodes();
 							treeSettings.AddSettingsNode(set.value);
 							// AddNewSection sets the combo text, so the last section added is the
-							// one shown. Line 106 then switches back to the main section.
+							// one shown. The assignment after the loop then switches back to the main section.
 							AddNewSection(set.name);
 						}
 					}

@@ -534,27 +534,27 @@ namespace dalreNor.Interface
         {
             try
             {
-                object oo = null;
+                object payload = null;
                 lock (eventdata.SyncRoot)
                 {
                     if(eventdata.Count == 0)
                     	return;
-                    oo = eventdata.Dequeue();
+                    payload = eventdata.Dequeue();
                 }
 
                 // These are separate ifs, not else-ifs, so a payload that matched more than one
                 // type would be handled by each matching branch.
-                if (oo is ContactItem)
-                    changeContactStatus(oo);
+                if (payload is ContactItem)
+                    changeContactStatus(payload);
                     
-                if (oo is dalreNorMessage)
-                    receiveMessage(oo);
+                if (payload is dalreNorMessage)
+                    receiveMessage(payload);
                     
-                if (oo is dalreNorProtocolStatusMessage)
-                    icqNotify(oo);
+                if (payload is dalreNorProtocolStatusMessage)
+                    icqNotify(payload);
                     
-                if (oo is dalreNorNetworkErrorMessage)
-                    dalreNorNetworkError(oo);
+                if (payload is dalreNorNetworkErrorMessage)
+                    dalreNorNetworkError(payload);
             }
             catch (Exception e)
             {
@@ -680,7 +680,7 @@ namespace dalreNor.Interface
         /// <summary>
         /// Обработка события - Смена статуса контакта
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="param"></param>
         private void changeContactStatus(object param)
         {
             ContactItem ci = (ContactItem)param;
@@ -1025,7 +1025,7 @@ namespace dalreNor.Interface
         /// <summary>
         /// Обработчик получения информации о контакте
         /// </summary>
-        /// <param name="ci"></param>
+        /// <param name="param"></param>
         private void recvIcqInfo(object param)
         {
             if (param == null)
@@ -1083,7 +1083,7 @@ namespace dalreNor.Interface
         /// <summary>
         /// Processing ICQ PROTOCOL NOTIFICATION
         /// </summary>
-        /// <param name="data"></param>
+        /// <param name="param"></param>
         private void icqNotify(object param)
         {
             dalreNorProtocolStatusMessage msg = (dalreNorProtocolStatusMessage)param;
@@ -1096,8 +1096,7 @@ namespace dalreNor.Interface
 
             if (msg.status == dalreNorProtocolState.ConnectingState)
             {
-                string statstr = msg.message;
-                DrawConnectStatus(settings.GetLangValue(statstr));
+                DrawConnectStatus(settings.GetLangValue(msg.message));
             }
 
             if (msg.status  == dalreNorProtocolState.ChangeProtocolState)
@@ -1212,7 +1211,7 @@ namespace dalreNor.Interface
             ContactIFace c_iface = (ContactIFace)ci["interface"];
             
             int height = c_iface.tb.tabsheet.ClientRectangle.Height;
-            int sideValue = settings.settings_vgamode ? 2 : 1;
+            int mult = settings.settings_vgamode ? 2 : 1;
             bool showInputPanel = settings.ReadBoolValue("interface_show_sendbutton", true);
 
             if(!this.settings_ipanel_status & !settings.ReadBoolValue("interface_always_show_inputbox", false))
@@ -1221,7 +1220,7 @@ namespace dalreNor.Interface
             // Example: with textbox height 32 in VGA mode the log is 32*2+1 = 65 pixels shorter
             // than the tab sheet. In QVGA mode it is 33 pixels shorter.
             if(showInputPanel)
-            	height -= settings.ReadIntValue("interface_textboxheight", 32) * sideValue + 1;
+            	height -= settings.ReadIntValue("interface_textboxheight", 32) * mult + 1;
 
             mlog.InitControl(new Rectangle(0, 0, c_iface.tb.tabsheet.ClientRectangle.Width, height));
 
@@ -1262,7 +1261,7 @@ namespace dalreNor.Interface
 
             int w = this.ClientRectangle.Width, h = this.ClientRectangle.Height - this.toolBar.Height;
 
-            int sideValue = settings.settings_vgamode ? 2 : 1;
+            int mult = settings.settings_vgamode ? 2 : 1;
 
             int x_cap = 0, y_cap = 0;
 
@@ -1273,15 +1272,15 @@ namespace dalreNor.Interface
             if (w < h)
             {
                 g.DrawImage(i_logo, 0, 0);
-                y_cap = 220 * sideValue;
-                x_cap = (int)(120 * sideValue - (size.Width / 2)); 
+                y_cap = 220 * mult;
+                x_cap = (int)(120 * mult - (size.Width / 2)); 
             }
             else
             {
                 // QVGA ONLY LANDSCAPE
                 g.DrawImage(i_dalrenor, 0, 0);
-                y_cap = 130 * sideValue;
-                x_cap = (int)(160 * sideValue - (size.Width / 2));
+                y_cap = 130 * mult;
+                x_cap = (int)(160 * mult - (size.Width / 2));
             }
 
             g.DrawString(status_string, font, brush, x_cap, y_cap);
@@ -1318,9 +1317,9 @@ namespace dalreNor.Interface
             }
 
             // Draw images
-            foreach (string eins in strsplash.Split(';'))
+            foreach (string entry in strsplash.Split(';'))
             {
-                string[] cmp = eins.Split(',');
+                string[] cmp = entry.Split(',');
                 int x = Convert.ToInt32(cmp[1]), y = Convert.ToInt32(cmp[2]);
                 if (cmp[0] == "f")
                 {
@@ -1762,9 +1761,9 @@ namespace dalreNor.Interface
         /// </summary>
         private fenlerenTabItem CreateLogPage(ref ContactItem ci)
         {
-            int sideValue = 1;
+            int mult = 1;
             if (settings.settings_vgamode & !interface_force_qvgamode)
-                sideValue = 2;
+                mult = 2;
 
             fenlerenTabItem item = tabControl.AddItem(ci.DisplayName, Color.Silver);
 
@@ -1784,14 +1783,14 @@ namespace dalreNor.Interface
             // Example: panel height 200 with textbox height 32 in QVGA gives y = 168. When the
             // input box is hidden, y is pushed back to 200, so the box lies outside the visible
             // panel.
-            int y = p.ClientRectangle.Height - settings.ReadIntValue("interface_textboxheight", 32) * sideValue;
+            int y = p.ClientRectangle.Height - settings.ReadIntValue("interface_textboxheight", 32) * mult;
             if(!this.settings_ipanel_status & !settings.ReadBoolValue("interface_always_show_inputbox", false))
-            	y += settings.ReadIntValue("interface_textboxheight", 32) * sideValue;
+            	y += settings.ReadIntValue("interface_textboxheight", 32) * mult;
             GSTextBox tb = new GSTextBox();
             tb.Multiline = true;
             tb.Location = new Point(1, y - 1);
             tb.Width = p.ClientRectangle.Width - 3;
-            tb.Height = settings.ReadIntValue("interface_textboxheight", 32) * sideValue;
+            tb.Height = settings.ReadIntValue("interface_textboxheight", 32) * mult;
             tb.Font = new Font("Tahoma",
                 settings.ReadIntValue("interface_msgfontsize", 8), FontStyle.Regular);
             tb.Tag = 2;
@@ -1803,7 +1802,7 @@ namespace dalreNor.Interface
             // With a send button the box is 55 pixels narrower (110 in VGA), leaving room for the
             // 52-pixel button plus gaps.
             if (settings.ReadBoolValue("interface_show_sendbutton", true))
-                tb.Width = p.ClientRectangle.Width - 55 * sideValue;
+                tb.Width = p.ClientRectangle.Width - 55 * mult;
             p.Controls.Add(tb);
             c_iface.stb = tb;
 
@@ -1817,7 +1816,7 @@ namespace dalreNor.Interface
 
                 btn.Click += new EventHandler(this.sendMsgTabButton_Click);
                 btn.Text = settings.GetLangValue("[tab]send");
-                btn.Width = 52 * sideValue;
+                btn.Width = 52 * mult;
                 btn.Height = tb.Height;
 
                 btn.Visible = settings.ReadBoolValue("interface_show_sendbutton", true) & showInputPanel;
@@ -1841,7 +1840,7 @@ namespace dalreNor.Interface
             this.FormStatus = fenlerenInterfaceStatus.About;
             this.Invalidate();
 
-            int sideValue = settings.settings_vgamode ? 2 : 1;
+            int mult = settings.settings_vgamode ? 2 : 1;
 
             Label lab1 = new Label();
             Label lab2 = new Label();
@@ -1869,7 +1868,7 @@ namespace dalreNor.Interface
             lab1.ForeColor = SystemColors.Desktop;
 
             lab1.Location = new Point(16, cury);
-            lab1.Size = new Size(200 * sideValue, 20 * sideValue);
+            lab1.Size = new Size(200 * mult, 20 * mult);
 
             Assembly asm = System.Reflection.Assembly.GetExecutingAssembly();
             string ver = asm.GetName().Version.ToString();
@@ -1881,7 +1880,7 @@ namespace dalreNor.Interface
 
             lab2.Left = 16;
             lab2.Top = cury;
-            lab2.Size = new Size(200 * sideValue, 20 * sideValue);
+            lab2.Size = new Size(200 * mult, 20 * mult);
             lab2.Text = "(c) Example Labs 2004-2008";
             this.Controls.Add(lab2);
 
@@ -1894,7 +1893,7 @@ namespace dalreNor.Interface
 
             lab2.Left = 16;
             lab2.Top = cury;
-            lab2.Size = new Size(200 * sideValue, 20 * sideValue * 2);
+            lab2.Size = new Size(200 * mult, 20 * mult * 2);
             lab2.Text = "Ivan Petrov(ivan.petrov@mail.example)";
 
             cury = cury + lab2.Height;
@@ -1922,7 +1921,7 @@ namespace dalreNor.Interface
                 lab2.Left = 16;
                 lab2.Top = cury;
                 cury = cury + lab2.Height;
-                lab2.Size = new Size(200 * sideValue, 20 * sideValue);
+                lab2.Size = new Size(200 * mult, 20 * mult);
                 lab2.Font = new Font("Microsoft Sans Serif", 7f, FontStyle.Bold);
                 lab2.Text = "WM Z000000000000";
                 this.Controls.Add(lab2);
@@ -1987,7 +1986,7 @@ namespace dalreNor.Interface
             this.tabControl.Visible = false;
             this.FormStatus = fenlerenInterfaceStatus.AddContact;
 
-            int sideValue = settings.settings_vgamode ? 2 : 1;
+            int mult = settings.settings_vgamode ? 2 : 1;
 
             Panel p = new Panel();
             p.Location = new Point(0, 0);
@@ -2001,7 +2000,7 @@ namespace dalreNor.Interface
             tb.Text = "";
             tb.Location = new Point(0, 0);
             tb.Width = p.ClientRectangle.Width;
-            tb.Height = tb.Height * sideValue;
+            tb.Height = tb.Height * mult;
 
             p.Controls.Add(tb);
 
@@ -2015,7 +2014,7 @@ namespace dalreNor.Interface
             
             proto.Location = new Point(0, tb.Height+2);
             proto.Width = p.ClientRectangle.Width;
-            proto.Height = proto.Height * sideValue;
+            proto.Height = proto.Height * mult;
 
             p.Controls.Add(proto);
 
@@ -2036,7 +2035,7 @@ namespace dalreNor.Interface
             this.tabControl.Visible = false;
             this.FormStatus = fenlerenInterfaceStatus.SelectByImages;
 
-            int sideValue = settings.settings_vgamode ? 2 : 1;
+            int mult = settings.settings_vgamode ? 2 : 1;
 
             Panel p = new Panel();
             p.Location = new Point(0, 0);
@@ -2052,19 +2051,19 @@ namespace dalreNor.Interface
             tb.Text = pretext;
             tb.Location = new Point(0, 0);
             tb.Width = p.ClientRectangle.Width;
-            tb.Height = tb.Height * sideValue;
+            tb.Height = tb.Height * mult;
             hoffset += tb.Height + 2;
 
             p.Controls.Add(tb);
 
             proto = new ComboBox();
 
-            foreach (string eins in txtvalues)
-                proto.Items.Add(eins);
+            foreach (string item in txtvalues)
+                proto.Items.Add(item);
 
             proto.Location = new Point(0, hoffset);
             proto.Width = p.ClientRectangle.Width;
-            proto.Height = proto.Height * sideValue;
+            proto.Height = proto.Height * mult;
             hoffset += proto.Height + 2;
 
             p.Controls.Add(proto);
@@ -2077,7 +2076,7 @@ namespace dalreNor.Interface
             smilview.Images = treeView.Images;
             smilview.BlockClick += new fenlerenViewOnClick(view_BlockClick);
 
-            ((fenlerenViewTemplateStringSmileys)smilview.templates[1]).images_rows = smilview.Images.Height / (sideValue * 16);
+            ((fenlerenViewTemplateStringSmileys)smilview.templates[1]).images_rows = smilview.Images.Height / (mult * 16);
             smilview.AddItem(imgtext, 1, Color.White, Color.White);
 
             p.Controls.Add(smilview);
@@ -2253,7 +2252,7 @@ namespace dalreNor.Interface
         /// </summary>
         private int _last_columns_count = 0;
         private bool _last_hideoffline = false;
-        private bool _last_show_groups = false;
+        private bool _last_disablegroups = false;
         private bool _last_hideemptygroups = false;
         private bool _last_filter = true;
         private bool _last_show_tray_icon = false;
@@ -2270,7 +2269,7 @@ namespace dalreNor.Interface
 	        {
 				_last_columns_count = settings.ReadIntValue("interface_columnscount", 2);
 				_last_hideoffline = settings.ReadBoolValue("interface_hideoffline", false);
-				_last_show_groups = settings.ReadBoolValue("interface_disablegroups", false);
+				_last_disablegroups = settings.ReadBoolValue("interface_disablegroups", false);
 				_last_hideemptygroups = settings.ReadConfigValue("interface_hide_empty_groups", "True") == "True";
 				_last_filter = settings.ReadConfigValue("interface_cl_filter", "True") == "True";
 				_last_show_tray_icon = settings.ReadConfigValue("interface_show_tray_icon", "False") == "True";
@@ -2317,11 +2316,11 @@ namespace dalreNor.Interface
 
             bool updated = false;
 
-            bool icolmns = false;
+            bool columns_changed = false;
             if (_last_columns_count != settings.ReadIntValue("interface_columnscount", 2))
             {
                 treeView.ColumnsCount = settings.ReadIntValue("interface_columnscount", 2);
-                icolmns = true;
+                columns_changed = true;
             }
 
             interface_hideoffline = settings.ReadBoolValue("interface_hideoffline", false);
@@ -2334,7 +2333,7 @@ namespace dalreNor.Interface
 		        updated = true;
             }
 
-            if (_last_show_groups != settings.ReadBoolValue("interface_disablegroups", false) & !updated)
+            if (_last_disablegroups != settings.ReadBoolValue("interface_disablegroups", false) & !updated)
             {
                 treeView.Visible = false;
                 Global.Contacts.Load(treeView, interface_hideoffline, true);
@@ -2375,7 +2374,7 @@ namespace dalreNor.Interface
             CloseSettings();
             ReadSettings();
 
-            if (icolmns)
+            if (columns_changed)
                 this.treeView.ForceRefreshItems();
 
             settings.Save();
@@ -2413,8 +2412,8 @@ namespace dalreNor.Interface
             if(FormStatus == fenlerenInterfaceStatus.RenameContact)
             {
                 cItem.DisplayName = this.cTextBox.Text;
-                ContactIFace ci = (ContactIFace)cItem["interface"];
-                ci.node.Text = cItem.DisplayName;
+                ContactIFace c_iface = (ContactIFace)cItem["interface"];
+                c_iface.node.Text = cItem.DisplayName;
             }
 
             if(FormStatus == fenlerenInterfaceStatus.RenameGroup)
@@ -2522,14 +2521,14 @@ namespace dalreNor.Interface
             {
                 int w=this.ClientRectangle.Width, h=0;
 
-                int toolbarPanelID = 0;
+                int toolbarHeight = 0;
                 if (toolBar.ToolbarType == fenlerenToolbarType.Custom)
-                    toolbarPanelID = toolBar.Height;
+                    toolbarHeight = toolBar.Height;
 
                 if (this.settings_ipanel_status)
-                    h = this.ClientRectangle.Height - ipHeight - toolbarPanelID;
+                    h = this.ClientRectangle.Height - ipHeight - toolbarHeight;
                 else
-                    h = this.ClientRectangle.Height - toolbarPanelID;
+                    h = this.ClientRectangle.Height - toolbarHeight;
 
                 tb.Size = new Size(w, h);
                 tb.Invalidate();
@@ -2566,8 +2565,8 @@ namespace dalreNor.Interface
                 treeView.Width = p.ClientRectangle.Width;
                 treeView.Height = p.ClientRectangle.Height;
 
-                int sideValue = settings.settings_vgamode ? 32 : 16;
-                FilterTextBox.Height = FilterTextBox.PreferredHeight * (sideValue / 16);
+                int pixelSize = settings.settings_vgamode ? 32 : 16;
+                FilterTextBox.Height = FilterTextBox.PreferredHeight * (pixelSize / 16);
                 FilterTextBox.Top = treeView.Height - 2 - (FilterTextBox.Height);
                 FilterTextBox.Width = treeView.Width / 2 - 2 - treeView.ScrollBarWidth;
                 FilterTextBox.Left = FilterTextBox.Width + 1;
@@ -2600,12 +2599,12 @@ namespace dalreNor.Interface
         /// a ContactItem are skipped. The input box and send button are shown only while the input
         /// panel is up or the box is forced to always show.
         /// </summary>
-        private void ResizeLogPage(fenlerenTabItem owner1)
+        private void ResizeLogPage(fenlerenTabItem tabitem)
         {
             bool isactive = false;
             try
             {
-                if (owner1.Text == settings.GetLangValue("[stb]caption"))
+                if (tabitem.Text == settings.GetLangValue("[stb]caption"))
                     return;
             }
             catch
@@ -2613,20 +2612,20 @@ namespace dalreNor.Interface
                 return;
             }
 
-            if (owner1.Tag.GetType() != typeof(ContactItem))
+            if (tabitem.Tag.GetType() != typeof(ContactItem))
                 return;
             
-            ContactItem ci = (ContactItem)owner1.Tag;
+            ContactItem ci = (ContactItem)tabitem.Tag;
             ContactIFace c_iface = (ContactIFace)ci["interface"];
 
-            int sideValue = settings.settings_vgamode ? 2 : 1;
+            int mult = settings.settings_vgamode ? 2 : 1;
             
-            Panel p1 = owner1.tabsheet;
+            Panel p1 = tabitem.tabsheet;
 
             try
             {
                 if (this.settings_ipanel_status | settings.ReadBoolValue("interface_always_show_inputbox", false))
-                    c_iface.dialog.messagelog.getControl().Height = p1.ClientRectangle.Height - settings.ReadIntValue("interface_textboxheight", 32) * sideValue - 2;
+                    c_iface.dialog.messagelog.getControl().Height = p1.ClientRectangle.Height - settings.ReadIntValue("interface_textboxheight", 32) * mult - 2;
                 else
                     c_iface.dialog.messagelog.getControl().Height = p1.ClientRectangle.Height;
 
@@ -2649,11 +2648,11 @@ namespace dalreNor.Interface
 
                     // The box sits its height plus 2 pixels above the bottom. Example: panel
                     // height 200 with height 32 in QVGA gives top 166.
-                    tb.Top = p1.ClientRectangle.Height - settings.ReadIntValue("interface_textboxheight", 32) * sideValue - 2;
-                    tb.Height = settings.ReadIntValue("interface_textboxheight", 32) * sideValue + 1;
+                    tb.Top = p1.ClientRectangle.Height - settings.ReadIntValue("interface_textboxheight", 32) * mult - 2;
+                    tb.Height = settings.ReadIntValue("interface_textboxheight", 32) * mult + 1;
 
                     if (settings.ReadBoolValue("interface_show_sendbutton", true))
-                        tb.Width = p1.ClientRectangle.Width - 55 * sideValue;
+                        tb.Width = p1.ClientRectangle.Width - 55 * mult;
                     else
                         tb.Width = p1.ClientRectangle.Width - 2;
 
@@ -2674,7 +2673,7 @@ namespace dalreNor.Interface
                     
                     // The button is placed 55 pixels (110 in VGA) from the right edge plus 2,
                     // matching the width the input box leaves free.
-                    btn.Left = p1.ClientRectangle.Width - 55 * sideValue + 2;
+                    btn.Left = p1.ClientRectangle.Width - 55 * mult + 2;
                 }
             }
         }
@@ -2983,11 +2982,11 @@ namespace dalreNor.Interface
             {
                 // The variable holds the new hide-offline value, the inverse of the stored one.
                 // When it is true, offline contacts are hidden.
-                bool showoffline = !settings.ReadBoolValue("interface_hideoffline", false);
+                bool hideoffline = !settings.ReadBoolValue("interface_hideoffline", false);
 
-                (sender as MenuItem).Checked = showoffline;
+                (sender as MenuItem).Checked = hideoffline;
 
-                settings["interface_hideoffline"] = showoffline.ToString();
+                settings["interface_hideoffline"] = hideoffline.ToString();
 
                 for (int i = 0; i < treeView.Nodes.Count; i++)
                 {
@@ -2999,7 +2998,7 @@ namespace dalreNor.Interface
                         ContactIFace c_iface = (ContactIFace)ci["interface"];
                         if (c_iface != null)
                         {
-                            if (showoffline)
+                            if (hideoffline)
                             {
                                 c_iface.node.RVisible = !(ci.status == dalreNorProtocolStatus.Offline);
                                 c_iface.Visible = ci.status != dalreNorProtocolStatus.Offline;
@@ -3195,7 +3194,7 @@ namespace dalreNor.Interface
                 bool key_enter = true;
                 TextBox tb = (TextBox)sender;
 
-                bool autolock = settings.ReadBoolValue("interface_send_by_denter", true);
+                bool double_enter = settings.ReadBoolValue("interface_send_by_denter", true);
                 bool modifyshift = settings.ReadBoolValue("interface_use_shift_combo", false);
 
                 bool sending = false;
@@ -3218,7 +3217,7 @@ namespace dalreNor.Interface
                     }
                     else
                     {
-                        if (autolock & this._last_key_enter)
+                        if (double_enter & this._last_key_enter)
                         {
                             sending = true;
                         }
@@ -3288,8 +3287,7 @@ namespace dalreNor.Interface
                 }
             }
 
-            int index = tabControl.SelectedIndex;
-            tabControl.RemoveItem(index);
+            tabControl.RemoveItem(tabControl.SelectedIndex);
         }
 
         /// <summary>
@@ -3431,8 +3429,7 @@ namespace dalreNor.Interface
         {
         	try
 	        {
-				fenlerenViewTreeNode node = treeView.SelectedNode;
-				OpenTab(node);
+				OpenTab(treeView.SelectedNode);
 			}
 			catch (Exception Ex)
 			{
@@ -3882,9 +3879,9 @@ namespace dalreNor.Interface
         /// <param name="e"></param>
         private void gsForm_Closed(object sender, EventArgs e)
         {
-            foreach (Notification eins in baloons.Values)
+            foreach (Notification notification in baloons.Values)
             {
-                eins.Dispose();
+                notification.Dispose();
             }
 
             for (int i = 0; i < tabControl.ItemsCount(); i++)
@@ -3960,9 +3957,9 @@ namespace dalreNor.Interface
                     return;
                 }
 
-                ContactIFace ci = new ContactIFace();
-                item["interface"] = ci;
-                ci.Visible = true;
+                ContactIFace c_iface = new ContactIFace();
+                item["interface"] = c_iface;
+                c_iface.Visible = true;
 
                 item.DisplayName = item.ID;
 
@@ -3972,7 +3969,7 @@ namespace dalreNor.Interface
                 node.Tag = item;
                 node.Text = item.DisplayName;
 
-                ci.node = node;
+                c_iface.node = node;
 
                 Global.NotifyQueue.onAddContact(item);
                 CloseAddContactStatus();
@@ -4060,8 +4057,7 @@ namespace dalreNor.Interface
             // The balloon lasts 10 seconds. Each balloon gets its own copy of the icon.
             notify.InitialDuration = 10;
             notify.Text = notifyText;
-            Icon ico = (Icon)baloon_icon.Clone();
-            notify.Icon = ico;
+            notify.Icon = (Icon)baloon_icon.Clone();
             notify.ResponseSubmitted += new ResponseSubmittedEventHandler(this.notify_ResponseSubmitted);
             notify.BalloonChanged += new BalloonChangedEventHandler(this.notify_BalloonChanged);
             notify.Visible = true;
@@ -4125,8 +4121,7 @@ namespace dalreNor.Interface
         /// </summary>
         public override Control CreateUserArea(string areaname)
         {
-            fenlerenTabItem ti = tabControl.AddItem(areaname, System.Drawing.Color.Silver);
-            return ti;
+            return tabControl.AddItem(areaname, System.Drawing.Color.Silver);
         }
 
         public override void CloseUserArea(Control area)
