@@ -849,7 +849,7 @@ namespace dalreNor.Plugins.Icq {
 
                     GSMenuItem mi = new GSMenuItem();
                     mi.Text = dalreNor.Core.ConfigParser.Instance.GetLangValue("[plug.icq]request_xtext");
-                    mi.Tag = (int)0;
+                    mi.Tag = 0;
                     mi.Click += new EventHandler(request_xtext_Click);
                     pi.MenuItems.Add(mi);
                 }

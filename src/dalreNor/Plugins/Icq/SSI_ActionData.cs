@@ -9,7 +9,7 @@ namespace dalreNor.Plugins.Icq
     public class SSI_ActionData
     {
         public SSI_Item item;
-        public SSI_Item child_item;
+        public SSI_Item group_item;
         public int request_id = 0;
         public icqSSI_Actions action;
         public ContactItem ci = null;

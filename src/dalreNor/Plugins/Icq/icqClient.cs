@@ -1101,7 +1101,7 @@ namespace dalreNor.Plugins.Icq
                 }
             }
             byte[] ca = mode == null ? null : Tlv(mode, 0xCA);
-            if ((ca == null || ca.Length == 0 ? 1 : ca[0]) != (int)privacy_status)
+            if ((ca == null || ca.Length == 0 ? (int)icqPrivacyStatus.AllowAll : ca[0]) != (int)privacy_status)
                 PrivacyItem();
         }
 
@@ -1182,7 +1182,7 @@ namespace dalreNor.Plugins.Icq
                     acts.Add(Act(icqSSI_Actions.UpdateGroup, Members(group, buddy.ID, true), null, true));
                 buddy.GroupID = group.GroupID;
                 SSI_ActionData add = Act(icqSSI_Actions.AddBuddy, buddy, ci, false);
-                add.child_item = group;
+                add.group_item = group;
                 acts.Add(add);
             }
             Edit((SSI_ActionData[])acts.ToArray(typeof(SSI_ActionData)));
@@ -1309,7 +1309,7 @@ namespace dalreNor.Plugins.Icq
             if (a.action == icqSSI_Actions.AddBuddy)
             {
                 a.ci.options["ServerGrpID"] = a.item.GroupID.ToString();
-                a.ci.options["GroupName"] = a.child_item.Name;
+                a.ci.options["GroupName"] = a.group_item.Name;
                 a.ci.options["AuthRequired"] = Tlv(a.item, 0x66) != null ? bool.TrueString : null;
                 a.ci.options["AutoAdded"] = null;
             }
