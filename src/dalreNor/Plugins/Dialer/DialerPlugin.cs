@@ -67,15 +67,12 @@ namespace dalreNor.Plugins.Dialer
                     {
                         DestinationInfoCollection Destinations = man.EnumDestinations();
 
-                        DestinationInfo di = new DestinationInfo();
-
                         foreach (DestinationInfo pdi in Destinations)
                         {
                             // Matched by description; a name not present dials nothing.
                             if (pdi.description == _connection)
                             {
-                                di = pdi;
-                                man.Connect(di.guid, false, ConnectionMode.Asynchronous);
+                                man.Connect(pdi.guid, false, ConnectionMode.Asynchronous);
                             }
 
                         }

@@ -51,9 +51,8 @@ namespace dalreNor.Plugins.History
 				{
 					if (ti.FunctionName == "INTF_INFO")
 					{
-						Menu.MenuItemCollection mi = ti.DropDownMenu.MenuItems;
 						// A separator is added only when the info menu has exactly five items.
-						if (mi.Count == 5)
+						if (ti.DropDownMenu.MenuItems.Count == 5)
 						{
 							GSMenuItem m1 = new GSMenuItem();
 							m1.Text = "-";
@@ -648,7 +647,7 @@ namespace dalreNor.Plugins.History
 				// three preamble bytes come before it.
 				MemoryStream mfs = new MemoryStream();
 				bindata.WriteDWord(mfs, prebuf_pos); //pos
-				bindata.WriteDWord(mfs, (long)len); 
+				bindata.WriteDWord(mfs, len); 
 				// The .txt file is written and closed before its index entry is appended. If the
 				// text write throws, no index entry is added for that message.
 				fs = new FileStream(ConfigParser.Instance.GetAbsolutePath(ConfigParser.Instance.settings_HistoryPath)+aname+".idx",FileMode.Append, FileAccess.Write);

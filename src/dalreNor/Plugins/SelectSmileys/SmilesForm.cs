@@ -40,10 +40,9 @@ namespace dalreNor.Plugins.SelectSmileys
 
             _bmpSmiles = ConfigParser.Instance.smileys;
 
-            string _smileys = ConfigParser.Instance.settings_smileys;
             // settings_smileys holds space-separated pairs: a code, then its cell number.
             // Underscores stand for spaces inside codes, since a space is the separator.
-            smileys_def = _smileys.Split(' ');
+            smileys_def = ConfigParser.Instance.settings_smileys.Split(' ');
             for (int i = 0; i < smileys_def.Length; i += 2)
             {    
 			 smileys_def[i] = smileys_def[i].Replace('_',' ');
@@ -217,8 +216,7 @@ namespace dalreNor.Plugins.SelectSmileys
                         int selStart = m.stb.SelectionStart;
                         // Spaces keep the code apart from neighbouring text. It is always appended
                         // at the end, and the caret is moved there.
-                        string sm = " " + smileys_def[k-1] + " ";
-                        m.stb.Text += sm;
+                        m.stb.Text += " " + smileys_def[k-1] + " ";
                         m.stb.SelectionStart = m.stb.Text.Length;
                         m.stb.ScrollToCaret();
                     }
