@@ -157,7 +157,7 @@ namespace dalreNor.Core
             }
             int result = 0;
 
-            string localizedstatus;
+            string statusname;
             switch (tBtype)
             {
                 case fenlerenToolbarType.Custom:
@@ -168,10 +168,10 @@ namespace dalreNor.Core
                     {
                         // The status value indexes StatusString directly, so the enum order must
                         // match that array, and a value past its end throws.
-                        localizedstatus = Global.StatusString[(int)status];
-                        result = Global.Images["ST_" + protocol + "_" + localizedstatus];
+                        statusname = Global.StatusString[(int)status];
+                        result = Global.Images["ST_" + protocol + "_" + statusname];
                         if (result == -1)
-                            result = Global.Images["ST_" + defprotocol + "_" + localizedstatus];
+                            result = Global.Images["ST_" + defprotocol + "_" + statusname];
                         break;
                     }
                 default:
